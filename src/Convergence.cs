@@ -1,3 +1,4 @@
+using EntityStates;
 using System.Collections.Generic;
 using R2API;
 using RoR2;

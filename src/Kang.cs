@@ -583,10 +583,10 @@ namespace KangMod
             Size(shell, r);
             Size(wave, scale);
 
-            if (w != appliedWeight && volume && ScreenVolume.Weight != null)
+            if (w != appliedWeight && volume && EndOfTimeVisuals.ScreenVolume.Weight != null)
             {
                 appliedWeight = w;
-                ScreenVolume.Weight.SetValue(volume, w);
+                EndOfTimeVisuals.ScreenVolume.Weight.SetValue(volume, w);
             }
         }
 
@@ -662,6 +662,103 @@ namespace KangMod
             // This removes the overlays if the object is destroyed before Resume has run.
             foreach (TemporaryOverlayInstance o in slowed.Values) KangVfx.RemoveOverlay(o);
             slowed.Clear();
+        }
+    }
+
+    /// <summary>
+    /// The survivor: body "KangBody" cloned from the host's Artificer body, its display, the
+    /// survivor def and the four slot families that NewSkill fills.
+    /// </summary>
+    public static class Kang
+    {
+        public const string BodyName = "KangBody";
+        static readonly FieldInfo familyField = typeof(GenericSkill)
+            .GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>
+        /// Fills the def passed in (a new SkillDef when null) and returns it. Tokens are
+        /// token_NAME and token_DESC; the activation state is registered; with a slot, the def is
+        /// added as a variant of that slot's family.
+        /// </summary>
+        public static SkillDef NewSkill(string skillName, string token, Type state, string machine, GenericSkill slot = null, SkillDef def = null)
+        {
+            if (!def) def = ScriptableObject.CreateInstance<SkillDef>();
+            def.skillName = skillName;
+            ((ScriptableObject)def).name = skillName;
+            def.skillNameToken = token + "_NAME";
+            def.skillDescriptionToken = token + "_DESC";
+            def.activationState = new SerializableEntityStateType(state);
+            def.activationStateMachineName = machine;
+            ContentAddition.AddEntityState(state, out _);
+            ContentAddition.AddSkillDef(def);
+            if (slot)
+            {
+                SkillFamily family = slot.skillFamily;
+                if (!family) SetFamily(slot, slot.skillName + "Family", def);
+                else family.variants = family.variants.Append(Variant(def)).ToArray();
+            }
+            return def;
+        }
+
+        /// <summary>Installs a new family holding def on the slot.</summary>
+        public static void SetFamily(GenericSkill slot, string familyName, SkillDef def)
+        {
+            SkillFamily family = ScriptableObject.CreateInstance<SkillFamily>();
+            ((ScriptableObject)family).name = familyName;
+            family.variants = def ? new[] { Variant(def) } : new SkillFamily.Variant[0];
+            ContentAddition.AddSkillFamily(family);
+            familyField.SetValue(slot, family);
+        }
+
+        static SkillFamily.Variant Variant(SkillDef def) => new SkillFamily.Variant
+        {
+            skillDef = def,
+            viewableNode = new ViewablesCatalog.Node(def.skillNameToken, false)
+        };
+
+        /// <summary>
+        /// Clones the host's Artificer body as KangBody, keeping its stats, and gives each of
+        /// the four slots an empty family for NewSkill to fill.
+        /// </summary>
+        public static GameObject CreateBody()
+        {
+            GameObject mage = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageBody.prefab").WaitForCompletion();
+            GameObject body = PrefabAPI.InstantiateClone(mage, BodyName, true);
+            CharacterBody cb = body.GetComponent<CharacterBody>();
+            cb.baseNameToken = "KANG_NAME";
+            cb.subtitleNameToken = "KANG_SUBTITLE";
+            cb.bodyColor = KangVfx.Violet;
+            body.AddComponent<TimeHistory>();
+
+            SkillLocator locator = body.GetComponent<SkillLocator>();
+            SetFamily(locator.primary, "KangPrimaryFamily", null);
+            SetFamily(locator.secondary, "KangSecondaryFamily", null);
+            SetFamily(locator.utility, "KangUtilityFamily", null);
+            SetFamily(locator.special, "KangSpecialFamily", null);
+
+            ContentAddition.AddBody(body);
+            return body;
+        }
+
+        /// <summary>Registers survivor "Kang" with its body and display.</summary>
+        public static SurvivorDef CreateSurvivor(GameObject body, GameObject display)
+        {
+            SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.cachedName = "Kang";
+            ((ScriptableObject)survivor).name = "Kang";
+            survivor.bodyPrefab = body;
+            survivor.displayPrefab = display;
+            survivor.displayNameToken = "KANG_NAME";
+            survivor.descriptionToken = "KANG_DESCRIPTION";
+            survivor.primaryColor = KangVfx.Violet;
+            survivor.desiredSortPosition = 100f;
+
+            LanguageAPI.Add("KANG_NAME", "Kang");
+            LanguageAPI.Add("KANG_SUBTITLE", "The Conqueror");
+            LanguageAPI.Add("KANG_DESCRIPTION",
+                "Kang bends time: he conquers with quantum weapons, or becomes He Who Remains and rewrites what has already happened.");
+            ContentAddition.AddSurvivorDef(survivor);
+            return survivor;
         }
     }
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using RoR2;
 
 namespace KangMod
 {

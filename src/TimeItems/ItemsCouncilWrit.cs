@@ -67,7 +67,7 @@ namespace KangMod.TimeItems
 
         // Each Burden stack adds a flat share of curse.
         [RoR2.SystemInitializer(new[] { typeof(BuffCatalog) })]
-        private static void Init()
+        internal static void Init()
         {
             RecalculateStatsAPI.GetStatCoefficients += (body, args) =>
             {

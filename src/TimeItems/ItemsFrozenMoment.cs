@@ -61,7 +61,7 @@ namespace KangMod.TimeItems
         }
 
         [RoR2.SystemInitializer]
-        private static void InitHooks()
+        internal static void Init()
         {
             // Runs on every machine that sees the last stack of Buff leave, and shows the overlay
             // for Duration seconds.

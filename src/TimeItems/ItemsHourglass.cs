@@ -28,7 +28,7 @@ namespace KangMod.TimeItems
         public static float CooldownFor(int stack) => BaseCooldown * Mathf.Pow(CooldownScalePerStack, stack - 1);
 
         [RoR2.SystemInitializer]
-        private static void Init()
+        internal static void Init()
         {
             CharacterBody.onBodyInventoryChangedGlobal += static body =>
             {

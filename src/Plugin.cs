@@ -1,0 +1,28 @@
+using BepInEx;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace KangMod
+{
+    /// <summary>
+    /// The BepInEx plug-in: its Awake builds the survivor and joins each part of the mod.
+    /// </summary>
+    [BepInPlugin(GUID, Name, Version)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string GUID = "com.kangmod.kang";
+        public const string Name = "KangMod";
+        public const string Version = "1.0.0";
+
+        void Awake()
+        {
+            // The balance preset comes first: descriptions format its values.
+            KangBalance.Init(Config, Logger);
+            KangVfx.Init();
+
+            GameObject body = Kang.CreateBody();
+            GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
+            Kang.CreateSurvivor(body, display);
+        }
+    }
+}
