@@ -21,6 +21,17 @@ namespace KangMod
             KangVfx.Init();
 
             GameObject body = Kang.CreateBody();
+
+            // Primaries. AltVolley always runs: Beam, Written, Decree and Chrono Shear use its
+            // Conquered damage type, buff and keyword.
+            AltVolley.Create(body);
+            AltEchoShot.Create(body);
+            KangBeam.Create(body);
+            Written.Create(body);
+            // Utility and secondary.
+            Decree.Create(body);
+            Descent.Create(body);
+
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);
         }

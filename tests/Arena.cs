@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using RoR2;
+using RoR2.Skills;
+using UnityEngine;
+
+namespace KangMod.Tests
+{
+    /// <summary>
+    /// A flat arena: Kang as the local player (his master's controller feeds his input bank from
+    /// the keys), enemies placed as plain bodies of the monster team, and the frame loop.
+    /// </summary>
+    public static class Arena
+    {
+        static readonly List<GameObject> spawned = new List<GameObject>();
+
+        /// <summary>Clears the arena and spawns Kang at the origin, facing +z.</summary>
+        public static CharacterBody Kang()
+        {
+            Game.Start();
+            Clear();
+            var masterObject = new GameObject("KangTestMaster");
+            masterObject.AddComponent<Inventory>();
+            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
+            masterObject.AddComponent<PlayerCharacterMasterController>();
+            master.bodyPrefab = BodyCatalog.FindBodyPrefab("KangBody");
+            master.teamIndex = TeamIndex.Player;
+            spawned.Add(masterObject);
+            CharacterBody body = master.SpawnBody(Vector3.zero, Quaternion.identity);
+            spawned.Add(body.gameObject);
+            HostLoop.RunFor(0.1f);
+            return body;
+        }
+
+        /// <summary>An enemy body of the monster team, standing at position.</summary>
+        public static CharacterBody Enemy(string bodyName, Vector3 position)
+        {
+            GameObject go = Object.Instantiate(BodyCatalog.FindBodyPrefab(bodyName), position, Quaternion.identity);
+            go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
+            spawned.Add(go);
+            // No armour, so damage reads as dealt.
+            CharacterBody body = go.GetComponent<CharacterBody>();
+            body.baseArmor = 0f;
+            HostLoop.RunFor(0.05f);
+            body.RecalculateStats();
+            return body;
+        }
+
+        /// <summary>Equips def in the slot (0 primary .. 3 special) and fills its stock.</summary>
+        public static GenericSkill Equip(CharacterBody kang, int slot, string skillName)
+        {
+            GenericSkill skill = Slot(kang, slot);
+            SkillDef def = System.Array.Find(skill.skillFamily.variants, v => v.skillDef.skillName == skillName).skillDef;
+            skill.SetBaseSkill(def);
+            skill.stock = skill.maxStock;
+            return skill;
+        }
+
+        public static GenericSkill Slot(CharacterBody kang, int slot)
+        {
+            SkillLocator l = kang.skillLocator;
+            return slot == 0 ? l.primary : slot == 1 ? l.secondary : slot == 2 ? l.utility : l.special;
+        }
+
+        static readonly KeyCode[] keys = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.LeftShift, KeyCode.R };
+
+        /// <summary>Aims Kang at the target's core.</summary>
+        public static void Aim(CharacterBody kang, CharacterBody target)
+            => Aim(kang, target.corePosition);
+
+        public static void Aim(CharacterBody kang, Vector3 point)
+        {
+            PlayerCharacterMasterController.HostAim = (point - kang.inputBank.aimOrigin).normalized;
+            HostLoop.RunFor(0.05f);
+        }
+
+        /// <summary>Holds the slot's key for the given seconds, then lets go.</summary>
+        public static void Press(int slot, float hold = 0.05f)
+        {
+            Input.HostPress(keys[slot]);
+            HostLoop.RunFor(hold);
+            Input.HostRelease(keys[slot]);
+        }
+
+        public static void Run(float seconds) => HostLoop.RunFor(seconds);
+
+        public static void Clear()
+        {
+            foreach (KeyCode k in keys) Input.HostRelease(k);
+            PlayerCharacterMasterController.HostAim = Vector3.zero;
+            foreach (GameObject go in spawned) if (go) Object.Destroy(go);
+            spawned.Clear();
+            foreach (CharacterBody b in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
+                if (b) Object.Destroy(b.gameObject);
+            HostLoop.RunFor(0.05f);
+        }
+    }
+}
