@@ -28,9 +28,18 @@ namespace KangMod
             AltEchoShot.Create(body);
             KangBeam.Create(body);
             Written.Create(body);
-            // Utility and secondary.
             Decree.Create(body);
+
+            // Secondaries. Foregone and Prune are He Who Remains skills: Foregone is made before
+            // Singularity installs the Conqueror's secondary family, which it then leads.
+            Foregone.Create(body);
+            Prune.Create(body);
+            Singularity.Setup(body);
             Descent.Create(body);
+            AltTimeLock.Create(body);
+            ChronoShear.Create(body);
+            TimeCell.Create(body);
+            ShipBarrage.Create(body);
 
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);

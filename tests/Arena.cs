@@ -83,6 +83,8 @@ namespace KangMod.Tests
 
         public static void Run(float seconds) => HostLoop.RunFor(seconds);
 
+        public static void RunUntil(System.Func<bool> done, float seconds) => HostLoop.RunUntil(done, seconds);
+
         public static void Clear()
         {
             foreach (KeyCode k in keys) Input.HostRelease(k);

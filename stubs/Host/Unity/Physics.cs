@@ -240,19 +240,24 @@ namespace UnityEngine
         }
     }
 
-    // The ground: the half-space below y = 0, met from above.
+    // The ground: the stage's floor, y = 0 over a square 2 km wide, met from above. Past its
+    // edge there is nothing below.
     internal sealed class HostPlaneCollider : Collider
     {
+        internal const float HalfSize = 1000f;
+
+        static bool Over(Vector3 p) => Math.Abs(p.x) <= HalfSize && Math.Abs(p.z) <= HalfSize;
+
         internal override bool HostSweep(Vector3 o, Vector3 d, float r, out float t, out Vector3 normal)
         {
             normal = Vector3.up;
             t = 0f;
             if (o.y < r || d.y >= 0f) return false;
             t = (o.y - r) / -d.y;
-            return true;
+            return Over(o + d * t);
         }
 
-        internal override float HostDistanceTo(Vector3 p) => Math.Max(0f, p.y);
+        internal override float HostDistanceTo(Vector3 p) => Over(p) ? Math.Max(0f, p.y) : float.PositiveInfinity;
         internal override float HostLowestY() => float.NegativeInfinity;
     }
 
