@@ -41,6 +41,17 @@ namespace KangMod
             TimeCell.Create(body);
             ShipBarrage.Create(body);
 
+            // Utilities.
+            TimeDoor.Create(body);
+            AltBulwark.Create(body);
+            KangRewind.Create(body);
+
+            // Specials.
+            EndOfTime.Create(body);
+            AltCouncil.Create(body);
+            Legion.Create(body);
+            ShipVesselLance.Create(body);
+
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);
         }

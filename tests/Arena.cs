@@ -13,20 +13,30 @@ namespace KangMod.Tests
     {
         static readonly List<GameObject> spawned = new List<GameObject>();
 
-        /// <summary>Clears the arena and spawns Kang at the origin, facing +z.</summary>
+        /// <summary>
+        /// Clears the arena and gives the local player a fresh Kang at the origin, facing +z. The
+        /// first call starts a run the way the game does: the console hosts a lobby, the local
+        /// user picks Kang, the pre-game controller launches (monster waves off).
+        /// </summary>
         public static CharacterBody Kang()
         {
             Game.Start();
             Clear();
-            var masterObject = new GameObject("KangTestMaster");
-            masterObject.AddComponent<Inventory>();
-            CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
-            masterObject.AddComponent<PlayerCharacterMasterController>();
-            master.bodyPrefab = BodyCatalog.FindBodyPrefab("KangBody");
-            master.teamIndex = TeamIndex.Player;
-            spawned.Add(masterObject);
+            if (!RoR2.Run.instance)
+            {
+                RoR2.Console.instance.FindConVar("director_combat_disable").SetString("1");
+                RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"");
+                LocalUserManager.GetFirstLocalUser().currentNetworkUser.SetSurvivorPreferenceClient(SurvivorCatalog.FindSurvivorDef("Kang"));
+                PreGameController.instance.StartLaunch();
+                HostLoop.RunFor(0.1f);
+            }
+            CharacterMaster master = PlayerCharacterMasterController.instances[0].master;
+            GameObject old = master.GetBodyObject();
+            if (old) Object.DestroyImmediate(old);
+            int[] stacks = master.inventory.HostGetStacks();
+            for (int i = 0; i < stacks.Length; i++)
+                if (stacks[i] > 0) master.inventory.RemoveItemPermanent((ItemIndex)i, stacks[i]);
             CharacterBody body = master.SpawnBody(Vector3.zero, Quaternion.identity);
-            spawned.Add(body.gameObject);
             HostLoop.RunFor(0.1f);
             return body;
         }
@@ -88,11 +98,14 @@ namespace KangMod.Tests
         public static void Clear()
         {
             foreach (KeyCode k in keys) Input.HostRelease(k);
+            foreach (KeyCode k in new[] { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D, KeyCode.Space }) Input.HostRelease(k);
             PlayerCharacterMasterController.HostAim = Vector3.zero;
             foreach (GameObject go in spawned) if (go) Object.Destroy(go);
             spawned.Clear();
+            foreach (CharacterMaster m in new List<CharacterMaster>(CharacterMaster.readOnlyInstancesList))
+                if (m && !m.GetComponent<PlayerCharacterMasterController>()) Object.Destroy(m.gameObject);
             foreach (CharacterBody b in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
-                if (b) Object.Destroy(b.gameObject);
+                if (b && !b.isPlayerControlled) Object.Destroy(b.gameObject);
             HostLoop.RunFor(0.05f);
         }
     }

@@ -119,7 +119,8 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).hostEnabled = b.hostEnabled;
             for (var t = from.GetType(); t != null && !IsCoreBase(t); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(to, CopyValue(f.GetValue(from), map, 0));
+                    // A readonly field is never serialized: the copy keeps its own initial value.
+                    if (!f.IsInitOnly) f.SetValue(to, CopyValue(f.GetValue(from), map, 0));
         }
 
         static bool IsCoreBase(Type t) =>
