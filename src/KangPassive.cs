@@ -51,14 +51,14 @@ namespace KangMod
             // TryUse spends the charge when it succeeds, so it runs after all other checks.
             if (!here || !here.TryUse(report.victimMaster)) return;
 
-            // Restore a little health based on the age of the oldest recorded position.
+            // Restore the health recorded with the oldest position.
             float lookBack = 1f;
             var history = report.victimBody.GetComponent<TimeHistory>();
             // With no history, or no recorded entry, the look-back stays 1.
-            if (history && history.TryGetOldest(out _, out float age)) lookBack = age;
+            if (history && history.TryGetOldest(out _, out float health)) lookBack = health;
 
-            // Health becomes the look-back age itself, kept between 1 and the capped share of full
-            // health: 3s of history gives 3 health, and the upper bound never falls below 1.
+            // Health becomes the recorded health, kept between 1 and the capped share of full
+            // health, and the upper bound never falls below 1.
             victim.Networkhealth = Mathf.Clamp(lookBack, 1f, Mathf.Max(1f, victim.fullHealth * RestoreCap));
             report.victimBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, Invulnerability);
             // Lasts as long as the invincibility; its first appearance triggers the rewind in

@@ -1,4 +1,5 @@
 using BepInEx;
+using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 
@@ -25,15 +26,15 @@ namespace KangMod
             // Primaries. AltVolley always runs: Beam, Written, Decree and Chrono Shear use its
             // Conquered damage type, buff and keyword.
             AltVolley.Create(body);
-            AltEchoShot.Create(body);
+            SkillDef echo = AltEchoShot.Create(body);
             KangBeam.Create(body);
-            Written.Create(body);
+            SkillDef written = Written.Create(body);
             Decree.Create(body);
 
             // Secondaries. Foregone and Prune are He Who Remains skills: Foregone is made before
             // Singularity installs the Conqueror's secondary family, which it then leads.
-            Foregone.Create(body);
-            Prune.Create(body);
+            SkillDef foregone = Foregone.Create(body);
+            SkillDef prune = Prune.Create(body);
             Singularity.Setup(body);
             Descent.Create(body);
             AltTimeLock.Create(body);
@@ -42,15 +43,33 @@ namespace KangMod
             ShipBarrage.Create(body);
 
             // Utilities.
-            TimeDoor.Create(body);
+            SkillDef door = TimeDoor.Create(body);
             AltBulwark.Create(body);
-            KangRewind.Create(body);
+            SkillDef rewind = KangRewind.Create(body);
 
             // Specials.
-            EndOfTime.Create(body);
-            AltCouncil.Create(body);
+            SkillDef endOfTime = EndOfTime.Create(body);
+            SkillDef council = AltCouncil.Create(body);
             Legion.Create(body);
             ShipVesselLance.Create(body);
+            SkillDef foreseen = Foreknowledge.CreateUltimate(body);
+            SkillDef convergence = Convergence.Create(body);
+
+            // Forms: He Who Remains swaps the four skills to these rows, each led by its default.
+            KangForms.AddRows(body,
+                new[] { echo, written },
+                new[] { prune, foregone },
+                new[] { door, rewind },
+                new[] { foreseen, endOfTime, council, convergence });
+            KangForms.Setup(body);
+            // Foreknowledge is forced on while Kang is He Who Remains.
+            Foreknowledge.ActiveWhen = KangForms.IsRemains;
+
+            // Passives.
+            Passive.Setup(body);
+            KangPassives.Setup(body);
+            // Core Link's buff and kill hook are content: registered before the game loads.
+            CoreLink.Init();
 
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);

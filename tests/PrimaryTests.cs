@@ -122,10 +122,12 @@ namespace KangMod.Tests
             Arena.Equip(kang, 1, "KangDescent");
             CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 3));
             Arena.Aim(kang, golem);
+            // Read on the ground: airborne, Dominion adds 30%.
+            float damage = kang.damage;
             Arena.Press(1);
             float top = 0f;
             for (int i = 0; i < 30; i++) { Arena.Run(1f / 60f); top = Mathf.Max(top, kang.footPosition.y); }
-            Assert.True(Lost(golem) >= kang.damage * 2.9f, $"lost {Lost(golem)}");
+            Assert.True(Lost(golem) >= damage * 2.9f, $"lost {Lost(golem)}");
             Assert.True(golem.HasBuff(AltVolley.Conquered));
             Assert.True(top > 1f, $"top {top}");
         }

@@ -136,7 +136,8 @@ namespace UnityEngine
         }
 
         public bool activeSelf => hostActiveSelf;
-        public bool activeInHierarchy => hostActiveSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // A prefab is in no scene, so it and its children are never active in a hierarchy.
+        public bool activeInHierarchy => hostActiveSelf && !hostPrefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {
