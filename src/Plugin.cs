@@ -71,6 +71,10 @@ namespace KangMod
             // Core Link's buff and kill hook are content: registered before the game loads.
             CoreLink.Init();
 
+            // Items, equipment and run modifiers.
+            KangItems.Init();
+            RunMods.Init();
+
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);
         }

@@ -41,6 +41,14 @@ namespace KangMod.Tests
             return body;
         }
 
+        /// <summary>Ends the run; the next Kang() launches a new one from the lobby.</summary>
+        public static void EndRun()
+        {
+            Clear();
+            if (RoR2.Run.instance) Object.Destroy(RoR2.Run.instance.gameObject);
+            HostLoop.RunFor(0.05f);
+        }
+
         /// <summary>An enemy body of the monster team, standing at position.</summary>
         public static CharacterBody Enemy(string bodyName, Vector3 position)
         {
@@ -52,6 +60,21 @@ namespace KangMod.Tests
             body.baseArmor = 0f;
             HostLoop.RunFor(0.05f);
             body.RecalculateStats();
+            return body;
+        }
+
+        /// <summary>A monster with its master (AI off), standing at position.</summary>
+        public static CharacterBody Monster(string masterName, Vector3 position)
+        {
+            GameObject go = Object.Instantiate(MasterCatalog.FindMasterPrefab(masterName));
+            spawned.Add(go);
+            CharacterMaster master = go.GetComponent<CharacterMaster>();
+            master.teamIndex = TeamIndex.Monster;
+            RoR2.CharacterAI.BaseAI ai = go.GetComponent<RoR2.CharacterAI.BaseAI>();
+            if (ai) ai.enabled = false;
+            CharacterBody body = master.SpawnBody(position, Quaternion.identity);
+            spawned.Add(body.gameObject);
+            HostLoop.RunFor(0.02f);
             return body;
         }
 

@@ -18,6 +18,8 @@ namespace KangMod.Tests
     {
         static bool started;
         public static string Root { get; private set; }
+        /// <summary>Every line the loader, the mod and the game logged since the start.</summary>
+        public static readonly System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
 
         public static void Start()
         {
@@ -26,6 +28,8 @@ namespace KangMod.Tests
             Root = Path.Combine(Path.GetTempPath(), "kangmod-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Paths.HostSetRoot(Root);
+            BepInEx.Logging.Logger.HostMessage += (level, source, message) => Log.Add(message);
+            Application.logMessageReceived += (condition, stack, type) => Log.Add(condition);
             Chainloader.HostStart(typeof(Plugin).Assembly);
             RoR2Application.HostLoad();
             HostGame.ShowTitle();

@@ -69,6 +69,14 @@ namespace KangMod.TimeItems
         [RoR2.SystemInitializer(new[] { typeof(BuffCatalog) })]
         internal static void Init()
         {
+            Def = ItemsShared.AddItem("KangCouncilWrit", Token, ItemsShared.Lunar, "CouncilWrit", null, ItemTag.Damage);
+            Burden = ItemsShared.AddBuff("bdKangBurden", "CouncilWrit", KangVfx.Violet, true, true, false);
+            ItemsShared.Lang(Token, "Council's Writ",
+                "Raise the fallen to fight for you... <style=cDeath>BUT each one is a burden.</style>",
+                $"On kill, <style=cIsUtility>{Chance:0}%</style> chance to raise a <style=cIsUtility>ghost</style> of the victim for <style=cIsUtility>{DurationPerStack}s</style> <style=cStack>(+{DurationPerStack}s per stack)</style>, up to <style=cIsUtility>{BaseCap}</style> <style=cStack>(+{CapPerStack} per stack)</style> at once. Each ghost adds a <style=cDeath>Burden</style> that curses <style=cIsHealth>{CursePerVariant * 100f:0}%</style> of your maximum health while it lasts.",
+                "Signed by every Kang who ever ruled, and binding on all of them.");
+            GlobalEventManager.onCharacterDeathGlobal += OnKill;
+
             RecalculateStatsAPI.GetStatCoefficients += (body, args) =>
             {
                 int write = body.GetBuffCount(Burden);
@@ -76,5 +84,12 @@ namespace KangMod.TimeItems
                 if (write > 0) args.baseCurseAdd += CursePerVariant * write;
             };
         }
+    }
+
+    internal static class GhostBodies
+    {
+        /// <summary>A ghost (as raised by the Writ) carries the game's Ghost item.</summary>
+        public static bool IsGhost(this CharacterBody body)
+            => body && body.inventory && body.inventory.GetItemCountPermanent(RoR2Content.Items.Ghost) > 0;
     }
 }

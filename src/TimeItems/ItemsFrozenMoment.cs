@@ -63,6 +63,14 @@ namespace KangMod.TimeItems
         [RoR2.SystemInitializer]
         internal static void Init()
         {
+            Def = ItemsShared.AddItem("KangFrozenMoment", Token, ItemsShared.Tier2, "FrozenMoment", null, ItemTag.Damage);
+            Buff = ItemsShared.AddBuff("bdKangFrozenMoment", "FrozenMoment", KangVfx.Cyan, false, true, false);
+            ItemsShared.Lang(Token, "Frozen Moment",
+                "Chance on hit to freeze an enemy in time. Damage it takes meanwhile strikes again.",
+                $"<style=cIsUtility>{Chance:0}%</style> chance on hit to <style=cIsUtility>freeze</style> an enemy for <style=cIsUtility>{Duration:0}s</style>. When it thaws, <style=cIsDamage>{ReplayBase * 100f:0}%</style> <style=cStack>(+{ReplayPerStack * 100f:0}% per stack)</style> of the damage it took meanwhile is dealt again.",
+                "A second that refused to pass.");
+            GlobalEventManager.onServerDamageDealt += OnDamageDealt;
+
             // Runs on every machine that sees the last stack of Buff leave, and shows the overlay
             // for Duration seconds.
             CharacterBody.onBuffFinalStackLostGlobal += (body, buff) =>

@@ -30,6 +30,13 @@ namespace KangMod.TimeItems
         [RoR2.SystemInitializer]
         internal static void Init()
         {
+            Def = ItemsShared.AddItem("KangHourglass", Token, ItemsShared.Tier3, "Hourglass", null, ItemTag.Utility);
+            Cooldown = ItemsShared.AddBuff("bdKangHourglassCooldown", "Hourglass", KangVfx.Gold, false, false, true);
+            ItemsShared.Lang(Token, "Hourglass",
+                "Rewind a blow that would leave you dead or low. Recharges over time.",
+                $"A blow that leaves you dead or low instead <style=cIsUtility>rewinds</style> you to the best health and shield of the last <style=cIsUtility>{Window:0}s</style> (at least <style=cIsHealing>{MinRestoreFraction * 100f:0}%</style>), where you stood, with <style=cIsUtility>{InvulnerableTime:0}s</style> of invincibility and a cleanse. Recharges in <style=cIsUtility>{BaseCooldown:0}s</style> <style=cStack>(-{(1f - CooldownScalePerStack) * 100f:0}% per stack)</style>.",
+                "The sand runs both ways, once.");
+
             CharacterBody.onBodyInventoryChangedGlobal += static body =>
             {
                 // A count of zero removes the behaviour.

@@ -10,7 +10,7 @@ namespace KangMod.TimeItems
 
         internal static void Init()
         {
-            Def = ItemsShared.AddItem("StolenSecond", Token, ItemsShared.Tier1, "StolenSecond", null);
+            Def = ItemsShared.AddItem("KangStolenSecond", Token, ItemsShared.Tier1, "StolenSecond", null);
             ItemsShared.Lang(Token, "Stolen Second", "A second taken from another timeline.",
                 "A second taken from another timeline.", "It was never yours, and it is already spent.");
         }

@@ -131,7 +131,12 @@ namespace RoR2
                 ignoreTeamMemberLimit = true,
                 teamIndexOverride = ownerBody.teamComponent ? ownerBody.teamComponent.teamIndex : TeamIndex.Player,
                 inventoryToCopy = targetBody.inventory,
-                preSpawnSetupCallback = m => m.gameObject.AddComponent<MasterSuicideOnTimer>().lifeTimer = duration,
+                preSpawnSetupCallback = m =>
+                {
+                    // A ghost carries the Ghost item.
+                    if (m.inventory) m.inventory.GiveItem(RoR2Content.Items.Ghost);
+                    m.gameObject.AddComponent<MasterSuicideOnTimer>().lifeTimer = duration;
+                },
             }.Perform();
             return master ? master.GetBody() : null;
         }

@@ -30,6 +30,7 @@ namespace RoR2
             public static readonly ItemDef NearbyDamageBonus = HostContent.Item("NearbyDamageBonus", ItemTier.Tier1, ItemTag.Damage);
             public static readonly ItemDef ExtraLife = HostContent.Item("ExtraLife", ItemTier.Tier3, ItemTag.Utility, ItemTag.CannotCopy);
             public static readonly ItemDef UseAmbientLevel = HostContent.Item("UseAmbientLevel", ItemTier.NoTier, ItemTag.CannotCopy);
+            public static readonly ItemDef Ghost = HostContent.Item("Ghost", ItemTier.NoTier, ItemTag.CannotCopy);
         }
     }
 

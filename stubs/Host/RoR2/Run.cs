@@ -35,10 +35,19 @@ namespace RoR2
             seed = (ulong)DateTime.UtcNow.Ticks;
         }
 
+        // The run ends: its stage, the players' masters and bodies and the monsters go with it.
         void OnDestroy()
         {
             if (instance != this) return;
             instance = null;
+            foreach (var old in stageObjects) if (old) Destroy(old);
+            foreach (var master in new List<CharacterMaster>(CharacterMaster.readOnlyInstancesList))
+            {
+                if (!master) continue;
+                var body = master.GetBodyObject();
+                if (body) Destroy(body);
+                Destroy(master.gameObject);
+            }
             onRunDestroyGlobal?.Invoke(this);
         }
 
