@@ -75,6 +75,9 @@ namespace KangMod
             KangItems.Init();
             RunMods.Init();
 
+            // The boss and its Pruned Variants.
+            KangBoss.Init(Config);
+
             GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
             Kang.CreateSurvivor(body, display);
         }
