@@ -78,7 +78,14 @@ namespace KangMod
             // The boss and its Pruned Variants.
             KangBoss.Init(Config);
 
-            GameObject display = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
+            // The look: skins, armour and the lobby display; identity, animation, game feel, sound.
+            GameObject mageDisplay = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageDisplay.prefab").WaitForCompletion();
+            GameObject display = KangLook.Setup(body, mageDisplay);
+            KangIdentity.Setup(body, display);
+            KangAnim.Setup(body, Config);
+            GameFeel.Init(Config);
+            KangSfx.RegisterNetworked();
+
             Kang.CreateSurvivor(body, display);
         }
     }

@@ -206,8 +206,21 @@ namespace RoR2
 
     public partial class EntitySoundManager
     {
-        // No audio or network in the host: the server sound is accepted and does nothing.
-        public static void EmitSoundServer(string soundString, GameObject gameObject) { }
+        static readonly HashSet<string> networked = new HashSet<string>();
+
+        /// <summary>What the server sent to the clients: (event, object). No audio plays in the host.</summary>
+        public static readonly List<(string sound, GameObject source)> HostSent = new List<(string, GameObject)>();
+
+        internal static void HostRegister(IEnumerable<NetworkSoundEventDef> defs)
+        {
+            foreach (var d in defs) if (d && !string.IsNullOrEmpty(d.eventName)) networked.Add(d.eventName);
+        }
+
+        // Only a registered network sound event is sent to the clients.
+        public static void EmitSoundServer(string soundString, GameObject gameObject)
+        {
+            if (networked.Contains(soundString)) HostSent.Add((soundString, gameObject));
+        }
     }
 
     // No camera renders in the host: no rig is ever made, and the aim ray is used as it is.

@@ -183,6 +183,7 @@ namespace RoR2
             IndexSkills(skills, families);
             for (int i = 0; i < artifacts.Count; i++) if (artifacts[i]) artifacts[i].artifactIndex = i;
             for (int i = 0; i < sounds.Count; i++) if (sounds[i]) sounds[i].index = i;
+            EntitySoundManager.HostRegister(sounds);
         }
 
         private static void IndexSkills(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> familyDefs)

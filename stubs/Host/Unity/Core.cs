@@ -139,6 +139,9 @@ namespace UnityEngine
         // A prefab is in no scene, so it and its children are never active in a hierarchy.
         public bool activeInHierarchy => hostActiveSelf && !hostPrefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
+        // Active along its own parent chain, prefab or not: what the component searches look at.
+        internal bool HostActiveChain => hostActiveSelf && (transform.parent == null || transform.parent.gameObject.HostActiveChain);
+
         public void SetActive(bool value)
         {
             if (hostActiveSelf == value) return;
@@ -240,14 +243,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            if (includeInactive || activeInHierarchy) CollectInChildren(this, includeInactive, list);
+            if (includeInactive || HostActiveChain) CollectInChildren(this, includeInactive, list);
             return list.ToArray();
         }
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
-            if (includeInactive || activeInHierarchy) CollectInChildren(this, includeInactive, result);
+            if (includeInactive || HostActiveChain) CollectInChildren(this, includeInactive, result);
         }
 
         static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> list)
@@ -265,7 +268,7 @@ namespace UnityEngine
         {
             for (Transform t = transform; t != null; t = t.hostParent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                if (!includeInactive && !t.gameObject.HostActiveChain) continue;
                 var c = t.gameObject.GetComponent<T>();
                 if (c != null) return c;
             }
