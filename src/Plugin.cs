@@ -87,6 +87,9 @@ namespace KangMod
             KangSfx.RegisterNetworked();
 
             Kang.CreateSurvivor(body, display);
+
+            // The developer harness: off unless [Harness] AutoRun or SkillTest is set.
+            DevHarness.Init(Config, Logger);
         }
     }
 }

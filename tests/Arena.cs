@@ -58,13 +58,14 @@ namespace KangMod.Tests
             // No armour, so damage reads as dealt.
             CharacterBody body = go.GetComponent<CharacterBody>();
             body.baseArmor = 0f;
-            HostLoop.RunFor(0.05f);
+            // A monster's 2 s arrival passes before the test begins.
+            HostLoop.RunFor(2.05f);
             body.RecalculateStats();
             return body;
         }
 
         /// <summary>A monster with its master (AI off), standing at position.</summary>
-        public static CharacterBody Monster(string masterName, Vector3 position)
+        public static CharacterBody Monster(string masterName, Vector3 position, bool arrive = true)
         {
             GameObject go = Object.Instantiate(MasterCatalog.FindMasterPrefab(masterName));
             spawned.Add(go);
@@ -74,7 +75,7 @@ namespace KangMod.Tests
             if (ai) ai.enabled = false;
             CharacterBody body = master.SpawnBody(position, Quaternion.identity);
             spawned.Add(body.gameObject);
-            HostLoop.RunFor(0.02f);
+            if (arrive) HostLoop.RunFor(2.05f);
             return body;
         }
 

@@ -109,11 +109,11 @@ namespace KangMod.Tests
         {
             CharacterBody kang = Arena.Kang();
             kang.inventory.GiveItem(ItemsCouncilWrit.Def, 1);
+            var lemurians = new List<CharacterBody>();
             for (int i = 0; i < 80; i++)
-            {
-                CharacterBody lemurian = Arena.Monster("LemurianMaster", new Vector3(i % 10, 0, 20 + i / 10));
-                Hit(lemurian, kang, 100000f);
-            }
+                lemurians.Add(Arena.Monster("LemurianMaster", new Vector3(i % 10, 0, 20 + i / 10), false));
+            Arena.Run(2.05f);
+            foreach (CharacterBody lemurian in lemurians) Hit(lemurian, kang, 100000f);
             Arena.Run(0.1f);
             Assert.Equal(ItemsCouncilWrit.CapFor(1), kang.GetBuffCount(ItemsCouncilWrit.Burden));
             List<CharacterBody> ghosts = CharacterBody.readOnlyInstancesList.Where(b => b && b.IsGhost()).ToList();
@@ -157,9 +157,9 @@ namespace KangMod.Tests
                 Assert.Equal(golem.baseMoveSpeed * 0.85f, golem.moveSpeed, 0.01f);
                 Assert.Equal(golem.baseAttackSpeed * 0.9f, golem.attackSpeed, 0.01f);
                 // Five minutes of borrowed time, then one Entropy stack a minute.
-                Arena.Run(299f);
+                Arena.Run(296f);
                 Assert.Equal(0, golem.GetBuffCount(RunModsHeatDeath.EntropyBuff));
-                Arena.Run(62f);
+                Arena.Run(65f);
                 Assert.Equal(2, golem.GetBuffCount(RunModsHeatDeath.EntropyBuff));
                 Assert.Equal(golem.baseMoveSpeed * (0.85f * 1.2f), golem.moveSpeed, 0.05f);
                 // A charged teleporter stops the clock.

@@ -266,6 +266,13 @@ namespace EntityStates
         }
     }
 
+    // A monster's arrival: 2 s before it moves or attacks.
+    public partial class HostMonsterSpawnState : HostTimedHoldState
+    {
+        protected override float HostDuration => 2f;
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
+    }
+
     public partial class FrozenState : HostTimedHoldState
     {
         public float freezeDuration = 2f;

@@ -129,6 +129,8 @@ namespace RoR2
 
             // State machines: Body walks, Weapon holds skills, Jet the Mage's hover.
             EntityStateMachine bodyMachine = Machine(body, "Body", s.jet ? typeof(EntityStates.Mage.HostMageCharacterMain) : typeof(GenericCharacterMain));
+            // A monster arrives first: it cannot move or attack until its spawn is over.
+            if (s.monster) bodyMachine.initialStateType = new SerializableEntityStateType(typeof(HostMonsterSpawnState));
             EntityStateMachine weapon = Machine(body, "Weapon", typeof(Idle));
             var machines = new List<EntityStateMachine> { bodyMachine, weapon };
             if (s.jet) machines.Add(Machine(body, "Jet", typeof(Idle)));
@@ -148,7 +150,8 @@ namespace RoR2
             // Skills: one host family per slot, each with a plain skill def.
             SkillLocator locator = body.AddComponent<SkillLocator>();
             string prefix = s.name.Replace("Body", "");
-            locator.primary = Skill(body, prefix + "Primary", 0f, weapon.customName);
+            // A monster's attack comes every 2 s; a survivor's primary has no cooldown.
+            locator.primary = Skill(body, prefix + "Primary", s.monster ? 2f : 0f, weapon.customName);
             locator.secondary = Skill(body, prefix + "Secondary", 5f, weapon.customName);
             locator.utility = Skill(body, prefix + "Utility", 8f, "Body");
             locator.special = Skill(body, prefix + "Special", 12f, weapon.customName);

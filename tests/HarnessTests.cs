@@ -1,0 +1,44 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace KangMod.Tests
+{
+    /// <summary>Step 9: the developer harness and DevTools.</summary>
+    public class HarnessTests
+    {
+        [Fact]
+        public void AnimScenarioRunsToItsSummary()
+        {
+            Game.Start();
+            string cfg = Path.Combine(Game.Root, "harness.cfg");
+            File.WriteAllText(cfg, "[Harness]\nSkillTest = true\nScenario = anim\n");
+            DevHarness.Init(new ConfigFile(cfg, true), BepInEx.Logging.Logger.CreateLogSource("HarnessTest"));
+            // The harness takes the next Kang body that starts in a run.
+            Arena.Kang();
+            HostLoop.RunUntil(() => Game.Log.Any(l => l.StartsWith("[Harness] SUMMARY anim")), 300f);
+            string summary = Game.Log.Last(l => l.StartsWith("[Harness] SUMMARY anim"));
+            Assert.StartsWith("[Harness] SUMMARY anim 11/11 PASS", summary);
+            Assert.Contains(Game.Log, l => l.StartsWith("[Harness] CHECK anim blink_remains PASS"));
+            Arena.Run(1f);
+        }
+
+        [Fact]
+        public void DevToolsDumpTheRigAndTheBodies()
+        {
+            Game.Start();
+            string dir = Path.Combine(Game.Root, "dump");
+            Directory.CreateDirectory(dir);
+            DevTools.DumpRigOf("RoR2/Base/Mage/MageBody.prefab", dir);
+            string bones = File.ReadAllText(Path.Combine(dir, "bones_modelspace.txt"));
+            Assert.Contains("chest", bones);
+            DevTools.DumpBodies(Path.Combine(dir, "bodies"));
+            string[] files = Directory.GetFiles(Path.Combine(dir, "bodies"), "*.txt");
+            Assert.Contains(files, f => Path.GetFileName(f) == "MageBody.txt");
+            Assert.Contains("hp=", File.ReadAllText(files.First(f => Path.GetFileName(f) == "MageBody.txt")));
+        }
+    }
+}
