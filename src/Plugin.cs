@@ -47,10 +47,10 @@ namespace KangMod
             AltBulwark.Create(body);
             SkillDef rewind = KangRewind.Create(body);
 
-            // Specials.
+            // Specials, led by Conqueror's Legion.
+            Legion.Create(body);
             SkillDef endOfTime = EndOfTime.Create(body);
             SkillDef council = AltCouncil.Create(body);
-            Legion.Create(body);
             ShipVesselLance.Create(body);
             SkillDef foreseen = Foreknowledge.CreateUltimate(body);
             SkillDef convergence = Convergence.Create(body);

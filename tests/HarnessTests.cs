@@ -13,7 +13,8 @@ namespace KangMod.Tests
         [Fact]
         public void AnimScenarioRunsToItsSummary()
         {
-            Game.Start();
+            // A run is up first, so the body the harness takes is the one spawned below.
+            Arena.Kang();
             string cfg = Path.Combine(Game.Root, "harness.cfg");
             File.WriteAllText(cfg, "[Harness]\nSkillTest = true\nScenario = anim\n");
             DevHarness.Init(new ConfigFile(cfg, true), BepInEx.Logging.Logger.CreateLogSource("HarnessTest"));

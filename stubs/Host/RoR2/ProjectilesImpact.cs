@@ -287,13 +287,13 @@ namespace RoR2.Projectile
             if (!target) return;
             Vector3 to = target.position - transform.position;
             if (to.sqrMagnitude < 1e-6f) return;
-            transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(to), rotationSpeed * Time.fixedDeltaTime);
             ProjectileSimple simple = GetComponent<ProjectileSimple>();
-            if (simple)
-            {
-                float speed = simple.HostVelocity.magnitude;
-                simple.HostVelocity = transform.forward * speed;
-            }
+            float speed = simple ? simple.HostVelocity.magnitude : 0f;
+            // Near the target the turn tightens, so a fast projectile does not circle a target
+            // inside its turning circle.
+            float rate = Mathf.Max(rotationSpeed, 2f * speed / to.magnitude * Mathf.Rad2Deg);
+            transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(to), rate * Time.fixedDeltaTime);
+            if (simple) simple.HostVelocity = transform.forward * speed;
         }
     }
 
