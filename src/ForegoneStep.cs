@@ -95,31 +95,7 @@ namespace KangMod
         {
             fired = true;
             var ray = GetAimRay();
-            var attack = new BulletAttack
-            {
-                owner = gameObject,
-                weapon = gameObject,
-                origin = ray.origin,
-                aimVector = ray.direction,
-                maxDistance = 60f,
-                radius = 0.6f,
-                smartCollision = true,
-                damage = damageStat * 4.5f,
-                procCoefficient = 1f,
-                force = 1000f,
-                isCrit = RollCrit(),
-                falloffModel = BulletAttack.FalloffModel.None,
-                damageType = new DamageTypeCombo
-                {
-                    damageType = DamageType.Generic,
-                    damageTypeExtended = DamageTypeExtended.Generic,
-                    damageSource = DamageSource.Secondary,
-                },
-                muzzleName = "MuzzleRight",
-                tracerEffectPrefab = Prune.tracer,
-                hitEffectPrefab = Prune.impact,
-            };
-            DamageAPI.AddModdedDamageType(attack, Prune.PruneDamage);
+            var attack = Bolt(gameObject, ray, damageStat * 4.5f, RollCrit());
             if (Trace != null)
             {
                 Trace.Invoke($"bolt origin={ray.origin:F1} dir={ray.direction:F2}");
@@ -133,6 +109,40 @@ namespace KangMod
                 };
             }
             attack.Fire();
+        }
+
+        /// <summary>
+        /// The pruning bolt along the ray, carrying PruneDamage; the caller fires it. Prune's own
+        /// skill fires the same bolt.
+        /// </summary>
+        internal static BulletAttack Bolt(GameObject owner, Ray ray, float damage, bool crit)
+        {
+            var attack = new BulletAttack
+            {
+                owner = owner,
+                weapon = owner,
+                origin = ray.origin,
+                aimVector = ray.direction,
+                maxDistance = 60f,
+                radius = 0.6f,
+                smartCollision = true,
+                damage = damage,
+                procCoefficient = 1f,
+                force = 1000f,
+                isCrit = crit,
+                falloffModel = BulletAttack.FalloffModel.None,
+                damageType = new DamageTypeCombo
+                {
+                    damageType = DamageType.Generic,
+                    damageTypeExtended = DamageTypeExtended.Generic,
+                    damageSource = DamageSource.Secondary,
+                },
+                muzzleName = "MuzzleRight",
+                tracerEffectPrefab = Prune.tracer,
+                hitEffectPrefab = Prune.impact,
+            };
+            DamageAPI.AddModdedDamageType(attack, Prune.PruneDamage);
+            return attack;
         }
 
         public override void OnExit()

@@ -113,33 +113,7 @@ namespace KangMod
             if (Prune.muzzleFlash) EffectManager.SimpleMuzzleFlash(Prune.muzzleFlash, gameObject, "MuzzleRight", false);
             StartAimMode(2f, false);
             if (!isAuthority) return;
-            Ray ray = GetAimRay();
-            var attack = new BulletAttack
-            {
-                owner = gameObject,
-                weapon = gameObject,
-                origin = ray.origin,
-                aimVector = ray.direction,
-                maxDistance = 60f,
-                radius = 0.6f,
-                smartCollision = true,
-                damage = damageStat * Prune.DamageCoefficient,
-                procCoefficient = 1f,
-                force = 1000f,
-                isCrit = RollCrit(),
-                falloffModel = BulletAttack.FalloffModel.None,
-                damageType = new DamageTypeCombo
-                {
-                    damageType = DamageType.Generic,
-                    damageTypeExtended = DamageTypeExtended.Generic,
-                    damageSource = DamageSource.Secondary,
-                },
-                muzzleName = "MuzzleRight",
-                tracerEffectPrefab = Prune.tracer,
-                hitEffectPrefab = Prune.impact,
-            };
-            DamageAPI.AddModdedDamageType(attack, Prune.PruneDamage);
-            attack.Fire();
+            ForegoneStep.Bolt(gameObject, GetAimRay(), damageStat * Prune.DamageCoefficient, RollCrit()).Fire();
         }
 
         public override void FixedUpdate()
