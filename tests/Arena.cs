@@ -115,6 +115,17 @@ namespace KangMod.Tests
             Input.HostRelease(keys[slot]);
         }
 
+        /// <summary>Health the body has lost.</summary>
+        public static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
+
+        /// <summary>A plain hit, as an attack would deal it.</summary>
+        public static void Hit(CharacterBody victim, CharacterBody attacker, float damage, float proc = 1f, DamageType type = DamageType.Generic)
+            => victim.healthComponent.TakeDamage(new DamageInfo
+            {
+                damage = damage, attacker = attacker ? attacker.gameObject : null, position = victim.corePosition,
+                procCoefficient = proc, damageType = type,
+            });
+
         public static void Run(float seconds) => HostLoop.RunFor(seconds);
 
         public static void RunUntil(System.Func<bool> done, float seconds) => HostLoop.RunUntil(done, seconds);

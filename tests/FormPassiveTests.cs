@@ -12,8 +12,6 @@ namespace KangMod.Tests
     /// <summary>Step 5: the forms and the passives.</summary>
     public class FormPassiveTests
     {
-        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
-
         static EntityState State(CharacterBody b, string machine) => EntityStateMachine.FindByCustomName(b.gameObject, machine).state;
 
         static void Swap()
@@ -27,16 +25,9 @@ namespace KangMod.Tests
         static void Choose(CharacterBody kang, SkillDef passive)
             => Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName).SetBaseSkill(passive);
 
-        static void Hit(CharacterBody victim, CharacterBody attacker, float damage, float proc = 1f, DamageType type = DamageType.Generic)
-            => victim.healthComponent.TakeDamage(new DamageInfo
-            {
-                damage = damage, attacker = attacker ? attacker.gameObject : null, position = victim.corePosition,
-                procCoefficient = proc, damageType = type,
-            });
-
         // Five times full health past one-shot protection.
         static void Lethal(CharacterBody victim)
-            => Hit(victim, null, victim.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
+            => Arena.Hit(victim, null, victim.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
 
         [Fact]
         public void ChangeTheScriptSwapsFormsAndBack()
@@ -71,14 +62,14 @@ namespace KangMod.Tests
             // Back to the Conqueror after the cooldown: the blast, the launch and Dominion.
             TeleportHelper.TeleportBody(kang, golem.footPosition + new Vector3(0, 0, -3), false);
             Arena.Run(4f);
-            float lostBefore = Lost(golem);
+            float lostBefore = Arena.Lost(golem);
             float damage = kang.damage;
             Swap();
             Assert.IsType<ConquerorForm>(State(kang, KangForms.MachineName));
             Assert.Equal(primary, sl.primary.skillDef);
             Assert.Equal(secondary, sl.secondary.skillDef);
             Assert.Equal(utility, sl.utility.skillDef);
-            Assert.True(Lost(golem) - lostBefore >= damage * KangForms.ConquerorBurstDamage * 0.99f, $"burst {Lost(golem) - lostBefore}");
+            Assert.True(Arena.Lost(golem) - lostBefore >= damage * KangForms.ConquerorBurstDamage * 0.99f, $"burst {Arena.Lost(golem) - lostBefore}");
             Assert.True(kang.footPosition.y > 1f);
             Assert.True(kang.HasBuff(KangForms.Dominion));
             Assert.Equal(damage * (1f + KangForms.DominionDamage), kang.damage, 0.01f);
@@ -131,20 +122,20 @@ namespace KangMod.Tests
             CharacterBody kang = Arena.Kang();
             Choose(kang, KangPassives.StrainDef);
             CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 10));
-            for (int i = 0; i < KangPassives.StrainMaxStacks - 1; i++) Hit(golem, kang, 1f);
+            for (int i = 0; i < KangPassives.StrainMaxStacks - 1; i++) Arena.Hit(golem, kang, 1f);
             Assert.Equal(KangPassives.StrainMaxStacks - 1, golem.GetBuffCount(KangPassives.StrainBuff));
             Assert.IsNotType<StrainLockState>(State(golem, "Body"));
-            Hit(golem, kang, 1f);
+            Arena.Hit(golem, kang, 1f);
             Arena.Run(0.05f);
             Assert.IsType<StrainLockState>(State(golem, "Body"));
             Assert.True(golem.HasBuff(KangPassives.StrainImmuneBuff));
             Arena.Run(KangPassives.StrainLockDuration + 0.2f);
             Assert.IsNotType<StrainLockState>(State(golem, "Body"));
             // Immune: hits add no Strain until the immunity ends.
-            Hit(golem, kang, 1f);
+            Arena.Hit(golem, kang, 1f);
             Assert.Equal(0, golem.GetBuffCount(KangPassives.StrainBuff));
             Arena.Run(KangPassives.StrainImmuneDuration);
-            Hit(golem, kang, 1f);
+            Arena.Hit(golem, kang, 1f);
             Assert.Equal(1, golem.GetBuffCount(KangPassives.StrainBuff));
         }
 
@@ -169,12 +160,12 @@ namespace KangMod.Tests
             CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 10));
             Vector3 start = kang.footPosition;
             float big = kang.healthComponent.fullCombinedHealth * 0.3f;
-            Hit(kang, golem, big);
-            Assert.Equal(0f, Lost(kang), 0.01f);
+            Arena.Hit(kang, golem, big);
+            Assert.Equal(0f, Arena.Lost(kang), 0.01f);
             Arena.Run(0.2f);
             Assert.True(Vector3.Distance(start, kang.footPosition) > 3f, $"at {kang.footPosition}");
-            Hit(kang, golem, big);
-            Assert.True(Lost(kang) > 0f);
+            Arena.Hit(kang, golem, big);
+            Assert.True(Arena.Lost(kang) > 0f);
         }
 
         [Fact]
@@ -197,8 +188,8 @@ namespace KangMod.Tests
             Arena.Press(3);
             Arena.Run(0.3f);
             Assert.True(kang.HasBuff(Foreknowledge.Foreseen));
-            for (int i = 0; i < 3; i++) { Hit(kang, golem, 5f); Arena.Run(1f); }
-            Assert.Equal(0f, Lost(kang), 0.01f);
+            for (int i = 0; i < 3; i++) { Arena.Hit(kang, golem, 5f); Arena.Run(1f); }
+            Assert.Equal(0f, Arena.Lost(kang), 0.01f);
             Arena.Run(Foreknowledge.UltDuration);
             Assert.False(kang.HasBuff(Foreknowledge.Foreseen));
         }
@@ -212,7 +203,7 @@ namespace KangMod.Tests
             for (int i = 0; i < 2; i++)
             {
                 CharacterBody lemurian = Arena.Enemy("LemurianBody", new Vector3(i * 3, 0, 10));
-                Hit(lemurian, kang, 10000f);
+                Arena.Hit(lemurian, kang, 10000f);
             }
             Arena.Run(0.1f);
             Assert.Equal(2, kang.GetBuffCount(CoreLink.ChargeBuff));

@@ -12,15 +12,6 @@ namespace KangMod.Tests
     /// <summary>Step 6: items, the equipment and the run modifiers.</summary>
     public class ItemRunTests
     {
-        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
-
-        static void Hit(CharacterBody victim, CharacterBody attacker, float damage, float proc = 1f, DamageType type = DamageType.Generic)
-            => victim.healthComponent.TakeDamage(new DamageInfo
-            {
-                damage = damage, attacker = attacker ? attacker.gameObject : null, position = victim.corePosition,
-                procCoefficient = proc, damageType = type,
-            });
-
         // He Who Remains would also answer a lethal blow: Strain keeps the items alone.
         static void NoRemains(CharacterBody kang)
             => Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName).SetBaseSkill(KangPassives.StrainDef);
@@ -49,16 +40,16 @@ namespace KangMod.Tests
             golem.RecalculateStats();
             golem.healthComponent.Networkhealth = golem.healthComponent.fullHealth;
             // 5% a proc-1 hit: hit until it freezes.
-            for (int i = 0; i < 400 && !golem.HasBuff(ItemsFrozenMoment.Buff); i++) Hit(golem, kang, 1f);
+            for (int i = 0; i < 400 && !golem.HasBuff(ItemsFrozenMoment.Buff); i++) Arena.Hit(golem, kang, 1f);
             Assert.True(golem.HasBuff(ItemsFrozenMoment.Buff));
             Arena.Run(0.05f);
             Assert.IsType<StunState>(EntityStateMachine.FindByCustomName(golem.gameObject, "Body").state);
-            float before = Lost(golem);
-            Hit(golem, kang, 100f, 0f);
+            float before = Arena.Lost(golem);
+            Arena.Hit(golem, kang, 100f, 0f);
             Arena.Run(ItemsFrozenMoment.Duration + 0.2f);
             Assert.False(golem.HasBuff(ItemsFrozenMoment.Buff));
             // Two stacks replay 40% + 20% of the 100 taken while frozen.
-            Assert.Equal(100f + 60f, Lost(golem) - before, 0.5f);
+            Assert.Equal(100f + 60f, Arena.Lost(golem) - before, 0.5f);
         }
 
         [Fact]
@@ -73,7 +64,7 @@ namespace KangMod.Tests
             kang.healthComponent.Networkhealth = kang.healthComponent.fullHealth * 0.3f;
             kang.AddTimedBuff(RoR2Content.Buffs.Slow80, 10f);
             Arena.Run(0.2f);
-            Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
+            Arena.Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
             Arena.Run(0.1f);
             Assert.True(kang.healthComponent.alive);
             // The best health of the last 4 s was full.
@@ -86,7 +77,7 @@ namespace KangMod.Tests
             Assert.Equal(90f, ItemsHourglass.CooldownFor(2));
             // Resting: the next lethal blow kills.
             Arena.Run(1.5f);
-            Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
+            Arena.Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
             Assert.False(kang.healthComponent.alive);
         }
 
@@ -98,7 +89,7 @@ namespace KangMod.Tests
             kang.inventory.GiveItem(ItemsHourglass.Def, 1);
             kang.healthComponent.Networkhealth = kang.healthComponent.fullHealth * 0.2f;
             Arena.Run(4.5f);
-            Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
+            Arena.Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
             Arena.Run(0.1f);
             Assert.True(kang.healthComponent.alive);
             Assert.Equal(kang.healthComponent.fullHealth * ItemsHourglass.MinRestoreFraction, kang.healthComponent.health, 2f);
@@ -113,7 +104,7 @@ namespace KangMod.Tests
             for (int i = 0; i < 80; i++)
                 lemurians.Add(Arena.Monster("LemurianMaster", new Vector3(i % 10, 0, 20 + i / 10), false));
             Arena.Run(2.05f);
-            foreach (CharacterBody lemurian in lemurians) Hit(lemurian, kang, 100000f);
+            foreach (CharacterBody lemurian in lemurians) Arena.Hit(lemurian, kang, 100000f);
             Arena.Run(0.1f);
             Assert.Equal(ItemsCouncilWrit.CapFor(1), kang.GetBuffCount(ItemsCouncilWrit.Burden));
             List<CharacterBody> ghosts = CharacterBody.readOnlyInstancesList.Where(b => b && b.IsGhost()).ToList();
@@ -136,8 +127,8 @@ namespace KangMod.Tests
             CharacterBody far = Arena.Enemy("GolemBody", new Vector3(0, 0, 50));
             Input.HostPress(KeyCode.Q); Arena.Run(0.05f); Input.HostRelease(KeyCode.Q);
             Arena.Run(0.2f);
-            Assert.Equal(kang.damage * EquipTimelinePruner.DamageCoefficient, Lost(near), 0.5f);
-            Assert.Equal(0f, Lost(far));
+            Assert.Equal(kang.damage * EquipTimelinePruner.DamageCoefficient, Arena.Lost(near), 0.5f);
+            Assert.Equal(0f, Arena.Lost(far));
             Assert.InRange(kang.equipmentSlot.cooldownTimer, 40f, 45f);
         }
 
@@ -206,7 +197,7 @@ namespace KangMod.Tests
                 Arena.Run(50f);
                 List<CharacterMaster> wave = CharacterMaster.readOnlyInstancesList.Where(m => m && m.teamIndex == TeamIndex.Monster && m.GetBody()).ToList();
                 Assert.NotEmpty(wave);
-                foreach (CharacterMaster m in wave) Hit(m.GetBody(), PlayerCharacterMasterController.instances[0].master.GetBody(), 1e6f);
+                foreach (CharacterMaster m in wave) Arena.Hit(m.GetBody(), PlayerCharacterMasterController.instances[0].master.GetBody(), 1e6f);
                 Arena.Run(10f);
                 Assert.True(drops > 0);
             }

@@ -7,8 +7,6 @@ namespace KangMod.Tests
     /// <summary>Step 2: the primaries, Conqueror's Decree and Conqueror's Descent.</summary>
     public class PrimaryTests
     {
-        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
-
         [Fact]
         public void QuantumVolleyHitsAndFourthVolleyConquers()
         {
@@ -17,7 +15,7 @@ namespace KangMod.Tests
             CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 12));
             Arena.Aim(kang, golem);
             for (int i = 0; i < 3; i++) { Arena.Press(0); Arena.Run(0.5f); }
-            Assert.True(Lost(golem) > 0f);
+            Assert.True(Arena.Lost(golem) > 0f);
             Assert.False(golem.HasBuff(AltVolley.Conquered));
             Arena.Press(0);
             Arena.Run(0.5f);
@@ -36,9 +34,9 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem);
             Arena.Press(0);
             Arena.Run(0.4f);
-            float shot = Lost(golem);
+            float shot = Arena.Lost(golem);
             Arena.Run(1.0f);
-            float echo = Lost(golem) - shot;
+            float echo = Arena.Lost(golem) - shot;
             Assert.InRange(shot, kang.damage * 1.9f, kang.damage * 4.1f);
             Assert.InRange(echo, kang.damage * 0.75f, kang.damage * 1.65f);
         }
@@ -57,7 +55,7 @@ namespace KangMod.Tests
             // Full ramp: a tick deals 0.55 x 2.2 of damage; a new target starts again at 0.55.
             Arena.Aim(kang, other);
             Arena.Run(0.15f);
-            float first = Lost(other);
+            float first = Arena.Lost(other);
             Input.HostRelease(KeyCode.Mouse0);
             Assert.InRange(first, kang.damage * 0.5f, kang.damage * 1.15f);
             Assert.False(other.HasBuff(AltVolley.Conquered));
@@ -77,7 +75,7 @@ namespace KangMod.Tests
             Arena.Run(0.3f);
             Input.HostRelease(KeyCode.Mouse0);
             Arena.Run(1.5f);
-            Assert.True(Lost(left) > 0f && Lost(right) > 0f, $"left {Lost(left)} right {Lost(right)}");
+            Assert.True(Arena.Lost(left) > 0f && Arena.Lost(right) > 0f, $"left {Arena.Lost(left)} right {Arena.Lost(right)}");
         }
 
         [Fact]
@@ -95,7 +93,7 @@ namespace KangMod.Tests
                 Arena.Aim(kang, golem);
                 Arena.Press(0, 0.3f);
                 Arena.Run(1.5f);
-                return Lost(golem);
+                return Arena.Lost(golem);
             }
             float plain = Strike(false), crit = Strike(true);
             Assert.True(plain > 0f);
@@ -111,7 +109,7 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem);
             Arena.Press(2, 1.2f);
             Arena.Run(3f);
-            Assert.True(Lost(golem) >= kang.damage * 3.9f, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= kang.damage * 3.9f, $"lost {Arena.Lost(golem)}");
             Assert.True(golem.HasBuff(AltVolley.Conquered));
         }
 
@@ -127,7 +125,7 @@ namespace KangMod.Tests
             Arena.Press(1);
             float top = 0f;
             for (int i = 0; i < 30; i++) { Arena.Run(1f / 60f); top = Mathf.Max(top, kang.footPosition.y); }
-            Assert.True(Lost(golem) >= damage * 2.9f, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= damage * 2.9f, $"lost {Arena.Lost(golem)}");
             Assert.True(golem.HasBuff(AltVolley.Conquered));
             Assert.True(top > 1f, $"top {top}");
         }

@@ -8,8 +8,6 @@ namespace KangMod.Tests
     /// <summary>Step 3: the secondaries, Foregone and Prune.</summary>
     public class SecondaryTests
     {
-        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
-
         static EntityState BodyState(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Body").state;
 
         [Fact]
@@ -30,7 +28,7 @@ namespace KangMod.Tests
             Arena.Run(0.6f);
             float moved = Vector3.ProjectOnPlane(kang.footPosition - start, Vector3.up).magnitude;
             Assert.InRange(moved, 5f, 8f);
-            Assert.InRange(Lost(golem), kang.damage * 4.4f, kang.damage * 9.1f);
+            Assert.InRange(Arena.Lost(golem), kang.damage * 4.4f, kang.damage * 9.1f);
             Assert.True(golem.healthComponent.alive);
             Assert.Equal(Foregone.Charges - 1, secondary.stock);
         }
@@ -83,14 +81,14 @@ namespace KangMod.Tests
             Arena.Press(1);
             Arena.RunUntil(() => BodyState(golem) is TimeLockedState, 2f);
             Assert.IsType<TimeLockedState>(BodyState(golem));
-            float hit = Lost(golem);
+            float hit = Arena.Lost(golem);
             Assert.True(hit >= kang.damage * 2.9f, $"orb {hit}");
             // 100 damage taken while locked comes back as 30 more at the end.
             golem.healthComponent.TakeDamage(new DamageInfo { damage = 100f, attacker = kang.gameObject, position = golem.corePosition, procCoefficient = 0f });
-            float locked = Lost(golem);
+            float locked = Arena.Lost(golem);
             Arena.Run(2.8f);
             Assert.IsNotType<TimeLockedState>(BodyState(golem));
-            Assert.InRange(Lost(golem) - locked, 29f, 31f);
+            Assert.InRange(Arena.Lost(golem) - locked, 29f, 31f);
         }
 
         [Fact]
@@ -104,12 +102,12 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem);
             Arena.Press(1);
             Arena.Run(0.5f);
-            float tag = Lost(golem);
+            float tag = Arena.Lost(golem);
             Assert.Equal(kang.damage * ChronoShear.TagCoefficient, tag, 0.5f);
             Assert.True(golem.HasBuff(ChronoShear.Thread));
             TeleportHelper.TeleportBody(golem, golem.footPosition + new Vector3(4, 0, 0), false);
             Arena.Run(0.5f);
-            Assert.Equal(kang.damage * ChronoShear.SnapCoefficient, Lost(golem) - tag, 0.5f);
+            Assert.Equal(kang.damage * ChronoShear.SnapCoefficient, Arena.Lost(golem) - tag, 0.5f);
             Assert.False(golem.HasBuff(ChronoShear.Thread));
         }
 
@@ -123,12 +121,12 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem);
             Arena.Press(1);
             Arena.Run(0.3f);
-            float tag = Lost(golem);
+            float tag = Arena.Lost(golem);
             Assert.True(tag > 0f);
             TeleportHelper.TeleportBody(golem, anchor + new Vector3(6, 0, 0), false);
             Arena.Run(1.2f);
             Assert.True(Vector3.Distance(golem.footPosition, anchor) < 1f, $"at {golem.footPosition}");
-            Assert.True(Lost(golem) > tag);
+            Assert.True(Arena.Lost(golem) > tag);
         }
 
         [Fact]
@@ -140,7 +138,7 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem.footPosition + new Vector3(0, 0, -2));
             Arena.Press(1);
             Arena.Run(4f);
-            Assert.True(Lost(golem) >= kang.damage * Singularity.DamageCoefficient * 0.9f, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= kang.damage * Singularity.DamageCoefficient * 0.9f, $"lost {Arena.Lost(golem)}");
         }
 
         [Fact]
@@ -158,7 +156,7 @@ namespace KangMod.Tests
                 Arena.Run(1.2f);
                 if (early) Arena.Press(1);
                 Arena.Run(3f);
-                return Lost(golem);
+                return Arena.Lost(golem);
             }
             float full = Collapse(false), early = Collapse(true);
             Assert.True(early > 0f && early < full, $"early {early} full {full}");
@@ -173,7 +171,7 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem.footPosition);
             Arena.Press(1, 0.5f);
             Arena.Run(4f);
-            Assert.True(Lost(golem) >= kang.damage * ShipBarrage.DamageCoefficient, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= kang.damage * ShipBarrage.DamageCoefficient, $"lost {Arena.Lost(golem)}");
 
             // Aimed past the edge of the stage: no ground, no mark, the stock comes back.
             secondary.stock = secondary.maxStock;

@@ -9,8 +9,6 @@ namespace KangMod.Tests
     /// <summary>Step 4: utilities and specials, Rewind and the time history.</summary>
     public class UtilitySpecialTests
     {
-        static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
-
         static EntityState BodyState(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Body").state;
 
         static List<CharacterBody> Deployed(CharacterBody kang, DeployableSlot slot)
@@ -46,7 +44,7 @@ namespace KangMod.Tests
             Arena.Press(2);
             Arena.Run(0.3f);
             Assert.True(kang.healthComponent.barrier >= kang.healthComponent.fullCombinedHealth * 0.25f, $"barrier {kang.healthComponent.barrier}");
-            Assert.True(Lost(golem) >= kang.damage * 1.9f, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= kang.damage * 1.9f, $"lost {Arena.Lost(golem)}");
             Assert.True(golem.footPosition.z > 4.5f, $"golem at {golem.footPosition}");
         }
 
@@ -98,11 +96,11 @@ namespace KangMod.Tests
             Arena.Press(3);
             Arena.RunUntil(() => BodyState(golem) is EndOfTimeFrozenState, 1.5f);
             Assert.IsType<EndOfTimeFrozenState>(BodyState(golem));
-            float before = Lost(golem);
+            float before = Arena.Lost(golem);
             golem.healthComponent.TakeDamage(new DamageInfo { damage = 100f, attacker = kang.gameObject, position = golem.corePosition, procCoefficient = 0f });
             Arena.Run(4.5f);
             Assert.IsNotType<EndOfTimeFrozenState>(BodyState(golem));
-            Assert.InRange(Lost(golem) - before, 124f, 126f);
+            Assert.InRange(Arena.Lost(golem) - before, 124f, 126f);
         }
 
         [Fact]
@@ -143,7 +141,7 @@ namespace KangMod.Tests
             Assert.Equal(3, soldiers.Count);
             Assert.Equal(kang.baseMaxHealth * Legion.HealthFraction, soldiers[0].baseMaxHealth, 0.01f);
             Assert.Equal("KangLegionRifle", soldiers[0].skillLocator.primary.skillDef.skillName);
-            Assert.True(Lost(golem) > 0f);
+            Assert.True(Arena.Lost(golem) > 0f);
         }
 
         [Fact]
@@ -158,9 +156,9 @@ namespace KangMod.Tests
             Arena.Aim(kang, golem.footPosition);
             Arena.Press(3);
             Arena.Run(0.8f);
-            Assert.Equal(0f, Lost(golem));
+            Assert.Equal(0f, Arena.Lost(golem));
             Arena.Run(4f);
-            Assert.True(Lost(golem) >= kang.damage * ShipVesselLance.DamageCoefficient * 6f, $"lost {Lost(golem)}");
+            Assert.True(Arena.Lost(golem) >= kang.damage * ShipVesselLance.DamageCoefficient * 6f, $"lost {Arena.Lost(golem)}");
         }
     }
 }
