@@ -2092,14 +2092,14 @@ namespace KangMod
             Check("passives", "dynasty.selected", KangPassives.IsSelected(kang, "KangPassiveDynasty"), Name(row));
             yield return Arena(kang, enemies);
             var dmg0 = kang.damage;
-            var council = Variant(sl.utility, "KangCouncil");
+            var council = Variant(sl.special, "KangCouncil");
             var legion = Variant(sl.special, "KangLegion");
             var councilVariants = -1;
             if (council)
             {
-                sl.utility.SetBaseSkill(council);
+                sl.special.SetBaseSkill(council);
                 yield return new WaitForSeconds(0.2f);
-                yield return Tap(2, 0);
+                yield return Tap(3, 0);
                 yield return new WaitForSeconds(2);
                 var buff = kang.GetBuffCount(KangPassives.DynastyBuff);
                 // Buff stacks must equal the number of living variants counted on the server.
@@ -2112,6 +2112,7 @@ namespace KangMod
                 log.LogInfo("[Harness] dynasty.council_buff skipped: Council is not in the loadout ([Playtest] AllSkills off)");
             if (legion)
             {
+                sl.special.SetBaseSkill(legion);
                 yield return new WaitForSeconds(0.2f);
                 yield return Tap(3, 0);
                 yield return new WaitForSeconds(2);

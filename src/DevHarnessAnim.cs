@@ -73,7 +73,7 @@ namespace KangMod
             yield return Land(kang);
         }
 
-        // Holds the jump button for one fixed step.
+        // Holds the jump button for two fixed steps.
         static IEnumerator Jump()
         {
             wantJump = true;

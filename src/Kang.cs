@@ -684,7 +684,7 @@ namespace KangMod
         {
             if (!def) def = ScriptableObject.CreateInstance<SkillDef>();
             def.skillName = skillName;
-            ((ScriptableObject)def).name = skillName;
+            def.name = skillName;
             def.skillNameToken = token + "_NAME";
             def.skillDescriptionToken = token + "_DESC";
             def.activationState = new SerializableEntityStateType(state);
@@ -704,13 +704,13 @@ namespace KangMod
         public static void SetFamily(GenericSkill slot, string familyName, SkillDef def)
         {
             SkillFamily family = ScriptableObject.CreateInstance<SkillFamily>();
-            ((ScriptableObject)family).name = familyName;
+            family.name = familyName;
             family.variants = def ? new[] { Variant(def) } : new SkillFamily.Variant[0];
             ContentAddition.AddSkillFamily(family);
             familyField.SetValue(slot, family);
         }
 
-        static SkillFamily.Variant Variant(SkillDef def) => new SkillFamily.Variant
+        internal static SkillFamily.Variant Variant(SkillDef def) => new SkillFamily.Variant
         {
             skillDef = def,
             viewableNode = new ViewablesCatalog.Node(def.skillNameToken, false)
@@ -745,7 +745,7 @@ namespace KangMod
         {
             SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
             survivor.cachedName = "Kang";
-            ((ScriptableObject)survivor).name = "Kang";
+            survivor.name = "Kang";
             survivor.bodyPrefab = body;
             survivor.displayPrefab = display;
             survivor.displayNameToken = "KANG_NAME";

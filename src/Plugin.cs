@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx;
 using RoR2.Skills;
 using UnityEngine;
@@ -29,7 +30,6 @@ namespace KangMod
             SkillDef echo = AltEchoShot.Create(body);
             KangBeam.Create(body);
             SkillDef written = Written.Create(body);
-            Decree.Create(body);
 
             // Secondaries. Foregone and Prune are He Who Remains skills: Foregone is made before
             // Singularity installs the Conqueror's secondary family, which it then leads.
@@ -42,7 +42,8 @@ namespace KangMod
             TimeCell.Create(body);
             ShipBarrage.Create(body);
 
-            // Utilities.
+            // Utilities, led by Conqueror's Decree.
+            Decree.Create(body);
             SkillDef door = TimeDoor.Create(body);
             AltBulwark.Create(body);
             SkillDef rewind = KangRewind.Create(body);
@@ -68,8 +69,11 @@ namespace KangMod
             // Passives.
             Passive.Setup(body);
             KangPassives.Setup(body);
-            // Core Link's buff and kill hook are content: registered before the game loads.
-            CoreLink.Init();
+            // The row also offers Core Link and Foreknowledge. Building their defs runs their Init,
+            // so Core Link's buff and kill hook are content registered before the game loads.
+            KangPassives.Family.variants = KangPassives.Family.variants
+                .Append(Kang.Variant(CoreLink.CreatePassiveDef()))
+                .Append(Kang.Variant(Foreknowledge.CreatePassiveDef())).ToArray();
 
             // Items, equipment and run modifiers.
             KangItems.Init();

@@ -76,8 +76,9 @@ namespace KangMod
             if (victim.combinedHealthFraction >= ThresholdFor(victimBody)) return;
 
             GameFeel.OnPruned(victimBody);
-            // The erasing blow carries no PruneDamage, so it does not come back here.
-            victim.TakeDamage(new DamageInfo
+            // The erasing blow carries PruneDamage and VoidDeath, so GameFeel gives it no generic
+            // kill burst; it kills, and the rule returns above for a dead victim.
+            var erase = new DamageInfo
             {
                 attacker = info.attacker,
                 inflictor = info.inflictor,
@@ -85,8 +86,10 @@ namespace KangMod
                 position = victimBody.corePosition,
                 procCoefficient = 0f,
                 damageColorIndex = DamageColorIndex.Void,
-                damageType = DamageType.BypassArmor | DamageType.BypassBlock | DamageType.BypassOneShotProtection,
-            });
+                damageType = DamageType.BypassArmor | DamageType.BypassBlock | DamageType.BypassOneShotProtection | DamageType.VoidDeath,
+            };
+            erase.AddModdedDamageType(PruneDamage);
+            victim.TakeDamage(erase);
 
             CharacterBody attacker = report.attackerBody;
             if (!attacker) return;

@@ -15,11 +15,9 @@ namespace KangMod
     {
         public const float Cooldown = 8f;
 
-        internal static SkillDef def;
-
         public static SkillDef Create(GameObject body)
         {
-            def = Kang.NewSkill("KangRewind", "KANG_UTILITY_REWIND", typeof(Rewind), "Body",
+            SkillDef def = Kang.NewSkill("KangRewind", "KANG_UTILITY_REWIND", typeof(Rewind), "Body",
                 body.GetComponent<SkillLocator>().utility);
             def.baseRechargeInterval = Cooldown;
             def.interruptPriority = InterruptPriority.Skill;

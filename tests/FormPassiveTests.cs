@@ -198,7 +198,11 @@ namespace KangMod.Tests
         public void CoreLinkKillsChargeAttackSpeed()
         {
             CharacterBody kang = Arena.Kang();
-            Choose(kang, CoreLink.CreatePassiveDef());
+            // The loadout's passive row offers all five; Core Link is picked from it.
+            SkillFamily.Variant[] row = Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName).skillFamily.variants;
+            Assert.Equal(new[] { KangPassives.Remains, KangPassives.Strain, KangPassives.Dynasty, CoreLink.SkillName, Foreknowledge.SkillName },
+                Array.ConvertAll(row, v => v.skillDef.skillName));
+            Choose(kang, row[3].skillDef);
             float speed = kang.attackSpeed;
             for (int i = 0; i < 2; i++)
             {

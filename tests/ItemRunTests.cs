@@ -79,12 +79,9 @@ namespace KangMod.Tests
             Arena.Run(1.5f);
             Arena.Hit(kang, null, kang.healthComponent.fullCombinedHealth * 5f, 0f, DamageType.BypassOneShotProtection);
             Assert.False(kang.healthComponent.alive);
-        }
 
-        [Fact]
-        public void HourglassRestoresAtLeastHalf()
-        {
-            CharacterBody kang = Arena.Kang();
+            // Low for the whole 4 s: it still restores at least half.
+            kang = Arena.Kang();
             NoRemains(kang);
             kang.inventory.GiveItem(ItemsHourglass.Def, 1);
             kang.healthComponent.Networkhealth = kang.healthComponent.fullHealth * 0.2f;
@@ -125,10 +122,18 @@ namespace KangMod.Tests
             kang.RecalculateStats();
             CharacterBody near = Arena.Enemy("GolemBody", new Vector3(20, 0, 10));
             CharacterBody far = Arena.Enemy("GolemBody", new Vector3(0, 0, 50));
+            // Left at 15% by the hit: a non-boss is erased, a boss is not.
+            CharacterBody weak = Arena.Enemy("GolemBody", new Vector3(-20, 0, 10));
+            CharacterBody boss = Arena.Enemy("GolemBody", new Vector3(0, 0, 20));
+            boss.isBoss = true;
+            foreach (CharacterBody b in new[] { weak, boss })
+                b.healthComponent.Networkhealth = b.healthComponent.fullHealth * 0.15f + kang.damage * EquipTimelinePruner.DamageCoefficient;
             Input.HostPress(KeyCode.Q); Arena.Run(0.05f); Input.HostRelease(KeyCode.Q);
             Arena.Run(0.2f);
             Assert.Equal(kang.damage * EquipTimelinePruner.DamageCoefficient, Arena.Lost(near), 0.5f);
             Assert.Equal(0f, Arena.Lost(far));
+            Assert.True(!weak || !weak.healthComponent.alive);
+            Assert.Equal(boss.healthComponent.fullHealth * 0.15f, boss.healthComponent.health, 0.5f);
             Assert.InRange(kang.equipmentSlot.cooldownTimer, 40f, 45f);
         }
 

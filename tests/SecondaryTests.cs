@@ -1,3 +1,4 @@
+using System.Linq;
 using EntityStates;
 using RoR2;
 using UnityEngine;
@@ -54,21 +55,23 @@ namespace KangMod.Tests
         }
 
         [Fact]
-        public void PruneErasesBelowTheLineAndRefundsACharge()
-        {
-            Assert.Equal((true, true, true), PruneAt(0.2f, false));
-        }
-
-        [Fact]
         public void PruneLinesAndRefundRules()
         {
+            // Below 25%: erased, a charge back and a tally stack.
+            Assert.Equal((true, true, true), PruneAt(0.2f, false));
+            // The prune shows its ring, and the kill adds no generic burst to the bolt's heavy-hit one.
+            string[] fx = Object.FindObjectsOfType<EffectComponent>().Select(e => e.name).ToArray();
+            Assert.Equal(1, fx.Count(n => n.StartsWith(KangVfx.Shockwave.name)));
+            Assert.Equal(1, fx.Count(n => n.StartsWith(KangVfx.SmallExplosion.name)));
             // Above 25%: the enemy lives and nothing comes back.
             Assert.Equal((false, false, false), PruneAt(0.35f, false));
             // Conquered raises the line to 45%.
             Assert.Equal((true, true, true), PruneAt(0.35f, true));
             Assert.Equal((false, false, false), PruneAt(0.5f, true));
             // Bosses are never pruned.
-            Assert.Equal(0f, Prune.ThresholdFor(null));
+            CharacterBody boss = Arena.Enemy("GolemBody", new Vector3(0, 0, 14));
+            boss.isBoss = true;
+            Assert.Equal(0f, Prune.ThresholdFor(boss));
         }
 
         [Fact]
@@ -132,18 +135,7 @@ namespace KangMod.Tests
         [Fact]
         public void SingularityPullsThenCollapses()
         {
-            CharacterBody kang = Arena.Kang();
-            Arena.Equip(kang, 1, "KangSingularity");
-            CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 10));
-            Arena.Aim(kang, golem.footPosition + new Vector3(0, 0, -2));
-            Arena.Press(1);
-            Arena.Run(4f);
-            Assert.True(Arena.Lost(golem) >= kang.damage * Singularity.DamageCoefficient * 0.9f, $"lost {Arena.Lost(golem)}");
-        }
-
-        [Fact]
-        public void SingularityPressedAgainCollapsesEarlyForLess()
-        {
+            // Health the golem lost, in multiples of Kang's damage.
             float Collapse(bool early)
             {
                 CharacterBody kang = Arena.Kang();
@@ -156,9 +148,12 @@ namespace KangMod.Tests
                 Arena.Run(1.2f);
                 if (early) Arena.Press(1);
                 Arena.Run(3f);
-                return Arena.Lost(golem);
+                return Arena.Lost(golem) / kang.damage;
             }
-            float full = Collapse(false), early = Collapse(true);
+            float full = Collapse(false);
+            Assert.True(full >= Singularity.DamageCoefficient * 0.9f, $"full {full}");
+            // Pressed again, it collapses early for less.
+            float early = Collapse(true);
             Assert.True(early > 0f && early < full, $"early {early} full {full}");
         }
 

@@ -100,7 +100,7 @@ namespace KangMod.TimeItems
                 if (!hc || !hc.alive || hc == body.healthComponent) continue;
 
                 // Bosses and champions take plain damage. Every other body with a CharacterBody
-                // gets ApplyBuffPermanently.
+                // takes Prune's damage type, which erases it when left at 25% health or lower.
                 bool standard = hc.body && !hc.body.isBoss && !hc.body.isChampion;
                 var damageInfo = new DamageInfo
                 {
@@ -111,11 +111,9 @@ namespace KangMod.TimeItems
                     position = hb.transform.position,
                     procCoefficient = ProcCoefficient,
                     damageColorIndex = DamageColorIndex.Item,
-                    damageType = new DamageTypeCombo(
-                        DamageType.Generic,
-                        standard ? DamageTypeExtended.ApplyBuffPermanently : DamageTypeExtended.Generic,
-                        DamageSource.Hazard)
+                    damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Hazard)
                 };
+                if (standard) damageInfo.AddModdedDamageType(Prune.PruneDamage);
                 hc.TakeDamage(damageInfo);
                 // Called by hand because this damage comes from no attack object. Rejected hits
                 // proc nothing.

@@ -140,10 +140,9 @@ namespace RoR2
         DoT = 1u << 18
     }
 
-    // ApplyBuffPermanently is bit 18 (262144), the value the mod writes out as a number.
     [System.Flags] public enum DamageTypeExtended : uint
     {
-        Generic = 0, NoModification = 1u << 0, ApplyBuffPermanently = 1u << 18
+        Generic = 0, NoModification = 1u << 0
     }
 
     [System.Flags] public enum DamageSource : uint
