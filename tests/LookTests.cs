@@ -25,6 +25,26 @@ namespace KangMod.Tests
             Assert.All(skins, s => Assert.Contains(mage, s.baseSkins));
             Assert.Equal("He Who Remains", Language.GetString(skins[1].nameToken));
             Assert.Same(skins, SurvivorCatalog.FindSurvivorDef("Kang").displayPrefab.GetComponentInChildren<ModelSkinController>().skins);
+
+            // Kang and his Legion soldiers spawn in their default skin; another skin applied shows its own.
+            CharacterBody kang = Arena.Kang();
+            Transform model = Model(kang.gameObject);
+            ShowsSkin(model, skins[0]);
+            model.GetComponent<ModelSkinController>().skins[2].Apply(model.gameObject);
+            Arena.Run(0.05f);
+            ShowsSkin(model, skins[2]);
+            Arena.Equip(kang, 3, "KangLegion");
+            Arena.Press(3);
+            Arena.Run(1f);
+            Transform soldier = Model(CharacterBody.readOnlyInstancesList.First(b => b && b.name.StartsWith("KangLegionSoldierBody")).gameObject);
+            ShowsSkin(soldier, soldier.GetComponent<ModelSkinController>().skins[0]);
+        }
+
+        static void ShowsSkin(Transform model, SkinDef skin)
+        {
+            Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
+            Assert.All(skin.skinDefParams.rendererInfos,
+                i => Assert.Same(i.defaultMaterial, renderers.First(r => r.name == i.renderer.name).sharedMaterial));
         }
 
         [Fact]
@@ -101,7 +121,15 @@ namespace KangMod.Tests
             ChildLocator locator = Model(kang.gameObject).GetComponent<ChildLocator>();
             foreach (string palm in new[] { "MuzzleLeft", "MuzzleRight" })
                 Assert.NotNull(locator.FindChild(palm).GetComponentInChildren<KangSigil>(true));
-            Assert.NotNull(locator.FindChild("JetOn").GetComponent<KangJetHum>());
+            // The jet, and its hum, run while Kang hovers on held jump and stop when he lands.
+            KangJetHum hum = locator.FindChild("JetOn").GetComponent<KangJetHum>();
+            Assert.False(hum.isActiveAndEnabled);
+            Input.HostPress(KeyCode.Space);
+            Arena.Run(0.6f);
+            Assert.True(hum.isActiveAndEnabled);
+            Input.HostRelease(KeyCode.Space);
+            Arena.RunUntil(() => kang.characterMotor.isGrounded, 5f);
+            Assert.False(hum.isActiveAndEnabled);
             GameObject display = UnityEngine.Object.Instantiate(SurvivorCatalog.FindSurvivorDef("Kang").displayPrefab);
             try
             {

@@ -1,6 +1,7 @@
 using System.Linq;
 using EntityStates;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using Xunit;
 
@@ -142,10 +143,15 @@ namespace KangMod.Tests
                 Arena.Equip(kang, 1, "KangSingularity");
                 kang.baseCrit = 0f;
                 kang.RecalculateStats();
-                CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 10));
-                Arena.Aim(kang, golem.footPosition + new Vector3(0, 0, -2));
+                // Thrown at the ground before a golem 20 m away: it sticks there and pulls the golem in.
+                CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 20));
+                Vector3 aim = golem.footPosition + new Vector3(0, 0, -2);
+                Arena.Aim(kang, aim);
                 Arena.Press(1);
                 Arena.Run(1.2f);
+                Transform well = Object.FindObjectsOfType<SingularityWell>().Single(w => w.GetComponent<ProjectileController>().owner == kang.gameObject).transform;
+                Assert.True(Vector3.Distance(well.position, aim) < 3f && Vector3.Distance(well.position, golem.footPosition) < 1.5f,
+                    $"well {well.position} golem {golem.footPosition}");
                 if (early) Arena.Press(1);
                 Arena.Run(3f);
                 return Arena.Lost(golem) / kang.damage;

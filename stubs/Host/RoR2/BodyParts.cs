@@ -164,6 +164,13 @@ namespace RoR2
                 if (found) body = found;
             }
         }
+
+        // Each listed renderer shows its listed material.
+        void LateUpdate()
+        {
+            foreach (RendererInfo info in baseRendererInfos)
+                if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+        }
     }
 
     public partial class HurtBox : MonoBehaviour
@@ -252,6 +259,13 @@ namespace RoR2
     public partial class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
+
+        // When the body starts, its skin is applied to the model: skin 0, as nothing here picks another.
+        void Start()
+        {
+            CharacterModel model = GetComponent<CharacterModel>();
+            if (model && model.body && skins.Length > 0 && skins[0]) skins[0].Apply(gameObject);
+        }
     }
 
     public partial class CameraTargetParams : MonoBehaviour

@@ -373,11 +373,26 @@ namespace EntityStates.Mage
         }
     }
 
-    // Hover: the fall is held to a slow sink while jump is held in the air.
+    // Hover: the fall is held to a slow sink while jump is held in the air; the model's "JetOn"
+    // child is shown while it lasts.
     public partial class JetpackOn : EntityStates.BaseState
     {
         public static float hoverVelocity = -1f;
         public static float hoverAcceleration = 60f;
+        Transform jetOn;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            jetOn = FindModelChild("JetOn");
+            if (jetOn) jetOn.gameObject.SetActive(true);
+        }
+
+        public override void OnExit()
+        {
+            if (jetOn) jetOn.gameObject.SetActive(false);
+            base.OnExit();
+        }
 
         public override void FixedUpdate()
         {

@@ -75,7 +75,7 @@ namespace RoR2
             b[GolemMasterKey] = () => BuildMaster("GolemMaster", "RoR2/Base/Golem/GolemBody.prefab", 6f);
 
             // Projectiles.
-            b["RoR2/Base/Blackhole/GravSphere.prefab"] = () => BuildProjectile("GravSphere", 1.5f, 10f, 6f, ProjectileKind.Pull);
+            b["RoR2/Base/Blackhole/GravSphere.prefab"] = () => BuildProjectile("GravSphere", 0.5f, 10f, 6f, ProjectileKind.Pull);
             b["RoR2/Base/Engi/EngiHarpoon.prefab"] = () => BuildProjectile("EngiHarpoon", 0.5f, 60f, 8f, ProjectileKind.Homing);
             b["RoR2/Base/Mage/MageLightningboltBasic.prefab"] = () => BuildProjectile("MageLightningboltBasic", 0.3f, 80f, 4f, ProjectileKind.Explode);
             b["RoR2/Base/Brother/LunarShardProjectile.prefab"] = () => BuildProjectile("LunarShardProjectile", 0.3f, 60f, 6f, ProjectileKind.HomingExplode);

@@ -209,6 +209,8 @@ namespace RoR2
                 bones[bone] = go.transform;
                 if (child != null) pairs.Add(new ChildLocator.NameTransformPair { name = child, transform = go.transform });
             }
+            // The jet is shown only while the body hovers (JetpackOn).
+            bones["JetOn"].gameObject.SetActive(false);
             foreach (string side in new[] { "l", "r" })
             {
                 Transform hand = bones["hand." + side];
