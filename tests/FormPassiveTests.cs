@@ -22,8 +22,10 @@ namespace KangMod.Tests
             Arena.Run(0.5f);
         }
 
-        static void Choose(CharacterBody kang, SkillDef passive)
-            => Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName).SetBaseSkill(passive);
+        static GenericSkill PassiveSlot(CharacterBody kang)
+            => Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName);
+
+        static void Choose(CharacterBody kang, SkillDef passive) => PassiveSlot(kang).SetBaseSkill(passive);
 
         // Five times full health past one-shot protection.
         static void Lethal(CharacterBody victim)
@@ -199,7 +201,7 @@ namespace KangMod.Tests
         {
             CharacterBody kang = Arena.Kang();
             // The loadout's passive row offers all five; Core Link is picked from it.
-            SkillFamily.Variant[] row = Array.Find(kang.GetComponents<GenericSkill>(), g => g.skillName == KangPassives.SlotName).skillFamily.variants;
+            SkillFamily.Variant[] row = PassiveSlot(kang).skillFamily.variants;
             Assert.Equal(new[] { KangPassives.Remains, KangPassives.Strain, KangPassives.Dynasty, CoreLink.SkillName, Foreknowledge.SkillName },
                 Array.ConvertAll(row, v => v.skillDef.skillName));
             Choose(kang, row[3].skillDef);

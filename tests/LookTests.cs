@@ -30,7 +30,7 @@ namespace KangMod.Tests
             CharacterBody kang = Arena.Kang();
             Transform model = Model(kang.gameObject);
             ShowsSkin(model, skins[0]);
-            model.GetComponent<ModelSkinController>().skins[2].Apply(model.gameObject);
+            skins[2].Apply(model.gameObject);
             Arena.Run(0.05f);
             ShowsSkin(model, skins[2]);
             Arena.Equip(kang, 3, "KangLegion");
