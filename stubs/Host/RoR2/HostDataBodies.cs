@@ -103,7 +103,6 @@ namespace RoR2
             cb.baseJumpCount = s.jumps;
             cb.baseAcceleration = 80f;
             cb.sprintingSpeedMultiplier = 1.45f;
-            cb.isChampion = s.name == "GolemBody" ? false : false;
             cb.hullClassification = s.height > 3f ? HullClassification.Golem : HullClassification.Human;
             GameObject aimOrigin = Child(body, "AimOrigin", new Vector3(0f, s.height * 0.3f, 0f));
             cb.aimOriginTransform = aimOrigin.transform;

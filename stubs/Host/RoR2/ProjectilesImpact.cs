@@ -255,11 +255,15 @@ namespace RoR2.Projectile
             TeamFilter filter = GetComponent<TeamFilter>();
             TeamIndex team = filter ? filter.teamIndex : TeamIndex.None;
             Vector3 center = transform.position;
+            // The body this projectile is stuck to carries it, so a pull on that body is a pull on itself.
+            ProjectileStickOnImpact stick = GetComponent<ProjectileStickOnImpact>();
+            GameObject carrier = stick && stick.stuck ? stick.victim : null;
             foreach (HurtBox hb in HostHitGeometry.LiveHurtBoxes())
             {
                 HealthComponent hc = hb.healthComponent;
                 CharacterBody body = hc.body;
                 if (!body || !FriendlyFireManager.ShouldSplashHitProceed(hc, team)) continue;
+                if (carrier && hc.gameObject == carrier) continue;
                 if (team != TeamIndex.None && hb.teamIndex == team) continue;
                 Vector3 offset = body.corePosition - center;
                 float distance = offset.magnitude;
