@@ -141,13 +141,7 @@ namespace RoR2
                     canRejectForce = blast.canRejectForce,
                 };
                 R2API.DamageAPI.HostCopyModdedDamageTypes(this, info);
-                hc.TakeDamage(info);
-                GlobalEventManager gem = GlobalEventManager.instance;
-                if (gem && !info.rejected)
-                {
-                    gem.OnHitEnemy(info, hc.gameObject);
-                    gem.OnHitAll(info, hc.gameObject);
-                }
+                GlobalEventManager.HostStrike(info, hc);
             }
             return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
         }

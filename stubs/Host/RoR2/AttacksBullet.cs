@@ -194,13 +194,7 @@ namespace RoR2
                     damageColorIndex = bulletAttack.damageColorIndex,
                 };
                 R2API.DamageAPI.HostCopyModdedDamageTypes(bulletAttack, info);
-                hc.TakeDamage(info);
-                GlobalEventManager gem = GlobalEventManager.instance;
-                if (gem && !info.rejected)
-                {
-                    gem.OnHitEnemy(info, hc.gameObject);
-                    gem.OnHitAll(info, hc.gameObject);
-                }
+                GlobalEventManager.HostStrike(info, hc);
             }
             return (bulletAttack.stopperMask & (1 << hitInfo.HostLayer)) == 0;
         }

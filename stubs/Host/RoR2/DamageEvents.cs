@@ -49,6 +49,15 @@ namespace RoR2
         {
         }
 
+        // A host attack's blow on one body: the damage, then the on-hit steps unless it was rejected.
+        internal static void HostStrike(DamageInfo info, HealthComponent hc)
+        {
+            hc.TakeDamage(info);
+            if (info.rejected) return;
+            instance.OnHitEnemy(info, hc.gameObject);
+            instance.OnHitAll(info, hc.gameObject);
+        }
+
         internal static void HostServerDamageDealt(DamageReport report)
         {
             onServerDamageDealt?.Invoke(report);

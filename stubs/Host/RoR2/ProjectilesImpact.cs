@@ -227,13 +227,7 @@ namespace RoR2.Projectile
                     damageType = damage ? damage.damageType : default,
                     damageColorIndex = damage ? damage.damageColorIndex : default,
                 };
-                hc.TakeDamage(info);
-                GlobalEventManager gem = GlobalEventManager.instance;
-                if (gem && !info.rejected)
-                {
-                    gem.OnHitEnemy(info, hc.gameObject);
-                    gem.OnHitAll(info, hc.gameObject);
-                }
+                GlobalEventManager.HostStrike(info, hc);
             }
             Destroy(gameObject);
         }
