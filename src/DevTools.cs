@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -92,12 +93,13 @@ namespace KangMod
                     smr.BakeMesh(mesh);
                     File.WriteAllText(Path.Combine(dir, "baked_" + smr.name + ".obj"), Obj(mesh, smr.transform, clone.transform));
                     text.AppendLine($"smr {smr.name} verts={mesh.vertexCount} bones={smr.bones.Length}");
+                    Object.Destroy(mesh);
                     foreach (var bone in smr.bones)
                     {
                         // Bone matrix in clone-root space. The indexer is column-major, so the 16
                         // values print column by column, using the round-trip "R" format.
                         var model = clone.transform.worldToLocalMatrix * bone.localToWorldMatrix;
-                        text.AppendLine("  bone " + bone.name + " parent=" + (bone.parent ? bone.parent.name : "-") + " model=" + string.Join(" ", Enumerable.Range(0, 16).Select(k => model[k].ToString("R"))));
+                        text.AppendLine("  bone " + bone.name + " parent=" + (bone.parent ? bone.parent.name : "-") + " model=" + string.Join(" ", Enumerable.Range(0, 16).Select(k => model[k].ToString("R", CultureInfo.InvariantCulture))));
                     }
                 }
                 File.WriteAllText(Path.Combine(dir, "bones_modelspace.txt"), text.ToString());
@@ -118,8 +120,9 @@ namespace KangMod
             Directory.CreateDirectory(dir);
             foreach (var key in BaseKeys)
             {
-                var prefab = Addressables.LoadAssetAsync<GameObject>(key).WaitForCompletion();
-                if (!prefab) continue;
+                var handle = Addressables.LoadAssetAsync<GameObject>(key);
+                var prefab = handle.WaitForCompletion();
+                if (!prefab) { Addressables.Release(handle); continue; }
                 var text = new StringBuilder();
                 var body = prefab.GetComponent<CharacterBody>();
                 var capsule = prefab.GetComponent<CapsuleCollider>();
@@ -166,6 +169,7 @@ namespace KangMod
                     Object.Destroy(clone);
                 }
                 File.WriteAllText(Path.Combine(dir, prefab.name + ".txt"), text.ToString());
+                Addressables.Release(handle);
             }
         }
 
@@ -178,8 +182,8 @@ namespace KangMod
         {
             var m = root.worldToLocalMatrix * renderer.localToWorldMatrix;
             var text = new StringBuilder();
-            foreach (var v in mesh.vertices) { var p = m.MultiplyPoint3x4(v); text.AppendLine($"v {p.x:R} {p.y:R} {p.z:R}"); }
-            foreach (var uv in mesh.uv) text.AppendLine($"vt {uv.x:R} {uv.y:R}");
+            foreach (var v in mesh.vertices) { var p = m.MultiplyPoint3x4(v); text.AppendLine(System.FormattableString.Invariant($"v {p.x:R} {p.y:R} {p.z:R}")); }
+            foreach (var uv in mesh.uv) text.AppendLine(System.FormattableString.Invariant($"vt {uv.x:R} {uv.y:R}"));
             for (int sub = 0; sub < mesh.subMeshCount; sub++)
             {
                 text.AppendLine($"g sub{sub}");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -41,7 +42,7 @@ namespace KangMod
                         var bp = i < poses.Length ? poses[i] : Matrix4x4.identity;
                         // Matrix4x4's single index is column-major, so the 16 values run m00 m10
                         // m20 m30 m01 and so on. "R" prints them round-trippable.
-                        tree.AppendLine($"  bone {i} {b.name} parent={(b.parent ? b.parent.name : "-")} bindpose={string.Join(" ", Enumerable.Range(0, 16).Select(k => bp[k].ToString("R")))}");
+                        tree.AppendLine($"  bone {i} {b.name} parent={(b.parent ? b.parent.name : "-")} bindpose={string.Join(" ", Enumerable.Range(0, 16).Select(k => bp[k].ToString("R", CultureInfo.InvariantCulture)))}");
                     }
                     // Reading vertices from a non-readable mesh throws, so those meshes are listed
                     // but not exported.
@@ -155,8 +156,8 @@ namespace KangMod
         {
             var sb = new StringBuilder();
             // Normals are not exported. "R" keeps the float values exact.
-            foreach (var v in m.vertices) { sb.AppendLine($"v {v.x:R} {v.y:R} {v.z:R}"); }
-            foreach (var u in m.uv) { sb.AppendLine($"vt {u.x:R} {u.y:R}"); }
+            foreach (var v in m.vertices) { sb.AppendLine(FormattableString.Invariant($"v {v.x:R} {v.y:R} {v.z:R}")); }
+            foreach (var u in m.uv) { sb.AppendLine(FormattableString.Invariant($"vt {u.x:R} {u.y:R}")); }
             var tris = m.triangles;
             for (int i = 0; i < tris.Length; i += 3)
                 // OBJ is 1-indexed and the UVs share the vertex topology, so f shares its index.

@@ -92,7 +92,7 @@ namespace KangMod
             buff.canStack = true;
             buff.isDebuff = false;
             buff.ignoreGrowthNectar = true;
-            buff.flags = BuffDef.Flags.HideInHud | BuffDef.Flags.ExcludeFromNoxiousThorns;
+            buff.flags = BuffDef.Flags.ExcludeFromNoxiousThorns;
             ContentAddition.AddBuffDef(buff);
             return buff;
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -33,9 +34,15 @@ namespace KangMod.Tests
             Game.Start();
             string dir = Path.Combine(Game.Root, "dump");
             Directory.CreateDirectory(dir);
-            DevTools.DumpRigOf("RoR2/Base/Mage/MageBody.prefab", dir);
+            // A comma-decimal locale still writes OBJ numbers with a point.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { DevTools.DumpRigOf("RoR2/Base/Mage/MageBody.prefab", dir); }
+            finally { CultureInfo.CurrentCulture = culture; }
             string bones = File.ReadAllText(Path.Combine(dir, "bones_modelspace.txt"));
             Assert.Contains("chest", bones);
+            Assert.Contains("v 0.9 0 0", File.ReadAllText(Path.Combine(dir, "MageMesh.obj")));
+            Assert.Contains("v 0.9 0 0", File.ReadAllText(Path.Combine(dir, "baked_MageMesh.obj")));
             DevTools.DumpBodies(Path.Combine(dir, "bodies"));
             string[] files = Directory.GetFiles(Path.Combine(dir, "bodies"), "*.txt");
             Assert.Contains(files, f => Path.GetFileName(f) == "MageBody.txt");

@@ -152,6 +152,8 @@ namespace KangMod.Tests
                 CharacterBody golem = Arena.Enemy("GolemBody", new Vector3(0, 0, 20));
                 Assert.Equal(golem.baseMoveSpeed * 0.85f, golem.moveSpeed, 0.01f);
                 Assert.Equal(golem.baseAttackSpeed * 0.9f, golem.attackSpeed, 0.01f);
+                // Players see the minutes left and the Entropy stacks on their HUD.
+                Assert.Equal(BuffDef.Flags.None, (RunModsHeatDeath.BorrowedTimeBuff.flags | RunModsHeatDeath.EntropyBuff.flags) & BuffDef.Flags.HideInHud);
                 // Five minutes of borrowed time, then one Entropy stack a minute.
                 Arena.Run(296f);
                 Assert.Equal(0, golem.GetBuffCount(RunModsHeatDeath.EntropyBuff));

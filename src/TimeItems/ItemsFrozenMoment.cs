@@ -71,9 +71,9 @@ namespace KangMod.TimeItems
                 "A second that refused to pass.");
             GlobalEventManager.onServerDamageDealt += OnDamageDealt;
 
-            // Runs on every machine that sees the last stack of Buff leave, and shows the overlay
+            // Runs on every machine that sees the first stack of Buff arrive, and shows the overlay
             // for Duration seconds.
-            CharacterBody.onBuffFinalStackLostGlobal += (body, buff) =>
+            CharacterBody.onBuffFirstStackGained += (body, buff) =>
             {
                 if (buff == Buff)
                 {

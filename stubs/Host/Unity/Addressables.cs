@@ -28,6 +28,9 @@ namespace UnityEngine.AddressableAssets
             return AsyncOperationHandle<T>.HostFailed(new InvalidOperationException(
                 result is null ? $"Addressables: no {typeof(T).Name} at key '{name}'" : $"Addressables: '{name}' is a {result.GetType().Name}, not a {typeof(T).Name}"));
         }
+
+        // A load holds nothing beyond the host's own data, so a release has nothing to free.
+        public static void Release<T>(AsyncOperationHandle<T> handle) { }
     }
 
     public partial class AssetReference
