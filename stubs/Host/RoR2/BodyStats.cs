@@ -117,7 +117,6 @@ namespace RoR2
 
         public static event Action<CharacterBody, BuffDef> onBuffFirstStackGained;
         public static event Action<CharacterBody, BuffDef> onBuffFinalStackLost;
-        public static event Action<CharacterBody, BuffDef> onBuffFinalStackLostGlobal;
 
         public int GetBuffCount(BuffIndex buffIndex)
         {
@@ -161,7 +160,6 @@ namespace RoR2
             if (old > 0 && newCount == 0)
             {
                 onBuffFinalStackLost?.Invoke(this, def);
-                onBuffFinalStackLostGlobal?.Invoke(this, def);
             }
         }
 
