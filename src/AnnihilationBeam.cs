@@ -72,7 +72,7 @@ public class AnnihilationBeam : BaseSkillState
         stopwatch += GetDeltaTime();
         // Ticks per second scale with attack speed: at 1.5 that is 7.5 ticks, one every 0.133 s. A
         // long frame runs several ticks and the remainder carries over.
-        float rate = 5f * characterBody.attackSpeed;
+        float rate = KangBeam.TickRate * characterBody.attackSpeed;
         while (stopwatch >= 1f / rate)
         {
             stopwatch -= 1f / rate;
@@ -100,8 +100,8 @@ public class AnnihilationBeam : BaseSkillState
         {
             owner = gameObject, weapon = gameObject,
             origin = aim.origin, aimVector = aim.direction,
-            maxDistance = 60f, radius = 0.4f, smartCollision = true,
-            damage = characterBody.damage * 0.55f, procCoefficient = 0.5f, force = 20f,
+            maxDistance = KangBeam.Range, radius = KangBeam.Radius, smartCollision = true,
+            damage = characterBody.damage * KangBeam.DamageCoefficient, procCoefficient = KangBeam.ProcCoefficient, force = KangBeam.Force,
             isCrit = RollCrit(), damageType = DamageSource.Primary,
             falloffModel = BulletAttack.FalloffModel.None,
             hitEffectPrefab = KangVfx.Impact, HitEffectNormal = false,
@@ -116,8 +116,8 @@ public class AnnihilationBeam : BaseSkillState
                     Ramp(hit.entityObject ? hit.hitHurtBox : null);
                     // Applied before defaultHitCallback deals the damage. At ramp 10 this is 2.2x,
                     // so 0.55 becomes 1.21 of base damage.
-                    b.damage *= 1f + 0.12f * ramp;           // "more damage"
-                    if (ramp >= 10)                          // full ramp
+                    b.damage *= 1f + KangBeam.RampPerTick * ramp;  // "more damage"
+                    if (ramp >= KangBeam.MaxRamp)                  // full ramp
                         DamageAPI.AddModdedDamageType(b, AltVolley.ConqueredDamage);
                 }
                 return BulletAttack.defaultHitCallback(b, ref hit);
@@ -135,11 +135,11 @@ public class AnnihilationBeam : BaseSkillState
             int gain = KangBeam.AirRamp && characterBody.HasBuff(KangForms.Dominion) ? 2 : 1;
             // A new target starts at 0, not at gain. With a gain of 2, ramp is full five hits
             // after that first one.
-            ramp = ReferenceEquals(h, victim) ? Mathf.Min(ramp + gain, 10) : 0;
+            ramp = ReferenceEquals(h, victim) ? Mathf.Min(ramp + gain, KangBeam.MaxRamp) : 0;
             victim = h;
             lastHitAge = fixedAge;
         }
-        else if (fixedAge - lastHitAge > 0.4f) // grace so brief misses don't reset it
+        else if (fixedAge - lastHitAge > KangBeam.RampGrace) // grace so brief misses don't reset it
         {
             ramp = 0;
             victim = null;
@@ -151,9 +151,9 @@ public class AnnihilationBeam : BaseSkillState
         hb = null;
         // Same 0.4 radius and 60 m range as the bullet, so the drawn end and the client ramp
         // follow what the bullet can hit.
-        if (!Util.CharacterSpherecast(gameObject, aim, 0.4f, out RaycastHit hit, 60f,
+        if (!Util.CharacterSpherecast(gameObject, aim, KangBeam.Radius, out RaycastHit hit, KangBeam.Range,
                 LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.UseGlobal))
-            return aim.GetPoint(60f);
+            return aim.GetPoint(KangBeam.Range);
         hb = hit.collider ? hit.collider.GetComponent<HurtBox>() : null;
         return hit.point;
     }
@@ -167,7 +167,7 @@ public class AnnihilationBeam : BaseSkillState
     private void UpdateBeams()
     {
         Vector3 end = Cast(GetAimRay(), out _);
-        bool crimson = ramp >= 10;
+        bool crimson = ramp >= KangBeam.MaxRamp;
         // Ramp 5 gives 1.5x base width; full ramp pulses between 2.55x and 3.45x.
         float w = baseWidth * (crimson ? 3f * (1f + 0.15f * Mathf.Sin(age * 40f))
             : 1f + ramp / 10f);

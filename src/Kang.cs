@@ -271,7 +271,7 @@ namespace KangMod
                 screen.layer = LayerIndex.postProcess.intVal;
                 SphereCollider sc = screen.AddComponent<SphereCollider>();
                 sc.isTrigger = true;
-                sc.radius = 30f;
+                sc.radius = EndOfTime.Radius;
                 controller.volumeCollider = sc;
                 controller.volume = ScreenVolume.Add(screen);
             }
@@ -504,8 +504,8 @@ namespace KangMod
         public Component volume;
         public float meshRadius = 0.5f;
 
-        float radius = 30f;
-        float duration = 4f;
+        float radius = EndOfTime.Radius;
+        float duration = EndOfTime.Duration;
         /// <summary>
         /// appliedWeight starts at -1, so the first Apply always writes the weight.
         /// </summary>

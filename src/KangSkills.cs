@@ -417,8 +417,8 @@ namespace KangMod
                     Ray aim = GetAimRay();
                     // With no world hit within 60 m, the dive heads for the point 60 m along the
                     // aim ray.
-                    Vector3 aimedAt = Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, 60f,
-                        LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(60f);
+                    Vector3 aimedAt = Util.CharacterRaycast(gameObject, aim, out RaycastHit hit, Descent.Range,
+                        LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : aim.GetPoint(Descent.Range);
                     dir = (aimedAt - characterBody.corePosition).normalized;
                     // This is clamped before renormalising, so the final downward component is a
                     // little smaller. For example, a level aim (1, 0, 0) becomes (1, -0.35, 0) and

@@ -21,7 +21,7 @@ namespace KangMod
             targets ??= new List<HurtBox>();
             // Fifty milliseconds a mark, floored so a few targets still read as a performance rather
             // than a twitch. Attack speed shortens the floor.
-            duration = Mathf.Max(0.3f / attackSpeedStat, targets.Count * 0.05f);
+            duration = Mathf.Max(Written.MinDuration / attackSpeedStat, targets.Count * Written.StrikeInterval);
             // Duration worked example: 10 marks at attack speed 1 give max(0.3, 0.5) = 0.5 s; 3
             // marks give max(0.3, 0.15) = 0.3 s.
             KangSfx.Play("Play_imp_overlord_teleport_start", gameObject);
@@ -37,7 +37,7 @@ namespace KangMod
             // so a long frame never skips one. Only the authority ends the state, and only once
             // every strike has landed and the full duration has passed.
             base.FixedUpdate();
-            while (index < targets.Count && fixedAge >= index * 0.05f) Strike(targets[index], index++);
+            while (index < targets.Count && fixedAge >= index * Written.StrikeInterval) Strike(targets[index], index++);
             if (isAuthority && index >= targets.Count && fixedAge >= duration) outer.SetNextStateToMain();
         }
 
@@ -66,7 +66,7 @@ namespace KangMod
             // Successive strikes step 137.5° round the mark: strike 0 at startAngle, 1 at +137.5°,
             // 2 at +275°. startAngle is serialized, so every machine places the ghosts alike. The
             // ghost stands 3 m beyond the body's radius and half a metre up.
-            var from = core + dir * (3f + (body ? body.radius : 0f)) + Vector3.up * 0.5f;
+            var from = core + dir * (Written.StrikeDistance + (body ? body.radius : 0f)) + Vector3.up * 0.5f;
 
             Ghost(from, core);
 
@@ -90,9 +90,9 @@ namespace KangMod
                 radius = 0.3f,
                 smartCollision = true,
                 hitMask = LayerIndex.entityPrecise.mask,
-                damage = damageStat * 1f,
-                procCoefficient = 0.7f,
-                force = 100f,
+                damage = damageStat * Written.DamageCoefficient,
+                procCoefficient = Written.ProcCoefficient,
+                force = Written.Force,
                 isCrit = (body && body.HasBuff(AltVolley.Conquered)) || RollCrit(),
                 falloffModel = BulletAttack.FalloffModel.None,
                 allowTrajectoryAimAssist = false,
@@ -109,7 +109,7 @@ namespace KangMod
         private void Ghost(Vector3 from, Vector3 core)
         {
             var model = GetModelTransform();
-            var ghost = KangVfx.SpawnAfterimage(model ? model.GetComponent<CharacterModel>() : null, null, 1, 0.5f);
+            var ghost = KangVfx.SpawnAfterimage(model ? model.GetComponent<CharacterModel>() : null, null, 1, Written.GhostDuration);
             if (!ghost) return;
             var flat = core - from;
             flat.y = 0f;
