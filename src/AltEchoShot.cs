@@ -83,7 +83,7 @@ namespace KangMod
             hitEffect = KangVfx.TemporalImpact;
             muzzleFlash = KangVfx.TemporalMuzzleFlash;
             echoFlash = KangVfx.WithSound(KangVfx.TemporalMuzzleFlash, "KangEchoShotEchoFlash",
-                                          "Play_lunar_wisp_attack1_shoot_bullet");
+                                          KangSfx.EchoShot.Echo);
         }
 
     }
@@ -112,7 +112,7 @@ namespace KangMod
             var aim = this.GetAimRay();
             this.StartAimMode(aim, 2f);
 
-            KangSfx.Play("Play_moonBrother_m1_laser_shoot", this.gameObject, this.attackSpeedStat);
+            KangSfx.Play(KangSfx.EchoShot.Fire, this.gameObject, this.attackSpeedStat);
             this.PlayAnimation(
                 this.step == 0 ? "Gesture Left, Additive" : "Gesture Right, Additive",
                 this.step == 0 ? "FireGauntletLeft" : "FireGauntletRight",

@@ -39,7 +39,7 @@ public class AnnihilationBeam : BaseSkillState
     {
         base.OnEnter();
         PlayAnimation("Gesture, Additive", "HoldGauntletsUp", "FireGauntlet.playbackRate", 2f);
-        KangSfx.Play("Play_majorConstruct_m1_laser_loop", gameObject, attackSpeedStat);
+        KangSfx.Play(KangBeam.SoundLoop, gameObject, attackSpeedStat);
         GetComponent<KangSeq>()?.Play("BeamBrace");
         for (int i = 0; i < Palms.Length; i++)
         {
@@ -184,7 +184,7 @@ public class AnnihilationBeam : BaseSkillState
 
     public override void OnExit()
     {
-        KangSfx.Play("Stop_majorConstruct_m1_laser_loop", gameObject, 1f);
+        KangSfx.Play(KangBeam.SoundStop, gameObject, 1f);
         foreach (GameObject beam in beams)
             if (beam) Destroy(beam);
         // No crossfade while the state machine is being destroyed.

@@ -221,9 +221,9 @@ namespace KangMod
             FreezeEffect = CloneEffect("RoR2/Base/Common/VFX/OmniImpactVFXFrozen.prefab", "KangEndOfTimeFreeze", "");
 
             BacklashEffect = CloneEffect("RoR2/Base/LunarSkillReplacements/LunarDetonatorConsume.prefab",
-                                         "KangEndOfTimeBacklash", "Play_item_lunar_specialReplace_explode")
+                                         "KangEndOfTimeBacklash", EndOfTime.SoundBacklash)
                           ?? CloneEffect("RoR2/Base/Common/VFX/IceCullExplosion.prefab",
-                                         "KangEndOfTimeBacklash", "Play_item_lunar_specialReplace_explode");
+                                         "KangEndOfTimeBacklash", EndOfTime.SoundBacklash);
             BacklashEffectSilent = CloneEffect("RoR2/Base/LunarSkillReplacements/LunarDetonatorConsume.prefab",
                                                "KangEndOfTimeBacklashSilent", "")
                                 ?? CloneEffect("RoR2/Base/Common/VFX/IceCullExplosion.prefab",
@@ -532,7 +532,7 @@ namespace KangMod
             }
             if (volumeCollider) volumeCollider.radius = radius;
 
-            Util.PlaySound("Play_item_lunar_use_utilityReplacement_start", gameObject);
+            Util.PlaySound(EndOfTime.SoundStop, gameObject);
             Apply();
         }
 
@@ -604,8 +604,8 @@ namespace KangMod
         void Resume()
         {
             resumed = true;
-            Util.PlaySound("Stop_item_lunar_use_utilityReplacement_loop", gameObject);
-            Util.PlaySound("Play_item_lunar_use_utilityReplacement_end", gameObject);
+            Util.PlaySound(EndOfTime.SoundStopLoop, gameObject);
+            Util.PlaySound(EndOfTime.SoundResume, gameObject);
             foreach (TemporaryOverlayInstance o in slowed.Values) KangVfx.RemoveOverlay(o);
             slowed.Clear();
         }

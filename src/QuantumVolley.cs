@@ -45,7 +45,7 @@ namespace KangMod
             PlayAnimation("Gesture, Additive", "HoldGauntletsUp", "FireGauntlet.playbackRate", duration, 0f);
 
             KangSfx.Play(
-                Converges ? "Play_item_lunar_primaryReplace_explode" : "Play_item_lunar_primaryReplace_shoot",
+                Converges ? KangSfx.Volley.Converge : KangSfx.Volley.Fire,
                 gameObject, attackSpeedStat);
             GetComponent<KangSeq>()?.Play(Converges ? "VolleyConverge" : "Volley", attackSpeedStat);
 
