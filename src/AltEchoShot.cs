@@ -270,12 +270,10 @@ namespace KangMod
             // The target is found along the current aim, falling back to the recorded ray when the
             // body has no input bank.
             var actualAim = this.body.inputBank ? this.body.inputBank.GetAimRay() : new Ray(e.origin, e.direction);
-            var aimOrigin = this.gameObject;
-            var aiming = actualAim;
             // Hits world geometry and precise hurtboxes, ignores triggers; a miss aims at the
             // point at full range.
-            var hit = Util.CharacterRaycast(aimOrigin, aiming, out var hitInfo, AltEchoShot.Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
-            var target = hit ? hitInfo.point : aiming.GetPoint(AltEchoShot.Range);
+            var hit = Util.CharacterRaycast(this.gameObject, actualAim, out var hitInfo, AltEchoShot.Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
+            var target = hit ? hitInfo.point : actualAim.GetPoint(AltEchoShot.Range);
             var direction = (target - e.origin);
             // The echo travels from the old origin to that target. Within 0.1 m (0.01 squared) the
             // direction is unreliable, so the recorded direction is used.
