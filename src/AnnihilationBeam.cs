@@ -167,9 +167,9 @@ public class AnnihilationBeam : BaseSkillState
     private void UpdateBeams()
     {
         Vector3 end = Cast(GetAimRay(), out _);
-        bool crimson = ramp >= KangBeam.MaxRamp;
+        bool fullRamp = ramp >= KangBeam.MaxRamp;
         // Ramp 5 gives 1.5x base width; full ramp pulses between 2.55x and 3.45x.
-        float w = baseWidth * (crimson ? 3f * (1f + 0.15f * Mathf.Sin(age * 40f))
+        float w = baseWidth * (fullRamp ? 3f * (1f + 0.15f * Mathf.Sin(age * 40f))
             : 1f + ramp / 10f);
         for (int i = 0; i < beams.Length; i++)
         {
@@ -178,7 +178,7 @@ public class AnnihilationBeam : BaseSkillState
             if (ends[i]) ends[i].position = end;
             if (!lines[i]) continue;
             lines[i].widthMultiplier = w;
-            if (hot && cold) lines[i].sharedMaterial = crimson ? hot : cold;
+            if (hot && cold) lines[i].sharedMaterial = fullRamp ? hot : cold;
         }
     }
 

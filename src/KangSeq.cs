@@ -248,8 +248,8 @@ namespace KangMod
                         // at t=0), the span is zero. lin = 1 then jumps straight to this key
                         // instead of dividing by zero.
                         float lin = keys[ki].t > t0 ? (s.age - t0) / (keys[ki].t - t0) : 1f;
-                        // Lin skips the call, although Ez returns t for it anyway.
-                        float u = keys[ki].ease == Ease.Lin ? lin : Ez(keys[ki].ease, lin);
+                        // Lin skips the call, although ApplyEase returns t for it anyway.
+                        float u = keys[ki].ease == Ease.Lin ? lin : ApplyEase(keys[ki].ease, lin);
                         eul = Vector3.LerpUnclamped(e0, keys[ki].eul, u);
                         break;
                     }
@@ -269,7 +269,7 @@ namespace KangMod
         /// Every curve maps 0 to 0 and 1 to 1. At 0.5, Smooth gives 0.5, In gives 0.125 and Out
         /// gives 0.875.
         /// </summary>
-        private static float Ez(Ease e, float t)
+        private static float ApplyEase(Ease e, float t)
         {
             switch (e)
             {
