@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 2: the primaries, Conqueror's Decree and Conqueror's Descent.</summary>
+    /// <summary>The primaries, Conqueror's Decree and Conqueror's Descent.</summary>
     public class PrimaryTests
     {
         [Fact]
