@@ -55,7 +55,7 @@ namespace KangMod
                 "KangChronoShear", "KANG_SECONDARY_CHRONOSHEAR", typeof(ShearFire),
                 "Weapon", body.GetComponent<SkillLocator>().secondary, null);
 
-            def.baseRechargeInterval = 7f;
+            def.baseRechargeInterval = Cooldown;
             def.interruptPriority = InterruptPriority.Skill;
             def.mustKeyPress = false;
             def.cancelSprintingOnActivation = true;

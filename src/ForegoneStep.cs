@@ -84,11 +84,11 @@ namespace KangMod
                 // and jumps still act during the slide.
                 characterMotor.velocity = new Vector3(0, characterMotor.velocity.y, 0);
                 // The rate is 7 / 0.12, so 0.12s of ticks adds up to about 7m.
-                characterMotor.rootMotion += dir * (58.333336f * GetDeltaTime());
+                characterMotor.rootMotion += dir * ((Foregone.StepDistance / Foregone.StepDuration) * GetDeltaTime());
             }
             // Only the authority fires, and then it leaves the state. The fired flag set inside
             // tells OnExit to play the release.
-            if (fixedAge >= 0.12f) { FireBolt(); outer.SetNextStateToMain(); }
+            if (fixedAge >= Foregone.StepDuration) { FireBolt(); outer.SetNextStateToMain(); }
         }
 
         void FireBolt()

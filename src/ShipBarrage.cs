@@ -230,7 +230,7 @@ namespace KangMod
         {
             float size     = ship ? ship.Size : 1f;
             // With no ship left, shells come from 40m above the mark with a unit hull size.
-            Vector3 muzzle = ship ? ship.Muzzle : point + Vector3.up * 40f;
+            Vector3 muzzle = ship ? ship.Muzzle : point + Vector3.up * ShipVisuals.HoverHeight;
             Vector3 origin = muzzle + Random.insideUnitSphere * (2f * size);   // the cannon spread, scaled to the hull
             var to         = targets[i] - origin;
             var rot        = Util.QuaternionSafeLookRotation(to);

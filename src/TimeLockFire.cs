@@ -15,7 +15,7 @@ namespace KangMod
             base.OnEnter();
 
             // For example, attack speed 2 gives 0.25 s before returning to main.
-            duration = 0.5f / attackSpeedStat;
+            duration = AltTimeLock.BaseFireDuration / attackSpeedStat;
             Ray aim = GetAimRay();
             StartAimMode(aim, 2f, false);
 
@@ -47,7 +47,7 @@ namespace KangMod
                 position = aim.origin,
                 rotation = Util.QuaternionSafeLookRotation(aim.direction),
                 owner = gameObject,
-                damage = damageStat * 3f,
+                damage = damageStat * AltTimeLock.DamageCoefficient,
                 force = 0f,
                 crit = RollCrit(),
                 damageTypeOverride = combo,
