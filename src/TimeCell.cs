@@ -234,7 +234,7 @@ namespace KangMod
 
             // The 0.1 s margin puts the window's end past the last tick at +4 s.
             TimeLockBacklash.Begin(victim, attacker.gameObject, TimeCell.LoopDuration + 0.1f,
-                MinSnapSqr, tag);
+                TimeCell.BacklashFraction, tag);
 
             if (KangVfx.RiftOpen)
             {
