@@ -7,7 +7,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 3: the secondaries, Foregone and Prune.</summary>
+    /// <summary>The secondaries, Foregone and Prune.</summary>
     public class SecondaryTests
     {
         static EntityState BodyState(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Body").state;
