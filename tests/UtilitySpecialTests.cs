@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 4: utilities and specials, Rewind and the time history.</summary>
+    /// <summary>Utilities and specials, Rewind and the time history.</summary>
     public class UtilitySpecialTests
     {
         static EntityState BodyState(CharacterBody b) => EntityStateMachine.FindByCustomName(b.gameObject, "Body").state;
