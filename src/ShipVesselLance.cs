@@ -136,7 +136,7 @@ namespace KangMod
 
         private Vector3 Muzzle()
         {
-            return ship ? ship.Muzzle : point + Vector3.up * 40f;   // no ship -> fall back
+            return ship ? ship.Muzzle : point + Vector3.up * ShipVisuals.HoverHeight;   // no ship -> fall back
         }
 
         public override void FixedUpdate()

@@ -49,7 +49,7 @@ namespace KangMod
                 typeof(TimeDoorBlink), "Body", body.GetComponent<SkillLocator>().utility);
             def.baseRechargeInterval = Cooldown;
             // Matches Charges, which the description prints.
-            def.baseMaxStock = 2;
+            def.baseMaxStock = Charges;
             def.interruptPriority = InterruptPriority.Skill;
             def.isCombatSkill = false;
             // Each blink needs its own press, so holding the key does not spend both charges back
@@ -92,8 +92,8 @@ namespace KangMod
         /// stride covers about 25 units over the blink.
         /// </summary>
         const float stepRadius = 0.5f;
-        const float stepLength = 25f;
-        const float duration = 0.2f;
+        const float stepLength = TimeDoor.Distance;
+        const float duration = TimeDoor.BlinkDuration;
 
         Vector3 start;
         Vector3 direction;
@@ -118,7 +118,7 @@ namespace KangMod
                 hurtboxes = modelTransform.GetComponent<HurtBoxGroup>();
             }
 
-            KangSfx.Play("Play_imp_attack_blink", gameObject);
+            KangSfx.Play(TimeDoor.EnterSound, gameObject);
             PlayCrossfade("Gesture, Additive", "Cast1Left", "FireGauntlet.playbackRate", 0.4f, 0.05f);
             TimeDoor.SpawnDoor(start, direction);
             if (model)
@@ -162,7 +162,7 @@ namespace KangMod
 
             // A steep aim (y = 0.9) still tilts by only 0.35 over a unit heading, about 19
             // degrees, before renormalising.
-            return (heading.normalized + Vector3.up * Mathf.Clamp(eyes.y, -0.35f, 0.35f)).normalized;
+            return (heading.normalized + Vector3.up * Mathf.Clamp(eyes.y, -TimeDoor.MaxPitch, TimeDoor.MaxPitch)).normalized;
         }
 
         /// <summary>How far along the path nothing solid stands, up to the full stride.</summary>
@@ -199,7 +199,7 @@ namespace KangMod
             // sequence are skipped.
             if (!outer.destroying)
             {
-                KangSfx.Play("Play_imp_overlord_teleport_end", gameObject);
+                KangSfx.Play(TimeDoor.ExitSound, gameObject);
                 TimeDoor.SpawnDoor(characterBody.corePosition, direction);
                 KangVfx.AddOverlay(model, KangVfx.RewindAfterimage, 0.5f, true);
                 GetComponent<KangSeq>()?.Play("TimeDoorArrival");
@@ -251,7 +251,7 @@ namespace KangMod
             // The ward stays at the blink's start point and does not follow the body.
             var ward = new GameObject("KangTimeDoorWard") { transform = { position = position } }.AddComponent<TimeDoorWard>();
             ward.team = team;
-            ward.timeLeft = 1f;
+            ward.timeLeft = TimeDoor.DoorLinger;
             // The first sweep runs at once instead of waiting for the next physics step.
             ward.Erase();
         }
@@ -263,7 +263,7 @@ namespace KangMod
             if (timeLeft <= 0f) Destroy(gameObject);
         }
 
-        const float EraseRadius = 6f;
+        const float EraseRadius = TimeDoor.EraseRadius;
 
         void Erase()
         {
