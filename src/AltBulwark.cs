@@ -118,7 +118,7 @@ namespace KangMod
 				crit = RollCrit(),
 				baseForce = PulseForce,
 				bonusForce = Vector3.up * PulseLift,
-				damageType = (DamageTypeCombo)DamageSource.Utility,
+				damageType = DamageSource.Utility,
 				falloffModel = BlastAttack.FalloffModel.None,
 				attackerFiltering = AttackerFiltering.NeverHitSelf,
 			}.Fire();
@@ -262,7 +262,7 @@ namespace KangMod
 				procCoefficient = 1f,
 				force = 200f,
 				isCrit = body.RollCrit(),
-				damageType = (DamageTypeCombo)DamageSource.Utility,
+				damageType = DamageSource.Utility,
 				tracerEffectPrefab = KangVfx.Tracer,
 				hitEffectPrefab = KangVfx.Impact,
 			}.Fire();

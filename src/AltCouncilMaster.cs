@@ -12,8 +12,7 @@ namespace KangMod
 		{
 			// Networked clone of the Mage AI master, with its body swapped for Kang's.
 			var master = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageMonsterMaster.prefab").WaitForCompletion(), "KangMonsterMaster", true);
-			var cm = master.GetComponent<CharacterMaster>();
-			cm.bodyPrefab = body;
+			master.GetComponent<CharacterMaster>().bodyPrefab = body;
 			// The AI picks the first driver whose conditions pass, in component order. Inherited
 			// drivers are removed at once so the order below is the whole list.
 			foreach (var driver in master.GetComponents<AISkillDriver>())

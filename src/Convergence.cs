@@ -108,10 +108,9 @@ namespace KangMod
                 return;
             Vector3 from = Spot(b, i);
             Ray aim = b.inputBank ? b.inputBank.GetAimRay() : new Ray(b.corePosition, b.transform.forward);
-            Ray wall = aim;
             // The target is what the player's aim hits within 200m, world or enemy. With no hit,
             // it is the point 200m along the aim.
-            Vector3 stop = Util.CharacterRaycast(b.gameObject, wall, out RaycastHit rh, Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore)
+            Vector3 stop = Util.CharacterRaycast(b.gameObject, aim, out RaycastHit rh, Range, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore)
                 ? rh.point
                 : aim.GetPoint(Range);
             Vector3 dir = stop - from;

@@ -244,7 +244,7 @@ namespace KangMod
         {
             float remaining = endTime - now;
             float reach = Reach(now);
-            for (var enemyTeam = TeamIndex.Neutral; (int)enemyTeam < (int)TeamIndex.Count; enemyTeam++)
+            for (var enemyTeam = TeamIndex.Neutral; enemyTeam < TeamIndex.Count; enemyTeam++)
             {
                 if (enemyTeam == team || enemyTeam == TeamIndex.Neutral) continue;
                 var members = TeamComponent.GetTeamMembers(enemyTeam);
