@@ -253,8 +253,8 @@ namespace KangMod
                     var body = members[i] ? members[i].body : null;
                     if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
                     // Adding the body radius catches large enemies whose edge enters the reach.
-                    var reach2 = reach + body.radius;
-                    if ((body.corePosition - center).sqrMagnitude > reach2 * reach2) continue;
+                    var bodyReach = reach + body.radius;
+                    if ((body.corePosition - center).sqrMagnitude > bodyReach * bodyReach) continue;
                     Affect(body, now, remaining);
                 }
             }

@@ -345,11 +345,11 @@ namespace KangMod
         private static void UseTeamLevel(CharacterMaster spawned)
         {
             var inv = spawned ? spawned.inventory : null;
-            var use = RoR2Content.Items.UseAmbientLevel;
-            if (!inv || !use) return;
-            int n = inv.GetItemCountPermanent(use.itemIndex);
+            var ambientLevel = RoR2Content.Items.UseAmbientLevel;
+            if (!inv || !ambientLevel) return;
+            int n = inv.GetItemCountPermanent(ambientLevel.itemIndex);
             // Removes every stack in one call.
-            if (n > 0) inv.RemoveItemPermanent(use.itemIndex, n);
+            if (n > 0) inv.RemoveItemPermanent(ambientLevel.itemIndex, n);
         }
     }
 

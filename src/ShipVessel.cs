@@ -115,7 +115,7 @@ public class ShipVessel : MonoBehaviour
 
         float scale;
         float ramp;
-        float fade;
+        float flicker;
 
         if (departAge < 0f)
         {
@@ -166,18 +166,18 @@ public class ShipVessel : MonoBehaviour
         transform.Rotate(0f, 3f * dt, 0f, Space.World);
 
         // A 0.7 to 1.0 flicker shared by the light and the orb.
-        fade = 0.85f + 0.15f * Mathf.Sin(age * 9f);
+        flicker = 0.85f + 0.15f * Mathf.Sin(age * 9f);
 
         if (coreLight)
         {
-            coreLight.intensity = Mathf.Lerp(3f, 30f, charge) * fade;
+            coreLight.intensity = Mathf.Lerp(3f, 30f, charge) * flicker;
             coreLight.range = 30f * size;
             coreLight.color = Color.Lerp(KangVfx.Magenta, KangVfx.Cyan, charge);
         }
 
         if (coreOrb)
         {
-            coreOrb.localScale = Vector3.one * ((3f + 3f * charge) * fade);
+            coreOrb.localScale = Vector3.one * ((3f + 3f * charge) * flicker);
         }
 
         if (glow == null)
