@@ -111,17 +111,16 @@ namespace KangMod
                     if (!Remains)
                     {
                         // Into the Conqueror: a hop off the ground.
-                        const float animeSlamStartHeight = 0.1f;
-                        const float animeSlamPower = 28;
+                        const float ungroundTime = 0.1f;
                         // Unground first so the motor does not snap him back to the floor and
                         // cancel the upward velocity.
-                        characterMotor.Motor.ForceUnground(animeSlamStartHeight);
-                        characterMotor.velocity = new Vector3(v.x, animeSlamPower, v.z);
+                        characterMotor.Motor.ForceUnground(ungroundTime);
+                        characterMotor.velocity = new Vector3(v.x, KangForms.LaunchSpeed, v.z);
                     }
                     else if (midair)
                     {
                         // The Remains dive, cut short by grounding.
-                        characterMotor.velocity = Vector3.down * 55f;
+                        characterMotor.velocity = Vector3.down * KangForms.DiveSpeed;
                     }
                 }
             }
@@ -136,7 +135,7 @@ namespace KangMod
                 if (KangVfx.BigExplosion)
                     EffectManager.SpawnEffect(KangVfx.BigExplosion, new EffectData { origin = c, scale = 1f }, transmit: false);
                 if (GameFeel.SwapCue && KangVfx.Shockwave)
-                    EffectManager.SpawnEffect(KangVfx.Shockwave, new EffectData { origin = characterBody.footPosition, scale = 10 }, transmit: false);
+                    EffectManager.SpawnEffect(KangVfx.Shockwave, new EffectData { origin = characterBody.footPosition, scale = KangForms.ConquerorBurstRadius }, transmit: false);
                 // Fired only by the authority, so each swap deals its damage once.
                 if (isAuthority)
                     new BlastAttack
@@ -145,11 +144,11 @@ namespace KangMod
                         inflictor = gameObject,
                         teamIndex = GetTeam(),
                         position = c,
-                        radius = 10f,
-                        baseDamage = damageStat * 2.5f,
+                        radius = KangForms.ConquerorBurstRadius,
+                        baseDamage = damageStat * KangForms.ConquerorBurstDamage,
                         procCoefficient = 1f,
                         crit = RollCrit(),
-                        baseForce = 1500f,
+                        baseForce = KangForms.ConquerorBurstForce,
                         bonusForce = Vector3.up * 400f,
                         damageType = (DamageTypeCombo)DamageSource.Special,
                         falloffModel = BlastAttack.FalloffModel.None,
@@ -160,7 +159,7 @@ namespace KangMod
             {
                 // The ring shows at his feet; the slow reaches the enemies around his body.
                 Vector3 at = characterBody.footPosition;
-                float radius = 12f;
+                float radius = KangForms.RemainsSlowRadius;
                 if (KangVfx.Shockwave)
                     EffectManager.SpawnEffect(KangVfx.Shockwave, new EffectData { origin = at, scale = radius }, transmit: false);
 
@@ -171,7 +170,7 @@ namespace KangMod
                     foreach (var hit in hits)
                     {
                         var b = hit.healthComponent.body;
-                        b.AddTimedBuff(RoR2Content.Buffs.Slow80, 2f);
+                        b.AddTimedBuff(RoR2Content.Buffs.Slow80, KangForms.RemainsSlowTime);
                     }
                 }
             }
@@ -189,9 +188,9 @@ namespace KangMod
                     Burst();
                     // A drop of more than 5 m lands with a heavier kick and a blast of its own.
                     float drop = diveFromY - characterBody.footPosition.y;
-                    if (GameFeel.SwapCue && drop > 5f)
+                    if (GameFeel.SwapCue && drop > KangForms.DiveMinFall)
                         GameFeel.Kick(characterBody, 1.6f);
-                    if (isAuthority && drop > 5f)
+                    if (isAuthority && drop > KangForms.DiveMinFall)
                         new BlastAttack
                         {
                             attacker = gameObject,
@@ -199,7 +198,7 @@ namespace KangMod
                             teamIndex = GetTeam(),
                             position = characterBody.footPosition,
                             radius = 12f,
-                            baseDamage = damageStat * 3f,
+                            baseDamage = damageStat * KangForms.DiveDamage,
                             procCoefficient = 1f,
                             crit = RollCrit(),
                             baseForce = 800f,

@@ -33,14 +33,13 @@ namespace KangMod
 
                 Vector3 from = characterBody.corePosition;
                 const float BlinkRadius = 0.5f;
-                const float BlinkDistance = 7f;
                 const float VerticalDash = 0.5f;
                 // A 0.5 m sphere stops the blink at a wall. For example, a wall 4 m away gives a 4
                 // m blink instead of 7 m.
-                float blinkLength = Physics.SphereCast(from, BlinkRadius, dir, out var blinkHit, BlinkDistance,
+                float blinkLength = Physics.SphereCast(from, BlinkRadius, dir, out var blinkHit, KangForms.AirBlinkDistance,
                         LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     ? blinkHit.distance
-                    : BlinkDistance;
+                    : KangForms.AirBlinkDistance;
                 characterMotor.rootMotion += dir * blinkLength;
 
                 // Cut the fall and spend the jump.
