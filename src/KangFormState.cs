@@ -150,7 +150,7 @@ namespace KangMod
                         crit = RollCrit(),
                         baseForce = KangForms.ConquerorBurstForce,
                         bonusForce = Vector3.up * 400f,
-                        damageType = (DamageTypeCombo)DamageSource.Special,
+                        damageType = DamageSource.Special,
                         falloffModel = BlastAttack.FalloffModel.None,
                         attackerFiltering = AttackerFiltering.NeverHitSelf
                     }.Fire();
@@ -202,7 +202,7 @@ namespace KangMod
                             procCoefficient = 1f,
                             crit = RollCrit(),
                             baseForce = 800f,
-                            damageType = (DamageTypeCombo)DamageSource.Special,
+                            damageType = DamageSource.Special,
                             falloffModel = BlastAttack.FalloffModel.None,
                             attackerFiltering = AttackerFiltering.NeverHitSelf
                         }.Fire();

@@ -156,10 +156,9 @@ public static class KangForms
             ((EntityStateMachine[])networkedMachines.GetValue(nsm)).Append(esm).ToArray());
         body.AddComponent<KangFormController>();
         KangLook.Palette rem = Array.Find(KangLook.Palettes, p => p.id == "HeWhoRemains");
-        bool allStarted;
-        ContentAddition.AddEntityState(typeof(ConquerorForm), out allStarted);
-        ContentAddition.AddEntityState(typeof(RemainsForm), out allStarted);
-        ContentAddition.AddEntityState(typeof(RemainsMain), out allStarted);
+        ContentAddition.AddEntityState(typeof(ConquerorForm), out _);
+        ContentAddition.AddEntityState(typeof(RemainsForm), out _);
+        ContentAddition.AddEntityState(typeof(RemainsMain), out _);
         Material ghost = KangPassives.TryLoad<Material>("RoR2/Base/Common/VFX/matGhostEffect.mat");
         if (ghost)
         {

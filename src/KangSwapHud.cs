@@ -102,7 +102,7 @@ namespace KangMod
             go.name = "KangSwapIcon";
             icon = go.GetComponent<SkillIcon>();
             // A slot matching no skill, so the copy does not bind itself to the special.
-            icon.targetSkillSlot = (SkillSlot)(-1); // bound through targetSkill in Update
+            icon.targetSkillSlot = SkillSlot.None; // bound through targetSkill in Update
 
             go.transform.position = first.transform.position
                                     - (second.transform.position - first.transform.position);
