@@ -179,9 +179,9 @@ namespace KangMod
                 return damage;
             // Each Lunar Ruin stack adds HealthThreshold, so 3 stacks give ×1.3. Hits from the
             // Meatball proc skip this.
-            int lr = body.GetBuffCount(DLC2Content.Buffs.lunarruin);
-            if (lr > 0 && !info.procChainMask.HasProc(ProcType.Meatball))
-                damage *= 1f + HealthThreshold * lr;
+            int ruinStacks = body.GetBuffCount(DLC2Content.Buffs.lunarruin);
+            if (ruinStacks > 0 && !info.procChainMask.HasProc(ProcType.Meatball))
+                damage *= 1f + HealthThreshold * ruinStacks;
             var attacker = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null;
             var inv = attacker && attacker.master ? attacker.master.inventory : null;
             if (inv)
@@ -210,9 +210,9 @@ namespace KangMod
                 // armour the factor is 2 − 100/150 ≈ 1.33, giving about 133.
                 damage = Mathf.Max(1f, damage * (armor >= 0f
                     ? 100f / (100f + armor) : 2f - 100f / (100f - armor)));
-                int bands = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.ArmorPlate) : 0;
-                if (bands > 0)
-                    damage = Mathf.Max(1f, damage - 5f * bands);   // Armor Plate's flat 5, after the curve
+                int plates = body.inventory ? body.inventory.GetItemCountEffective(RoR2Content.Items.ArmorPlate) : 0;
+                if (plates > 0)
+                    damage = Mathf.Max(1f, damage - 5f * plates);   // Armor Plate's flat 5, after the curve
             }
             return damage;
         }

@@ -85,7 +85,7 @@ public static class KangForms
     {
         // Thrown before any component is added, so the body is not left half built.
         if (familyField == null) throw new MissingFieldException("GenericSkill._skillFamily (game update?)");
-        string[] rowName = { "He Who Remains: Primary", "He Who Remains: Secondary", "He Who Remains: Utility", "He Who Remains: Special" };
+        string[] rowTitles = { "He Who Remains: Primary", "He Who Remains: Secondary", "He Who Remains: Utility", "He Who Remains: Special" };
         for (int i = 0; i < 4; i++)
         {
             SkillFamily fam = ScriptableObject.CreateInstance<SkillFamily>();
@@ -99,7 +99,7 @@ public static class KangForms
             GenericSkill gs = body.AddComponent<GenericSkill>();
             gs.skillName = RowNames[i];
             gs.loadoutTitleToken = "KANG_" + RowNames[i].ToUpperInvariant() + "_TITLE";
-            LanguageAPI.Add(gs.loadoutTitleToken, rowName[i]);
+            LanguageAPI.Add(gs.loadoutTitleToken, rowTitles[i]);
             // Hidden on character select but shown in the loadout, so the variant can still be
             // picked.
             gs.hideInCharacterSelect = true;
@@ -117,16 +117,16 @@ public static class KangForms
             "<style=cIsUtility>launches him skyward</style>, and while airborne he deals <style=cIsDamage>+30% damage</style>; " +
             "arriving as He Who Remains <style=cIsUtility>slows nearby enemies by 80%</style> for 2s (from the air he dives and, after a fall of " +
             $"{DiveMinFall:0}m or more, the slow lands with a <style=cIsDamage>300% damage</style> slam).");
-        SkillFamily one = ScriptableObject.CreateInstance<SkillFamily>();
-        one.name = "KangSwapFamily";
-        one.variants = new[] { new SkillFamily.Variant { skillDef = swap,
+        SkillFamily swapFamily = ScriptableObject.CreateInstance<SkillFamily>();
+        swapFamily.name = "KangSwapFamily";
+        swapFamily.variants = new[] { new SkillFamily.Variant { skillDef = swap,
             viewableNode = new ViewablesCatalog.Node(swap.skillNameToken, false) } };
-        ContentAddition.AddSkillFamily(one);
-        GenericSkill gs2 = body.AddComponent<GenericSkill>();
-        gs2.skillName = SwapSkillName;
-        gs2.hideInCharacterSelect = true;
-        gs2.hideInLoadoutSelect = true;
-        familyField.SetValue(gs2, one);
+        ContentAddition.AddSkillFamily(swapFamily);
+        GenericSkill swapSlot = body.AddComponent<GenericSkill>();
+        swapSlot.skillName = SwapSkillName;
+        swapSlot.hideInCharacterSelect = true;
+        swapSlot.hideInLoadoutSelect = true;
+        familyField.SetValue(swapSlot, swapFamily);
         HUD.shouldHudDisplay += (HUD hud, ref bool show) =>
         {
             // Guarded so a HUD never gets a second KangSwapHud, even if the handler runs many
@@ -335,9 +335,9 @@ public class KangFormController : MonoBehaviour
             if (ReferenceEquals(slot.skillDef, def))
                 saved[def] = new ValueTuple<int, float>(slot.stock, slot.rechargeStopwatch);
             // Read while the override is still set.
-            int tenure = slot.GetBaseStock();
+            int baseStock = slot.GetBaseStock();
             slot.UnsetSkillOverride(this, def, Priority);
-            if (ReferenceEquals(slot.skillDef, slot.baseSkill)) slot.stock = tenure; // back on the base skill: start from its base stock
+            if (ReferenceEquals(slot.skillDef, slot.baseSkill)) slot.stock = baseStock; // back on the base skill: start from its base stock
             // Credits the base skill with the time spent in He Who Remains form.
             slot.RechargeBaseSkill(gap);
         }

@@ -47,19 +47,19 @@ namespace KangMod
             if (!KangPassives.IsSelected(report.victimBody, "KangPassiveRemains")) return;
             if (!AltCouncil.CanSummon(report.victimBody)) return;
 
-            var here = report.victimBody.GetComponent<HeWhoRemains>();
+            var remains = report.victimBody.GetComponent<HeWhoRemains>();
             // TryUse spends the charge when it succeeds, so it runs after all other checks.
-            if (!here || !here.TryUse(report.victimMaster)) return;
+            if (!remains || !remains.TryUse(report.victimMaster)) return;
 
             // Restore the health recorded with the oldest position.
-            float lookBack = 1f;
+            float restoredHealth = 1f;
             var history = report.victimBody.GetComponent<TimeHistory>();
-            // With no history, or no recorded entry, the look-back stays 1.
-            if (history && history.TryGetOldest(out _, out float health)) lookBack = health;
+            // With no history, or no recorded entry, the restored health stays 1.
+            if (history && history.TryGetOldest(out _, out float health)) restoredHealth = health;
 
             // Health becomes the recorded health, kept between 1 and the capped share of full
             // health, and the upper bound never falls below 1.
-            victim.Networkhealth = Mathf.Clamp(lookBack, 1f, Mathf.Max(1f, victim.fullHealth * RestoreCap));
+            victim.Networkhealth = Mathf.Clamp(restoredHealth, 1f, Mathf.Max(1f, victim.fullHealth * RestoreCap));
             report.victimBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, Invulnerability);
             // Lasts as long as the invincibility; its first appearance triggers the rewind in
             // HeWhoRemains.

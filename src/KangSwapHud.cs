@@ -87,10 +87,10 @@ namespace KangMod
         // Copies the special skill's icon beside it; retried once a second until the skill icons are there.
         private void Build()
         {
-            var a = fc(SkillSlot.Special);
-            first = fc(SkillSlot.Primary);
-            second = fc(SkillSlot.Secondary);
-            if (!a || !first || !second)
+            var special = FindIcon(SkillSlot.Special);
+            first = FindIcon(SkillSlot.Primary);
+            second = FindIcon(SkillSlot.Secondary);
+            if (!special || !first || !second)
             {
                 // Warned only on the first failure after a body change; later retries stay quiet.
                 if (retryAt == 0f)
@@ -98,7 +98,7 @@ namespace KangMod
                 retryAt = Time.unscaledTime + 1f;
                 return;
             }
-            var go = Instantiate(a.gameObject, a.transform.parent);
+            var go = Instantiate(special.gameObject, special.transform.parent);
             go.name = "KangSwapIcon";
             icon = go.GetComponent<SkillIcon>();
             // A slot matching no skill, so the copy does not bind itself to the special.
@@ -124,7 +124,7 @@ namespace KangMod
             Debug.Log($"[Kang] swap HUD icon built: parent={icon.transform.parent.name} keyLabels={labels} key={KangForms.KeyLabel}");
         }
 
-        private SkillIcon fc(SkillSlot s) =>
+        private SkillIcon FindIcon(SkillSlot s) =>
             System.Array.Find(hud.skillIcons, x => x && x.targetSkillSlot == s);
     }
 }
