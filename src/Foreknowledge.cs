@@ -177,11 +177,11 @@ namespace KangMod
             // Unmodified hits are taken at face value.
             if ((info.damageType.damageTypeExtended & DamageTypeExtended.NoModification) != 0)
                 return damage;
-            // Each Lunar Ruin stack adds HealthThreshold, so 3 stacks give ×1.3. Hits from the
+            // Each Lunar Ruin stack adds 10%, so 3 stacks give ×1.3. Hits from the
             // Meatball proc skip this.
             int ruinStacks = body.GetBuffCount(DLC2Content.Buffs.lunarruin);
             if (ruinStacks > 0 && !info.procChainMask.HasProc(ProcType.Meatball))
-                damage *= 1f + HealthThreshold * ruinStacks;
+                damage *= 1f + 0.1f * ruinStacks;
             var attacker = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null;
             var inv = attacker && attacker.master ? attacker.master.inventory : null;
             if (inv)
@@ -201,7 +201,7 @@ namespace KangMod
             if (body.HasBuff(RoR2Content.Buffs.DeathMark))
                 damage *= 1.5f;
             if (body.HasBuff(DLC4Content.Buffs.DamageReduction))
-                damage *= Foreknowledge.HealthThreshold;
+                damage *= 0.1f;
             if ((ulong)(info.damageType & DamageType.BypassArmor) == 0ul)
             {
                 // The armour curve, floored at 1.
