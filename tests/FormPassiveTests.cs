@@ -9,7 +9,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 5: the forms and the passives.</summary>
+    /// <summary>The forms and the passives.</summary>
     public class FormPassiveTests
     {
         static EntityState State(CharacterBody b, string machine) => EntityStateMachine.FindByCustomName(b.gameObject, machine).state;
