@@ -184,7 +184,7 @@ namespace KangMod
                 DirectorAPI.Helpers.AddNewMonsterToStagesWhere(
                     new DirectorAPI.DirectorCardHolder { Card = natural, MonsterCategory = DirectorAPI.MonsterCategory.Champions },
                     checkIfExists: false,
-                    predicate: _ => enabled.Value && _.CheckStage(Stages));
+                    predicate: stageInfo => enabled.Value && stageInfo.CheckStage(Stages));
             };
             TeleporterInteraction.onTeleporterBeginChargingGlobal += tp =>
             {

@@ -25,16 +25,16 @@ namespace KangMod
             RoR2Application.onLoad += () =>
             {
                 string pruner = EquipTimelinePruner.Def.name;
-                ItemsShared.Log.LogInfo("[KangCheck] items " + fa(ItemsStolenSecond.Def) + " " + fa(ItemsFrozenMoment.Def) + " "
-                    + fa(ItemsHourglass.Def) + " "
-                    + $"{fa(ItemsCouncilWrit.Def)} equipment {pruner}={EquipmentCatalog.FindEquipmentIndex(pruner)}");
+                ItemsShared.Log.LogInfo("[KangCheck] items " + Describe(ItemsStolenSecond.Def) + " " + Describe(ItemsFrozenMoment.Def) + " "
+                    + Describe(ItemsHourglass.Def) + " "
+                    + $"{Describe(ItemsCouncilWrit.Def)} equipment {pruner}={EquipmentCatalog.FindEquipmentIndex(pruner)}");
             };
         }
 
         /// <summary>
         /// The result has the form name=itemIndex/tier.
         /// </summary>
-        internal static string fa(ItemDef d)
+        internal static string Describe(ItemDef d)
         {
             return $"{d.name}={ItemCatalog.FindItemIndex(d.name)}/{d.tier}";
         }

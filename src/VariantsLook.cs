@@ -49,8 +49,8 @@ namespace KangMod
         {
             var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
             var model = modelLocator ? modelLocator.modelTransform : null;
-            var modelBase = model ? model.GetComponent<CharacterModel>() : null;
-            if (!modelBase)
+            var characterModel = model ? model.GetComponent<CharacterModel>() : null;
+            if (!characterModel)
             {
                 VariantsLog.Warn("Variant body has no CharacterModel; keeping Engi's look.");
                 return;
@@ -58,7 +58,7 @@ namespace KangMod
 
             // Renderers whose material can't be resolved stay in the base array unchanged, but
             // they are left out of the new skin.
-            var renderers = modelBase.baseRendererInfos.ToArray();
+            var renderers = characterModel.baseRendererInfos.ToArray();
             var keep = new List<CharacterModel.RendererInfo>();
             for (int i = 0; i < renderers.Length; i++)
             {
@@ -69,7 +69,7 @@ namespace KangMod
                 renderers[i].defaultMaterialAddress = null;
                 keep.Add(renderers[i]);
             }
-            modelBase.baseRendererInfos = renderers;
+            characterModel.baseRendererInfos = renderers;
 
             // Hue only: the lights keep their intensity and range.
             var lights = model.GetComponentsInChildren<Light>(true).Select(l => new CharacterModel.LightInfo(l)).ToArray();
@@ -81,7 +81,7 @@ namespace KangMod
             }
             // Only lights already listed on the model are kept, each replaced by its recoloured
             // entry. Unmatched entries come back as default with no light and are dropped.
-            modelBase.baseLightInfos = modelBase.baseLightInfos
+            characterModel.baseLightInfos = characterModel.baseLightInfos
                 .Select(info => lights.FirstOrDefault(l => l.light == info.light))
                 .Where(l => l.light)
                 .ToArray();

@@ -92,7 +92,7 @@ namespace KangMod.TimeItems
             // One roll for the whole pruning.
             bool crit = body.RollCrit();
             var gem = GlobalEventManager.instance;
-            int fx = 0;
+            int impactEffects = 0;
             foreach (var hb in hurtBoxes)
             {
                 var hc = hb ? hb.healthComponent : null;
@@ -123,7 +123,7 @@ namespace KangMod.TimeItems
                     gem.OnHitAll(damageInfo, hc.gameObject);
                 }
                 // At most 12 impact effects per fire, however many enemies are hit.
-                if (fx++ < 12) ItemsShared.Fx(KangVfx.TemporalImpact, damageInfo.position, 1f);
+                if (impactEffects++ < 12) ItemsShared.Fx(KangVfx.TemporalImpact, damageInfo.position, 1f);
             }
 
             // The shockwave is scaled to the full radius.

@@ -16,7 +16,7 @@ namespace KangMod.TimeItems
         public const int BaseCap = 4;
         public const int CapPerStack = 2;
         // Curse per Burden stack.
-        public const float CursePerVariant = 0.25f;
+        public const float CursePerBurden = 0.25f;
 
         private const string Token = "KANG_ITEM_COUNCILWRIT";
         public static ItemDef Def;
@@ -73,15 +73,15 @@ namespace KangMod.TimeItems
             Burden = ItemsShared.AddBuff("bdKangBurden", "CouncilWrit", KangVfx.Violet, true, true, false);
             ItemsShared.Lang(Token, "Council's Writ",
                 "Raise the fallen to fight for you... <style=cDeath>BUT each one is a burden.</style>",
-                $"On kill, <style=cIsUtility>{Chance:0}%</style> chance to raise a <style=cIsUtility>ghost</style> of the victim for <style=cIsUtility>{DurationPerStack}s</style> <style=cStack>(+{DurationPerStack}s per stack)</style>, up to <style=cIsUtility>{BaseCap}</style> <style=cStack>(+{CapPerStack} per stack)</style> at once. Each ghost adds a <style=cDeath>Burden</style> that curses <style=cIsHealth>{CursePerVariant * 100f:0}%</style> of your maximum health while it lasts.",
+                $"On kill, <style=cIsUtility>{Chance:0}%</style> chance to raise a <style=cIsUtility>ghost</style> of the victim for <style=cIsUtility>{DurationPerStack}s</style> <style=cStack>(+{DurationPerStack}s per stack)</style>, up to <style=cIsUtility>{BaseCap}</style> <style=cStack>(+{CapPerStack} per stack)</style> at once. Each ghost adds a <style=cDeath>Burden</style> that curses <style=cIsHealth>{CursePerBurden * 100f:0}%</style> of your maximum health while it lasts.",
                 "Signed by every Kang who ever ruled, and binding on all of them.");
             GlobalEventManager.onCharacterDeathGlobal += OnKill;
 
             RecalculateStatsAPI.GetStatCoefficients += (body, args) =>
             {
-                int write = body.GetBuffCount(Burden);
+                int stacks = body.GetBuffCount(Burden);
                 // Two Burden stacks add 0.5 curse.
-                if (write > 0) args.baseCurseAdd += CursePerVariant * write;
+                if (stacks > 0) args.baseCurseAdd += CursePerBurden * stacks;
             };
         }
     }

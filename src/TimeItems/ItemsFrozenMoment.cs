@@ -77,8 +77,8 @@ namespace KangMod.TimeItems
             {
                 if (buff == Buff)
                 {
-                    var tran = body.modelLocator ? body.modelLocator.modelTransform : null;
-                    KangVfx.AddOverlay(tran ? tran.GetComponent<CharacterModel>() : null, KangVfx.TimeLockOverlay, Duration, false);
+                    var model = body.modelLocator ? body.modelLocator.modelTransform : null;
+                    KangVfx.AddOverlay(model ? model.GetComponent<CharacterModel>() : null, KangVfx.TimeLockOverlay, Duration, false);
                 }
             };
         }
