@@ -557,7 +557,7 @@ namespace KangMod
             // A random starting yaw, with a launch of 30 up and 5 outward.
             var velocity = Quaternion.AngleAxis(random.RangeFloat(0f, 360f), Vector3.up) * (Vector3.up * 30f + Vector3.forward * 5f);
             // Clamped so the index stays within the three rows of TierWeights.
-            var weights = TierWeights[Mathf.Clamp(depth, 1, 3) - 1];
+            var weights = TierWeights[Mathf.Clamp(depth, 1, MaxDepth) - 1];
             for (int i = 0; i < drops; i++)
             {
                 var pickup = RollPickup(random, weights);
