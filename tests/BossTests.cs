@@ -11,7 +11,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 7: the Kang Variant boss and its Pruned Variants.</summary>
+    /// <summary>The Kang Variant boss and its Pruned Variants.</summary>
     public class BossTests
     {
         static CharacterMaster SpawnBoss(Vector3 at, bool ai)

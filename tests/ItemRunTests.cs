@@ -9,7 +9,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 6: items, the equipment and the run modifiers.</summary>
+    /// <summary>Items, the equipment and the run modifiers.</summary>
     public class ItemRunTests
     {
         // He Who Remains would also answer a lethal blow: Strain keeps the items alone.

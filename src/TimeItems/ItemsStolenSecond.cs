@@ -2,7 +2,7 @@ using RoR2;
 
 namespace KangMod.TimeItems
 {
-    // Stolen Second: registered as its callers need (KangItems lists it with its catalog index).
+    // Stolen Second: a Tier 1 item with its tokens and icon; KangItems lists it with its catalog index.
     internal static class ItemsStolenSecond
     {
         private const string Token = "KANG_ITEM_STOLENSECOND";
