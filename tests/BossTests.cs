@@ -73,7 +73,7 @@ namespace KangMod.Tests
 
         static float RewindHeal()
         {
-            CharacterBody kang = Arena.Kang();
+            Arena.Kang();
             CharacterMaster boss = SpawnBoss(new Vector3(0, 0, 25), false);
             CharacterBody body = boss.GetBody();
             // Past the 1.2 s arrival, which nothing interrupts.

@@ -141,7 +141,7 @@ namespace KangMod.Tests
         public void HeatDeathSlowsEnemiesThenEntropyUntilTheTeleporterCharges()
         {
             Arena.EndRun();
-            CharacterBody kang = Arena.Kang();
+            Arena.Kang();
             RoR2.Run run = RoR2.Run.instance;
             DifficultyIndex previous = run.selectedDifficulty;
             run.selectedDifficulty = RunModsHeatDeath.Index;
@@ -176,7 +176,7 @@ namespace KangMod.Tests
         public void SacredTimelineBranchesIntoDeeperVariantsUpToThree()
         {
             Arena.EndRun();
-            CharacterBody kang = Arena.Kang();
+            Arena.Kang();
             RoR2.Run run = RoR2.Run.instance;
             RunArtifactManager.instance.SetArtifactEnabledServer(RunModsSacredTimeline.Artifact, true);
             try
