@@ -9,7 +9,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 8: skins, armour, animation, lobby, sigils, game feel and networked sound.</summary>
+    /// <summary>Skins, armour, animation, lobby, sigils, game feel and networked sound.</summary>
     public class LookTests
     {
         static Transform Model(GameObject body) => body.GetComponent<ModelLocator>().modelTransform;
