@@ -369,7 +369,7 @@ namespace KangMod
                 float targetChin = posed != null ? posed.pose.chin : yield ? 0 : remains ? 3 : 4 - 2 * move;
                 lean = Mathf.SmoothDamp(lean, targetLean, ref leanVel, k, float.PositiveInfinity, dt);
                 chin = Mathf.SmoothDamp(chin, targetChin, ref chinVel, k, float.PositiveInfinity, dt);
-                upright = Mathf.SmoothDamp(upright, remains && !yield ? SingularityDuration : 0, ref uprightVel, k, float.PositiveInfinity, dt);
+                upright = Mathf.SmoothDamp(upright, remains && !yield ? .6f : 0, ref uprightVel, k, float.PositiveInfinity, dt);
                 // The wide stance is only used by a grounded Conqueror standing still.
                 stance = Mathf.SmoothDamp(stance, !remains && !yield && grounded ? 1 - move : 0, ref stanceVel, .3f, float.PositiveInfinity, dt);
                 breath = Mathf.SmoothDamp(breath, posing || yield ? 0 : 1 - move, ref breathVel, .3f, float.PositiveInfinity, dt);
@@ -620,7 +620,7 @@ namespace KangMod
                     var lift = (aim + up * .25f).normalized;
                     var drop = (aim - up * .55f).normalized;
                     float z = p < .25f ? p / .25f : 1 - Mathf.Pow(1 - (p - .25f) / .75f, 3);
-                    return T(p < .25f ? Vector3.Slerp(wind, lift, z) : Vector3.Slerp(lift, drop, z), .95f, -up + sd * SingularityDuration, p < .25f ? fw : -up + aim * .3f, Vector3.zero, 12, 12, p < .25f ? 8 : 0);
+                    return T(p < .25f ? Vector3.Slerp(wind, lift, z) : Vector3.Slerp(lift, drop, z), .95f, -up + sd * .6f, p < .25f ? fw : -up + aim * .3f, Vector3.zero, 12, 12, p < .25f ? 8 : 0);
                 }
                 case Goal.Command:
                 {

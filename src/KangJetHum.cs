@@ -20,7 +20,7 @@ namespace KangMod
 
         void OnEnable()
         {
-            KangSfx.Play("Play_lunar_wisp_idle_loop", gameObject, 1f);
+            KangSfx.Play(KangSfx.Hover.Start, gameObject, 1f);
 
             // Plays HoverStart only when the sequencer is idle and no pose is active.
             CharacterModel model = GetComponentInParent<CharacterModel>();
@@ -39,7 +39,7 @@ namespace KangMod
 
         void OnDisable()
         {
-            KangSfx.Play("Stop_lunar_wisp_idle_loop", gameObject, 1f);
+            KangSfx.Play(KangSfx.Hover.Stop, gameObject, 1f);
         }
     }
 }

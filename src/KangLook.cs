@@ -74,7 +74,7 @@ public static class KangLook
         GameObject display = PrefabAPI.InstantiateClone(baseDisplay, "KangDisplay", false);
         CharacterModel displayModel = display.GetComponentInChildren<CharacterModel>();
         var (armor, displayArmor, armorMats, visorMats) = AttachArmor(model, displayModel.transform, log);
-        Transform meshTransform = model.Find("MageMesh");
+        Transform meshTransform = model.Find(KangArmor.MageBodyPath);
         SkinnedMeshRenderer bodyRenderer = meshTransform ? meshTransform.GetComponent<SkinnedMeshRenderer>() : null;
         Mesh bodyMesh = LoadBody(bodyRenderer, model, log);
         // Body materials are null without a body mesh. Otherwise they come from the armour when it
@@ -218,7 +218,7 @@ public static class KangLook
             info.defaultMaterialAddress = null;
             info.defaultShadowCastingMode = ShadowCastingMode.On;
             info.ignoreOverlays = false;
-            if (r.name == "kang_visor")
+            if (r.name == KangArmor.VisorName)
             {
                 info.defaultMaterial = visorMats[palette];
                 info.defaultShadowCastingMode = ShadowCastingMode.Off;

@@ -95,7 +95,7 @@ namespace KangMod
             float t = Time.time;
             outer.transform.localRotation = Quaternion.Euler(0f, t * Spin, 0f);
             // Tumbles at 176 degrees a second about X, tilted 30 degrees on Z.
-            inner.transform.localRotation = Quaternion.Euler(t * -110f * 1.6f, 0f, 30f);
+            inner.transform.localRotation = Quaternion.Euler(t * -Spin * 1.6f, 0f, 30f);
             const float speed = 5;
             // Breath runs from 0.75 to 1.25. The inner ring uses 2 minus breath, so it thickens
             // while the outer thins.
