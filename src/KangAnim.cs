@@ -417,11 +417,11 @@ namespace KangMod
             hasWritten = true;
             if (debug)
             {
-                string now2 = "pose=" + (posed != null ? posed.pose.name : "-") + (glitching ? " +glitch" : "") + " idle=" + (yield ? "off(Artificer)" : remains ? "HeWhoRemains" : "Conqueror") + (move > .5f ? "/moving" : "") + " weapon=" + weaponMachine?.state?.GetType().Name + " body=" + bodyMachine?.state?.GetType().Name;
-                if (now2 != lastLog)
+                string status = "pose=" + (posed != null ? posed.pose.name : "-") + (glitching ? " +glitch" : "") + " idle=" + (yield ? "off(Artificer)" : remains ? "HeWhoRemains" : "Conqueror") + (move > .5f ? "/moving" : "") + " weapon=" + weaponMachine?.state?.GetType().Name + " body=" + bodyMachine?.state?.GetType().Name;
+                if (status != lastLog)
                 {
-                    lastLog = now2;
-                    Log.LogInfo("[KangAnim] " + name + ": " + now2);
+                    lastLog = status;
+                    Log.LogInfo("[KangAnim] " + name + ": " + status);
                 }
             }
         }
@@ -559,23 +559,23 @@ namespace KangMod
                 }
                 wAim += u;
             }
-            float haw = Mathf.Min(1, wAim), hfw = Mathf.Min(1, wHand);
-            if (haw > 0)
+            float aimWeight = Mathf.Min(1, wAim), handWeight = Mathf.Min(1, wHand);
+            if (aimWeight > 0)
             {
                 if (a.clavicle && wShrug > 0)
                     KangAnimRig.Rotate(a.clavicle, KangAnimRig.Toward(a.upper.position - a.clavicle.position, up, wShrug));
                 var srcUpper = a.upper.localRotation;
                 var srcLower = a.lower.localRotation;
-                // Solves the full IK first, then slerps back from Artificer's rotations by haw, so
-                // a partial weight leaves the arm partway between the two poses.
+                // Solves the full IK first, then slerps back from Artificer's rotations by aimWeight,
+                // so a partial weight leaves the arm partway between the two poses.
                 KangAnimRig.TwoBone(a.upper, a.lower, a.hand, a.upper.position + tgt.dir * tgt.reach * a.length, tgt.pole);
-                a.upper.localRotation = Quaternion.Slerp(srcUpper, a.upper.localRotation, haw);
-                a.lower.localRotation = Quaternion.Slerp(srcLower, a.lower.localRotation, haw);
-                KangAnimRig.OrientHand(a.fingers, a.side, a.hand.position - a.lower.position, tgt.palm, tgt.fingers, haw);
+                a.upper.localRotation = Quaternion.Slerp(srcUpper, a.upper.localRotation, aimWeight);
+                a.lower.localRotation = Quaternion.Slerp(srcLower, a.lower.localRotation, aimWeight);
+                KangAnimRig.OrientHand(a.fingers, a.side, a.hand.position - a.lower.position, tgt.palm, tgt.fingers, aimWeight);
             }
             // Curl and spread are weighted sums. They are only normalised once the total weight
             // passes 1, so a fading goal also fades the hand.
-            if (hfw > 0) KangAnimRig.Fingers(a.fingers, a.side, hfw, wCurl / Mathf.Max(1, wHand), wSpread / Mathf.Max(1, wHand));
+            if (handWeight > 0) KangAnimRig.Fingers(a.fingers, a.side, handWeight, wCurl / Mathf.Max(1, wHand), wSpread / Mathf.Max(1, wHand));
         }
 
         Target Eval(Goal g, Arm a, Vector3 up, Vector3 fw, Vector3 right, float age)
@@ -648,11 +648,11 @@ namespace KangMod
                 KangAnimRig.Rotate(head, KangAnimRig.Toward(fw, up, 1.5f * cw));
                 foreach (var b in arms)
                 {
-                    float keyW = b.w[(int)Goal.Fist];
-                    keyW = keyW * keyW * (3 - 2 * keyW) * cw;
-                    if (keyW <= 0.001f) continue;
-                    if (b.clavicle) KangAnimRig.Rotate(b.clavicle, KangAnimRig.Toward(b.upper.position - b.clavicle.position, up, 2.5f * swing * still * keyW));
-                    KangAnimRig.Rotate(b.upper, KangAnimRig.Toward(b.lower.position - b.upper.position, right * b.side, Mathf.Lerp(6f, 3f, move) * keyW));
+                    float fistWeight = b.w[(int)Goal.Fist];
+                    fistWeight = fistWeight * fistWeight * (3 - 2 * fistWeight) * cw;
+                    if (fistWeight <= 0.001f) continue;
+                    if (b.clavicle) KangAnimRig.Rotate(b.clavicle, KangAnimRig.Toward(b.upper.position - b.clavicle.position, up, 2.5f * swing * still * fistWeight));
+                    KangAnimRig.Rotate(b.upper, KangAnimRig.Toward(b.lower.position - b.upper.position, right * b.side, Mathf.Lerp(6f, 3f, move) * fistWeight));
                 }
             }
             if (rw > 0.001f)
@@ -696,9 +696,9 @@ namespace KangMod
                 // Sprint weight goes from 0 at 8.5 m/s to 1 at 10.5 m/s.
                 float sprint = Mathf.Clamp01((speed - 8.5f) / 2);
                 // stride: how far the right foot is ahead of the left, -1..1.
-                float side = Mathf.Clamp(Vector3.Dot(footR.position - footL.position, fw) / .5f, -1, 1);
+                float stride = Mathf.Clamp(Vector3.Dot(footR.position - footL.position, fw) / .5f, -1, 1);
                 float cw = conq * runK;
-                float push = side * (4 * cw + 3 * (1 - conq) * runK);
+                float push = stride * (4 * cw + 3 * (1 - conq) * runK);
                 float back = cw * (5 + 4 * sprint);
                 D(chest, new Vector3(back, push, 0));
                 D(head, new Vector3(-.7f * back, -push, 0));

@@ -240,9 +240,9 @@ public static class KangAnimRig
             var lower = new GameObject("kangIkLower").transform;
             lower.SetParent(root, false);
             lower.localPosition = new Vector3(0f, -0.30f, 0f);
-            var foot = new GameObject("kangIkHand").transform;
-            foot.SetParent(lower, false);
-            foot.localPosition = new Vector3(0f, -0.25f, 0f);
+            var hand = new GameObject("kangIkHand").transform;
+            hand.SetParent(lower, false);
+            hand.localPosition = new Vector3(0f, -0.25f, 0f);
             var ok = true;
             // Reach is 0.549 and the targets lie about 0.374 and 0.335 away. The chain starts
             // straight and along the first pole, so that call takes the last bend-axis fallback.
@@ -253,9 +253,9 @@ public static class KangAnimRig
                          (new Vector3(-0.1f, -0.2f, -0.25f), Vector3.right),
                      })
             {
-                TwoBone(root, lower, foot, root.position + target, pole);
+                TwoBone(root, lower, hand, root.position + target, pole);
                 var axis = target.normalized;
-                ok &= Vector3.Distance(foot.position, root.position + target) < 5e-3f &&
+                ok &= Vector3.Distance(hand.position, root.position + target) < 5e-3f &&
                       Vector3.Dot(Vector3.ProjectOnPlane(lower.position - root.position, axis),
                                   Vector3.ProjectOnPlane(pole, axis)) > 0f;
             }

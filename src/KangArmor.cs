@@ -211,33 +211,33 @@ public static class KangArmor
         var mask = visorMask;
 
         var baseMat = Addressables.LoadAssetAsync<Material>(VisorBaseKey).WaitForCompletion();
-        Material m2;
+        Material mat;
         if (baseMat && baseMat.HasProperty("_RemapTex") && baseMat.HasProperty("_MainTex"))
         {
-            m2 = new Material(baseMat) { name = "matKangVisor" + id };
-            m2.SetTexture("_MainTex", mask);
-            m2.SetTextureScale("_MainTex", Vector2.one);
-            m2.SetTextureOffset("_MainTex", Vector2.zero);
-            m2.SetTexture("_RemapTex", KangVfx.Ramp(glow, core));
-            m2.SetColor("_TintColor", Color.white);
+            mat = new Material(baseMat) { name = "matKangVisor" + id };
+            mat.SetTexture("_MainTex", mask);
+            mat.SetTextureScale("_MainTex", Vector2.one);
+            mat.SetTextureOffset("_MainTex", Vector2.zero);
+            mat.SetTexture("_RemapTex", KangVfx.Ramp(glow, core));
+            mat.SetColor("_TintColor", Color.white);
             // Power 2 gives a boost of 3.
-            m2.SetFloat("_Boost", VisorBoost * power);
+            mat.SetFloat("_Boost", VisorBoost * power);
         }
         else
         {
             Debug.LogWarning("[KangArmor] " + VisorBaseKey + " missing or not Cloud Remap: visor falls back to opaque emissive");
-            m2 = MakeMaterial(null, Dir);
-            m2.name = "matKangVisorOpaque" + id;
-            m2.mainTexture = mask;
-            m2.SetColor(RoR2.CommonShaderProperties._Color, glow * 0.35f);
-            if (m2.HasProperty("_EmTex"))
-                m2.SetTexture("_EmTex", mask);
+            mat = MakeMaterial(null, Dir);
+            mat.name = "matKangVisorOpaque" + id;
+            mat.mainTexture = mask;
+            mat.SetColor(RoR2.CommonShaderProperties._Color, glow * 0.35f);
+            if (mat.HasProperty("_EmTex"))
+                mat.SetTexture("_EmTex", mask);
             // Power 1 gives emission at twice the glow. Alpha is forced to 1.
             var ec = glow * (2f * power);
             ec.a = 1f;
-            m2.SetColor(RoR2.CommonShaderProperties._EmColor, ec);
+            mat.SetColor(RoR2.CommonShaderProperties._EmColor, ec);
         }
-        return m2;
+        return mat;
     }
 
     private static void SelfCheck(Transform modelRoot, string name, KMesh k, Transform[] bones)

@@ -252,7 +252,7 @@ public static class KangVfx
         // The last copy stops one step short of trailTo.
         var step = ((trailTo ?? from) - from) / copies;   // no trailTo = no trail
         var list = new List<Renderer>();
-        var str = new List<float>();
+        var strengths = new List<float>();
         for (var k = 0; k < copies; k++)
         {
             // Strength falls linearly from the model's position. For copies = 4: 1, 0.77, 0.53,
@@ -273,16 +273,16 @@ public static class KangVfx
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 mr.receiveShadows = false;
                 list.Add(mr);
-                // str is kept index-aligned with list; KangAfterimage reads strength[i] for
+                // strengths is kept index-aligned with list; KangAfterimage reads strength[i] for
                 // renderers[i].
-                str.Add(t);
+                strengths.Add(t);
             }
         }
         var ag = root.AddComponent<KangAfterimage>();
         // The 0.05 s floor keeps age / duration in KangAfterimage finite.
         ag.duration = Mathf.Max(0.05f, duration);
         ag.renderers = list.ToArray();
-        ag.strength = str.ToArray();
+        ag.strength = strengths.ToArray();
         ag.ownedMeshes = owned.ToArray();
         return root;
     }
