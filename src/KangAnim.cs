@@ -529,7 +529,7 @@ namespace KangMod
         void ApplyArm(Arm a, Vector3 up, Vector3 fw, Vector3 right, float now)
         {
             // Goals sharing an arm are blended by their weight.
-            KangAnim.Target tgt; tgt = default;
+            Target tgt = default;
             float wAim = 0, wHand = 0, wCurl = 0, wSpread = 0, wShrug = 0;
             for (int i = (int)Goal.Aim; i < (int)Goal.Count; i++)
             {

@@ -268,7 +268,7 @@ public static class KangArmor
             m.SetTexture("_EmTex", LoadTexture(Path.Combine(dir, "kang_palette_em.png"), false));
         m.SetColor(RoR2.CommonShaderProperties._EmColor, Color.white);
         if (m.HasProperty("_NormalTex"))
-            m.SetTexture("_NormalTex", (Texture)null);
+            m.SetTexture("_NormalTex", null);
         // limb removal off
         m.DisableKeyword("LIMBREMOVAL");
         if (m.HasProperty("_LimbRemovalOn"))
