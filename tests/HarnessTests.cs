@@ -8,7 +8,7 @@ using Xunit;
 
 namespace KangMod.Tests
 {
-    /// <summary>Step 9: the developer harness and DevTools.</summary>
+    /// <summary>The developer harness and DevTools.</summary>
     public class HarnessTests
     {
         [Fact]
