@@ -437,8 +437,8 @@ namespace KangMod
         {
             foreach (var m in enemies)
             {
-                // The bool cast treats destroyed masters as null.
-                var b = (bool)m ? m.GetBody() : null;
+                // The bool conversion treats destroyed masters as null.
+                var b = m ? m.GetBody() : null;
                 if (b && b.healthComponent.alive)
                     return b;
             }
@@ -509,7 +509,7 @@ namespace KangMod
                 sb.Append(" | enemies");
                 foreach (var m in enemies)
                 {
-                    var b = (bool)m ? m.GetBody() : null;
+                    var b = m ? m.GetBody() : null;
                     if (!b)
                     {
                         // Dead or destroyed enemies stay in the line as [dead], so list positions

@@ -46,8 +46,7 @@ namespace KangMod
         public static void DumpRigOf(string bodyKey, string dir)
         {
             var body = Addressables.LoadAssetAsync<GameObject>(bodyKey).WaitForCompletion();
-            var loc = body.GetComponent<ModelLocator>();
-            var modelTransform = loc.modelTransform;
+            var modelTransform = body.GetComponent<ModelLocator>().modelTransform;
             KangModel.DumpRig(modelTransform, dir);
 
             var clone = Object.Instantiate(modelTransform.gameObject);
