@@ -49,7 +49,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!TomlConverter.CanConvert(typeof(T)))
+            if (!TomlTypeConverter.CanConvert(typeof(T)))
                 throw new ArgumentException($"Type {typeof(T)} is not supported by the config system");
             ConfigEntry<T> entry;
             lock (gate)
@@ -190,14 +190,14 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        public string GetSerializedValue() => TomlConverter.Write(BoxedValue, SettingType);
+        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
         // A value the file cannot hold for this type is reported and the current value kept.
         public void SetSerializedValue(string value)
         {
             try
             {
-                BoxedValue = TomlConverter.Read(value, SettingType);
+                BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
             }
             catch (Exception e)
             {
@@ -211,7 +211,7 @@ namespace BepInEx.Configuration
                 foreach (var line in Description.Description.Replace("\r", "").Split('\n'))
                     sb.AppendLine("## " + line);
             sb.AppendLine("# Setting type: " + SettingType.Name);
-            sb.AppendLine("# Default value: " + TomlConverter.Write(DefaultValue, SettingType));
+            sb.AppendLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
             if (SettingType.IsEnum)
             {
                 sb.AppendLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
@@ -290,12 +290,12 @@ namespace BepInEx.Configuration
 
     // Text form of the values in the file: invariant numbers, lower-case booleans, enums by name,
     // strings with backslash escapes.
-    internal static class TomlConverter
+    internal static class TomlTypeConverter
     {
         public static bool CanConvert(Type t)
             => t == typeof(string) || t == typeof(bool) || t.IsEnum || t.IsPrimitive || t == typeof(decimal);
 
-        public static string Write(object value, Type t)
+        public static string ConvertToString(object value, Type t)
         {
             if (value == null)
                 return "";
@@ -310,7 +310,7 @@ namespace BepInEx.Configuration
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        public static object Read(string text, Type t)
+        public static object ConvertToValue(string text, Type t)
         {
             if (t == typeof(string))
                 return Unescape(text);

@@ -95,10 +95,10 @@ namespace UnityEngine
             go.HostSetActiveSilently(src.activeSelf);
             map[src] = go;
             map[src.transform] = go.transform;
-            Transform st = src.transform, dt = go.transform;
-            dt.localPosition = st.localPosition;
-            dt.localRotation = st.localRotation;
-            dt.localScale = st.localScale;
+            Transform srcTransform = src.transform, copyTransform = go.transform;
+            copyTransform.localPosition = srcTransform.localPosition;
+            copyTransform.localRotation = srcTransform.localRotation;
+            copyTransform.localScale = srcTransform.localScale;
             foreach (var c in src.hostComponents)
             {
                 if (c is Transform || c.hostDestroyed) continue;
@@ -109,7 +109,7 @@ namespace UnityEngine
             foreach (var child in src.transform.hostChildren)
             {
                 var cc = CloneTree(child.gameObject, map, built);
-                cc.transform.HostAttachTo(dt);
+                cc.transform.HostAttachTo(copyTransform);
             }
             return go;
         }

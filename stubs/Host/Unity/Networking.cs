@@ -146,14 +146,14 @@ namespace UnityEngine.Networking
             if (value != null) w.Write(value);
         }
 
-        public void Write(byte[] buffer, int count)
+        public void WriteBytesAndSize(byte[] buffer, int count)
         {
             w.Write((ushort)count);
             w.Write(buffer, 0, count);
         }
 
         public void Write(byte[] buffer, int offset, int count) => w.Write(buffer, offset, count);
-        public void WriteBytesFull(byte[] buffer) => Write(buffer ?? new byte[0], buffer?.Length ?? 0);
+        public void WriteBytesFull(byte[] buffer) => WriteBytesAndSize(buffer ?? new byte[0], buffer?.Length ?? 0);
 
         public void WritePackedUInt32(uint value)
         {

@@ -292,11 +292,11 @@ namespace UnityEngine
         {
             Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
             Vector3 s = transform.lossyScale;
-            float sa = Math.Abs(s[direction == 0 ? 0 : direction == 2 ? 2 : 1]);
-            float so = direction == 0 ? Math.Max(Math.Abs(s.y), Math.Abs(s.z))
+            float axisScale = Math.Abs(s[direction == 0 ? 0 : direction == 2 ? 2 : 1]);
+            float crossScale = direction == 0 ? Math.Max(Math.Abs(s.y), Math.Abs(s.z))
                 : direction == 2 ? Math.Max(Math.Abs(s.x), Math.Abs(s.y)) : Math.Max(Math.Abs(s.x), Math.Abs(s.z));
-            r = radius * so;
-            float half = Math.Max(0f, height * sa * 0.5f - r);
+            r = radius * crossScale;
+            float half = Math.Max(0f, height * axisScale * 0.5f - r);
             Vector3 c = transform.TransformPoint(center);
             Vector3 wAxis = transform.rotation * axis;
             a = c - wAxis * half;

@@ -86,8 +86,8 @@ namespace UnityEngine
         private bool overLifetimeOn, bySpeedOn, trailsOn;
         private MinMaxGradient overLifetime = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
         private MinMaxGradient bySpeed = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
-        private MinMaxGradient trailLifetime = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
-        private MinMaxGradient trailColor = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
+        private MinMaxGradient trailColorOverLifetime = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
+        private MinMaxGradient trailColorOverTrail = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
 
         public MainModule main => new MainModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
@@ -124,8 +124,8 @@ namespace UnityEngine
             private readonly ParticleSystem ps;
             internal TrailModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.trailsOn; set => ps.trailsOn = value; }
-            public MinMaxGradient colorOverLifetime { get => ps.trailLifetime; set => ps.trailLifetime = value; }
-            public MinMaxGradient colorOverTrail { get => ps.trailColor; set => ps.trailColor = value; }
+            public MinMaxGradient colorOverLifetime { get => ps.trailColorOverLifetime; set => ps.trailColorOverLifetime = value; }
+            public MinMaxGradient colorOverTrail { get => ps.trailColorOverTrail; set => ps.trailColorOverTrail = value; }
         }
 
         public partial struct MinMaxGradient
@@ -208,7 +208,7 @@ namespace UnityEngine
         private Dictionary<int, bool> boolsField = new Dictionary<int, bool>();
         private HashSet<int> triggersField = new HashSet<int>();
         private Dictionary<int, float> layerWeightsField = new Dictionary<int, float>();
-        private Dictionary<int, int> stateField = new Dictionary<int, int>();
+        private Dictionary<int, int> currentStateField = new Dictionary<int, int>();
         // Held weakly so the engine's copy, which remaps references to copied components, keeps
         // pointing at the original.
         private WeakReference owner;
@@ -221,7 +221,7 @@ namespace UnityEngine
             boolsField = new Dictionary<int, bool>(boolsField);
             triggersField = new HashSet<int>(triggersField);
             layerWeightsField = new Dictionary<int, float>(layerWeightsField);
-            stateField = new Dictionary<int, int>(stateField);
+            currentStateField = new Dictionary<int, int>(currentStateField);
             owner = new WeakReference(this);
         }
 
@@ -230,7 +230,7 @@ namespace UnityEngine
         private Dictionary<int, bool> bools { get { Own(); return boolsField; } }
         private HashSet<int> triggers { get { Own(); return triggersField; } }
         private Dictionary<int, float> layerWeights { get { Own(); return layerWeightsField; } }
-        public Dictionary<int, int> HostCurrentState { get { Own(); return stateField; } }
+        public Dictionary<int, int> HostCurrentState { get { Own(); return currentStateField; } }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isHuman => false;
