@@ -483,7 +483,7 @@ namespace KangMod
                 foreach (var esm in body.GetComponents<EntityStateMachine>())
                     sb.Append($" {esm.customName}={((esm.state == null) ? "null" : esm.state.GetType().Name)}");
                 sb.Append(" | skills");
-                foreach (var s in body.skillLocator.AllSkills)
+                foreach (var s in body.skillLocator.allSkills)
                     if (s && s.skillDef)
                         sb.Append($" {s.skillDef.skillName}:{s.stock}/{s.cooldownRemaining:0.0}s");
                 // Deployable counts are read only on the host and grouped by slot label. The
@@ -2362,7 +2362,7 @@ namespace KangMod
             var sb = new StringBuilder($"[Harness] boss {tag} t={Time.time:0.0} hp={boss.healthComponent.health:0}/{boss.healthComponent.fullHealth:0} d={Vector3.Distance(boss.corePosition, kang.corePosition):0.0}");
             foreach (var esm in boss.GetComponents<EntityStateMachine>())
                 sb.Append(" " + esm.customName + "=" + (esm.state == null ? "null" : esm.state.GetType().Name));
-            foreach (var s in boss.skillLocator.AllSkills)
+            foreach (var s in boss.skillLocator.allSkills)
                 if (s && s.skillDef)
                     sb.Append($" {s.skillDef.skillName}:{s.stock}/{s.cooldownRemaining:0.0}s");
             sb.Append($" minions={CharacterBody.readOnlyInstancesList.Count(b => b && b.name.StartsWith("KangVariantMinionBody"))}");

@@ -183,7 +183,7 @@ namespace KangMod
             {
                 DirectorAPI.Helpers.AddNewMonsterToStagesWhere(
                     new DirectorAPI.DirectorCardHolder { Card = natural, MonsterCategory = DirectorAPI.MonsterCategory.Champions },
-                    checkIfExists: false,
+                    addToFamilies: false,
                     predicate: stageInfo => enabled.Value && stageInfo.CheckStage(Stages));
             };
             TeleporterInteraction.onTeleporterBeginChargingGlobal += tp =>

@@ -138,7 +138,7 @@ namespace KangMod
         public static SkillDef GetSelected(CharacterBody b)
         {
             if (!b || !b.skillLocator) return null;
-            var all = b.skillLocator.AllSkills;
+            var all = b.skillLocator.allSkills;
             if (all == null) return null;
             for (int i = 0; i < all.Length; i++)
             {

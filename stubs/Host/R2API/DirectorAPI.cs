@@ -81,7 +81,6 @@ namespace R2API
         public partial class HostMonsterEntry
         {
             public DirectorCardHolder Holder;
-            public bool CheckIfExists;
             public Predicate<StageInfo> Where;
         }
 
@@ -99,8 +98,6 @@ namespace R2API
                 {
                     if (entry.Where == null || entry.Where(info))
                     {
-                        if (entry.CheckIfExists && cards.Exists(c => c.Card?.spawnCard == entry.Holder.Card?.spawnCard))
-                            continue;
                         cards.Add(entry.Holder);
                     }
                 }
@@ -114,11 +111,12 @@ namespace R2API
 
         public static partial class Helpers
         {
-            public static void AddNewMonsterToStagesWhere(DirectorCardHolder monsterCard, bool checkIfExists, Predicate<StageInfo> predicate)
+            // The stand-in has no monster families, so addToFamilies has nothing to add the card to.
+            public static void AddNewMonsterToStagesWhere(DirectorCardHolder monsterCard, bool addToFamilies, Predicate<StageInfo> predicate)
             {
                 if (monsterCard?.Card == null)
                     throw new ArgumentNullException(nameof(monsterCard));
-                HostMonsterCards.Add(new HostMonsterEntry { Holder = monsterCard, CheckIfExists = checkIfExists, Where = predicate });
+                HostMonsterCards.Add(new HostMonsterEntry { Holder = monsterCard, Where = predicate });
             }
         }
     }

@@ -122,7 +122,7 @@ namespace RoR2
         private static readonly Type[] HostStateTypes =
         {
             typeof(Idle), typeof(GenericCharacterMain), typeof(FrozenState), typeof(StunState), typeof(ShockState),
-            typeof(HurtState), typeof(EntityStates.Mage.HostMageCharacterMain), typeof(EntityStates.Mage.JetpackOn),
+            typeof(HurtState), typeof(EntityStates.Mage.MageCharacterMain), typeof(EntityStates.Mage.JetpackOn),
             typeof(EntityStates.GummyClone.GummyCloneSpawnState),
         };
 

@@ -354,22 +354,22 @@ namespace EntityStates
 namespace EntityStates.Mage
 {
     // The Mage's "Body" main state: holding jump while falling lights the jetpack on the "Jet" machine.
-    public partial class HostMageCharacterMain : EntityStates.GenericCharacterMain
+    public partial class MageCharacterMain : EntityStates.GenericCharacterMain
     {
-        private EntityStateMachine jet;
+        private EntityStateMachine jetpackStateMachine;
 
         public override void OnEnter()
         {
             base.OnEnter();
-            jet = EntityStateMachine.FindByCustomName(gameObject, "Jet");
+            jetpackStateMachine = EntityStateMachine.FindByCustomName(gameObject, "Jet");
         }
 
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (!isAuthority || !jet || !inputBank || !characterMotor) return;
+            if (!isAuthority || !jetpackStateMachine || !inputBank || !characterMotor) return;
             bool hover = inputBank.jump.down && !characterMotor.isGrounded && characterMotor.velocity.y < 0f;
-            if (hover && !(jet.state is JetpackOn) && !jet.HasPendingState()) jet.SetNextState(new JetpackOn());
+            if (hover && !(jetpackStateMachine.state is JetpackOn) && !jetpackStateMachine.HasPendingState()) jetpackStateMachine.SetNextState(new JetpackOn());
         }
     }
 

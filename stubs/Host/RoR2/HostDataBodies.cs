@@ -127,7 +127,7 @@ namespace RoR2
             body.AddComponent<DeathRewards>();
 
             // State machines: Body walks, Weapon holds skills, Jet the Mage's hover.
-            EntityStateMachine bodyMachine = Machine(body, "Body", s.jet ? typeof(EntityStates.Mage.HostMageCharacterMain) : typeof(GenericCharacterMain));
+            EntityStateMachine bodyMachine = Machine(body, "Body", s.jet ? typeof(EntityStates.Mage.MageCharacterMain) : typeof(GenericCharacterMain));
             // A monster arrives first: it cannot move or attack until its spawn is over.
             if (s.monster) bodyMachine.initialStateType = new SerializableEntityStateType(typeof(HostMonsterSpawnState));
             EntityStateMachine weapon = Machine(body, "Weapon", typeof(Idle));

@@ -3,6 +3,7 @@
 
 using System;
 using System.Collections.Generic;
+using RoR2.ConVar;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -230,18 +231,21 @@ namespace RoR2
     // Serializable, so a copied interactable gets its own event, as a copied Unity event does.
     [Serializable] public partial class PurchaseEvent : UnityEngine.Events.UnityEvent<Interactor> { }
 
-    [Serializable] public partial class DetailedPurchaseEvent : UnityEngine.Events.UnityEvent<HostPayCostContext, HostPayCostResults> { }
+    [Serializable] public partial class DetailedPurchaseEvent : UnityEngine.Events.UnityEvent<CostTypeDef.PayCostContext, CostTypeDef.PayCostResults> { }
 
-    public partial class HostPayCostContext
+    public partial class CostTypeDef
     {
-        public Interactor activator;
-        public CharacterBody activatorBody;
-        public CharacterMaster activatorMaster;
-        public PurchaseInteraction purchaseInteraction;
-        public int cost;
-    }
+        public partial class PayCostContext
+        {
+            public Interactor activator;
+            public CharacterBody activatorBody;
+            public CharacterMaster activatorMaster;
+            public PurchaseInteraction purchaseInteraction;
+            public int cost;
+        }
 
-    public partial class HostPayCostResults { }
+        public partial class PayCostResults { }
+    }
 
     public partial class PurchaseInteraction : NetworkBehaviour
     {
@@ -267,7 +271,7 @@ namespace RoR2
         {
             if (!available) return;
             var body = activator ? activator.GetComponent<CharacterBody>() : null;
-            var context = new HostPayCostContext
+            var context = new CostTypeDef.PayCostContext
             {
                 activator = activator,
                 activatorBody = body,
@@ -275,7 +279,7 @@ namespace RoR2
                 purchaseInteraction = this,
                 cost = cost,
             };
-            onDetailedPurchaseServer?.Invoke(context, new HostPayCostResults());
+            onDetailedPurchaseServer?.Invoke(context, new CostTypeDef.PayCostResults());
             onPurchase?.Invoke(activator);
         }
     }
@@ -413,22 +417,28 @@ namespace RoR2
     {
         void OnTeleport(Vector3 oldPosition, Vector3 newPosition);
     }
+}
 
-    public partial class HostConVar
+namespace RoR2.ConVar
+{
+    public partial class BaseConVar
     {
         public readonly string name;
         string value;
 
-        public HostConVar(string name, string defaultValue) { this.name = name; value = defaultValue; }
+        public BaseConVar(string name, string defaultValue) { this.name = name; value = defaultValue; }
 
         public void SetString(string newValue) => value = newValue;
         public string GetString() => value;
     }
+}
 
+namespace RoR2
+{
     public partial class Console : MonoBehaviour
     {
         static Console current;
-        readonly Dictionary<string, HostConVar> convars = new Dictionary<string, HostConVar>();
+        readonly Dictionary<string, BaseConVar> convars = new Dictionary<string, BaseConVar>();
 
         public static Console instance
         {
@@ -448,10 +458,10 @@ namespace RoR2
         void HostRegister()
         {
             foreach (var (name, value) in new[] { ("run_scene_override", ""), ("stage1_pod", "1"), ("director_combat_disable", "0") })
-                convars[name] = new HostConVar(name, value);
+                convars[name] = new BaseConVar(name, value);
         }
 
-        public HostConVar FindConVar(string name) => name != null && convars.TryGetValue(name, out var cv) ? cv : null;
+        public BaseConVar FindConVar(string name) => name != null && convars.TryGetValue(name, out var cv) ? cv : null;
 
         /// <summary>Runs ';'-separated commands: transition_command "...", gamemode, host, or "convar value".</summary>
         public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)

@@ -300,7 +300,7 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
 
-        public GenericSkill[] AllSkills => GetComponents<GenericSkill>();
+        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         public SkillSlot FindSkillSlot(GenericSkill skill)
         {
