@@ -25,7 +25,7 @@ namespace RoR2.CharacterAI
         }
 
         // The world layer (11): the ground plane and level geometry.
-        const int HostWorldMask = 1 << 11;
+        const int HostWorldMask = 1 << HostHitGeometry.WorldLayer;
 
         static readonly Dictionary<CharacterBody, float> lastDamaged = new Dictionary<CharacterBody, float>();
         static bool damageHooked;

@@ -30,12 +30,12 @@ namespace RoR2
 
         public LayerIndex(int intVal) { this.intVal = intVal; }
 
-        public LayerMask mask => (LayerMask)(1 << intVal);
+        public LayerMask mask => 1 << intVal;
 
         public static class CommonMasks
         {
             // What a bullet hits and what stops it: the world and precise hurt boxes.
-            public static readonly LayerMask bullet = (LayerMask)((1 << 11) | (1 << 22));
+            public static readonly LayerMask bullet = (1 << world.intVal) | (1 << entityPrecise.intVal);
         }
     }
 

@@ -23,7 +23,7 @@ namespace RoR2
 
         const float GroundSkin = 0.05f;
         const float StepUp = 0.5f;
-        const int WorldMask = 1 << 11;
+        const int WorldMask = 1 << HostHitGeometry.WorldLayer;
 
         KinematicCharacterMotor _motor;
         public KinematicCharacterMotor Motor => _motor ? _motor : (_motor = GetComponent<KinematicCharacterMotor>());

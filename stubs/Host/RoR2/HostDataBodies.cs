@@ -82,7 +82,7 @@ namespace RoR2
         private static GameObject BuildBody(BodySpec s)
         {
             GameObject body = new GameObject(s.name);
-            body.layer = s.monster ? 10 : 9;
+            body.layer = s.monster ? LayerIndex.enemyBody.intVal : LayerIndex.playerBody.intVal;
             CapsuleCollider capsule = body.AddComponent<CapsuleCollider>();
             capsule.radius = s.radius;
             capsule.height = s.height;
@@ -245,7 +245,7 @@ namespace RoR2
 
             // One hurtbox: a capsule over the whole body, on the precise-entity layer.
             GameObject hurtObject = Child(model, "MainHurtbox", new Vector3(0f, 0.9f, 0f));
-            hurtObject.layer = 22;
+            hurtObject.layer = LayerIndex.entityPrecise.intVal;
             CapsuleCollider hurtCollider = hurtObject.AddComponent<CapsuleCollider>();
             hurtCollider.radius = 0.5f;
             hurtCollider.height = 1.8f;
@@ -325,7 +325,7 @@ namespace RoR2
         private static GameObject BuildProjectile(string name, float radius, float speed, float lifetime, ProjectileKind kind)
         {
             GameObject p = new GameObject(name);
-            p.layer = 14;
+            p.layer = LayerIndex.projectile.intVal;
             Rigidbody rb = p.AddComponent<Rigidbody>();
             rb.useGravity = false;
             p.AddComponent<SphereCollider>().radius = radius;

@@ -209,7 +209,7 @@ namespace RoR2
         }
 
         // The world layer (11): the ground plane and level geometry.
-        const int HostWorldMask = 1 << 11;
+        const int HostWorldMask = 1 << HostHitGeometry.WorldLayer;
 
         static float Range(Xoroshiro128Plus rng, float min, float max) => rng != null ? rng.RangeFloat(min, max) : UnityEngine.Random.Range(min, max);
 

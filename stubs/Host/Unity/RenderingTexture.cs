@@ -344,7 +344,7 @@ namespace UnityEngine
         // Copies the source into the destination, resampled to the destination's size.
         public static void Blit(Texture source, RenderTexture dest)
         {
-            Texture to = dest ? (Texture)dest : null;
+            Texture to = dest ? dest : null;
             if (!source || to is null) return;
             HostCopyScaled(source, to);
         }
