@@ -209,8 +209,7 @@ namespace RoR2
             if (skillOverrides == null) skillOverrides = new List<SkillOverride>();
             foreach (SkillOverride o in skillOverrides)
                 if (o.source == source && ReferenceEquals(o.skillDef, skillDef) && o.priority == priority) return;
-            if (_skillDef == null) { SkillDef _ = this.skillDef; }
-            if (skillOverrides == null) skillOverrides = new List<SkillOverride>();
+            if (_skillDef == null) { _ = this.skillDef; }
             skillOverrides.Add(new SkillOverride { source = source, skillDef = skillDef, priority = priority });
             UpdateCurrentSkill();
         }
