@@ -176,7 +176,7 @@ namespace UnityEngine
             HostCheckReadable();
             var px = HostPixels;
             var o = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++) o[i] = ToColor32(px[i]);
+            for (int i = 0; i < px.Length; i++) o[i] = px[i];
             return o;
         }
 
@@ -186,12 +186,8 @@ namespace UnityEngine
             if (colors == null || colors.Length != width * height)
                 throw new ArgumentException($"Texture2D.SetPixels32: {colors?.Length ?? 0} pixels given, {width * height} needed");
             var px = HostPixels;
-            for (int i = 0; i < px.Length; i++) px[i] = ToColor(colors[i]);
+            for (int i = 0; i < px.Length; i++) px[i] = colors[i];
         }
-
-        internal static Color32 ToColor32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -272,7 +268,7 @@ namespace UnityEngine
             for (int y = 0; y < ih; y++)
                 for (int x = 0; x < iw; x++)
                 {
-                    Color32 c = ToColor32(px[y * iw + x]);
+                    Color32 c = px[y * iw + x];
                     int d = ((ih - 1 - y) * iw + x) * 4;
                     data[d] = c.r; data[d + 1] = c.g; data[d + 2] = c.b; data[d + 3] = c.a;
                 }
